@@ -1,0 +1,5 @@
+namespace WeldeRia.WPF.Services;
+
+public partial class PdfExportService
+{
+}

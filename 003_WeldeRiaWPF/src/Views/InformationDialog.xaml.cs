@@ -1,0 +1,17 @@
+using WeldeRia.WPF.ViewModels.Dialogs;
+using MaterialDesignThemes.Wpf;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace WeldeRia.WPF.Views;
+
+public partial class InformationDialog : UserControl
+{
+    /// <summary>
+    /// Content and bindings come from its XAML and data context.
+    /// </summary>
+    public InformationDialog()
+    {
+        InitializeComponent();
+    }
+}

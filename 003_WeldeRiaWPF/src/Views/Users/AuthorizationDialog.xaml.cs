@@ -1,0 +1,13 @@
+using WeldeRia.WPF.ViewModels.Dialogs;
+using System.Windows.Controls;
+
+namespace WeldeRia.WPF.Views.Users;
+
+public partial class AuthorizationDialog : UserControl
+{
+    public AuthorizationDialog()
+    {
+        // All behaviour comes from its XAML and data context.
+        InitializeComponent();
+    }
+}
