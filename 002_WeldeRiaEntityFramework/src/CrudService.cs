@@ -150,7 +150,7 @@ public class CrudService
                 {
                     CustomerId = customer.Id,
                     CustomerNameSnapshot = customer.CustomerName,
-                    MovementType = CustomerBalanceMovementType.Deposit,
+                    MovementType = CustomerBalanceMovementType.InitialBalance,
                     Amount = customer.Balance, // Positive to indicate deposit
                     MovementDateTime = DateTime.UtcNow,
                     BalanceBefore = 0,

@@ -108,10 +108,3 @@ public static class CurrencyCash
         return decimal.Round(Math.Abs(difference) * closingRate.Value, 2, MidpointRounding.AwayFromZero);
     }
 }
-
-/// <summary>What each currency's drawer is expected to hold at close.</summary>
-/// <param name="Code">
-/// Its code; <see langword="null"/> for main-currency cash, whose opening amount is entered at
-/// startup and carried in the model already.
-/// </param>
-public sealed record CurrencyCashLine(string? Code, CashSessionInput Input);

@@ -1,9 +1,14 @@
 namespace WeldeRia.Domain.Cash;
 
 /// <summary>
-/// Each line uses one currency. Its amounts must never be mixed with another currency's line.
+/// What each currency's drawer is expected to hold at close. Each line uses one currency. Its amounts
+/// must never be mixed with another currency's line.
 /// </summary>
-public sealed record CurrencyCashLine(string CurrencyCode, CashSessionInput Input)
+/// <param name="CurrencyCode">
+/// Its code; <see langword="null"/> for main-currency cash, whose opening amount is entered at
+/// startup and carried in the model already.
+/// </param>
+public sealed record CurrencyCashLine(string? CurrencyCode, CashSessionInput Input)
 {
     public decimal ExpectedAmount => CashSessionTotals.ResolveExpectedAmount(Input);
 }

@@ -134,7 +134,7 @@ public static class DebtPayment
             return new(method, covered, currency, given, 0m, 0m, DebtPaymentProblem.None);
 
         // Reuses the checkout's single-payment rules so change limits and rounding match a sale.
-        var checkout = CheckoutPayment.SingleForeign("Efectivo", debt, currency, given, change, rounding: rounding);
+        var checkout = CheckoutPayment.SingleForeign("Efectivo", debt, currency, given, change, reference: null, rounding: rounding);
         if (checkout.Problem == CheckoutPaymentProblem.ChangeOverLimit)
             return new(
                 method,
@@ -143,7 +143,7 @@ public static class DebtPayment
                 given,
                 0m,
                 0m,
-                DebtPaymentProblem.OtherChangeOverLimit,
+                DebtPaymentProblem.ChangeOverLimit,
                 ChangeMax: checkout.ChangeMax,
                 ChangeMaxCode: checkout.ChangeMaxCode);
 

@@ -91,7 +91,7 @@ public static class LegalText
         {
             if (plain.Length > 0)
             {
-                spans.Add(new LegalSpan(plain.ToString(), Emphasis: false, Target: null));
+                spans.Add(new LegalSpan(plain.ToString(), Bold: false, Link: null));
                 plain.Clear();
             }
         }
@@ -107,7 +107,7 @@ public static class LegalText
                 if (end > 0)
                 {
                     FlushPlain();
-                    spans.Add(new LegalSpan(text[(i + 2)..end], Emphasis: true, Target: null));
+                    spans.Add(new LegalSpan(text[(i + 2)..end], Bold: true, Link: null));
                     i = end + 2;
                     continue;
                 }
@@ -117,7 +117,7 @@ public static class LegalText
             if (text[i] == '[' && TryReadLink(text, i, out var label, out var target, out var after))
             {
                 FlushPlain();
-                spans.Add(new LegalSpan(label, Emphasis: false, Target: target));
+                spans.Add(new LegalSpan(label, Bold: false, Link: target));
                 i = after;
                 continue;
             }

@@ -65,7 +65,7 @@ public static class StockTracking
         return new ProductInventoryMovement
         {
             ProductId = product.Id,
-            MovementType = stockBefore < 0 ? InventoryMovementType.Increase : InventoryMovementType.Decrease,
+            MovementType = stockBefore < 0 ? InventoryMovementType.StockIncrease : InventoryMovementType.StockDecrease,
             Quantity = Math.Abs(stockBefore),
             MovementDateTime = nowUtc,
             StockSnapshot = stockBefore,

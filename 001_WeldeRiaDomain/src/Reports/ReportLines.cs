@@ -5,7 +5,7 @@ public sealed record ReportLine(
     int SaleId,
     int? ProductId,
     string ProductName,
-    string CategoryName,
+    string? CategoryName,
     decimal Quantity,
     decimal LineTotal,             // line price paid
     decimal LineDiscount,
@@ -26,7 +26,7 @@ public sealed record ReportReturn(
     int? SaleUserId,
     DateTime ReturnedAt,
     bool CompletesSale,
-    string RefundMethod,
+    string? RefundMethod,
     decimal RefundAmount,
     decimal DebtAmount);
 
@@ -35,7 +35,7 @@ public sealed record ReportReturnLine(
     int ReturnId,
     int? ProductId,
     string ProductName,
-    string CategoryName,
+    string? CategoryName,
     decimal Quantity,
     decimal Amount,
     decimal? UnitCost);

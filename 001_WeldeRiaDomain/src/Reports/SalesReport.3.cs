@@ -152,13 +152,13 @@ public static class SalesReport
             Returns: returns,
             NetSales: net,
             SalesCount: saleCount,
-            AverageTicket: saleCount > 0 ? net / saleCount : null,
+            AverageSale: saleCount > 0 ? net / saleCount : null,
             CostedSales: costedSales,
             Cost: cost,
             Profit: profit,
-            MarginPercent: MarginOf(profit, costedSales),
-            UnknownCostSales: unknownCost,
-            AnnulledSales: annulledSales,
+            Margin: MarginOf(profit, costedSales),
+            UncostedSales: unknownCost,
+            Annulled: annulledSales,
             CashRounding: cashRounding);
     }
 

@@ -21,8 +21,8 @@ public sealed record ChangeOption(
 
     /// <summary>El dictado de esta opción, o nulo si es la entrega nativa.</summary>
     public ChangeInOther? Request(decimal? typed) => Currency is not { } currency ? null
-        : Split ? new ChangeInOther(currency, CashTendered: typed ?? 0m)
-        : new ChangeInOther(currency, Nothing: true);
+        : Split ? new ChangeInOther(currency, Amount: typed)
+        : new ChangeInOther(currency, All: true);
 
     /// <summary>
     /// Pickers showing the record directly display its label.

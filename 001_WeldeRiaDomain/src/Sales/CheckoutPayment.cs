@@ -187,7 +187,7 @@ public static class CheckoutPayment
         // Las formas no efectivo no pueden pasar del total.
         if (over)
             return new CheckoutPaymentResult(nonCash,
-                decimal.Zero, decimal.Zero, CheckoutPaymentProblem.NonCashOverCovers,
+                decimal.Zero, decimal.Zero, CheckoutPaymentProblem.NonCashOverTotal,
                 decimal.Zero, null, decimal.Zero, decimal.Zero,
                 decimal.Zero, decimal.Zero, null, null);
 

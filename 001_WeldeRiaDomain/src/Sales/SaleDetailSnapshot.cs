@@ -70,7 +70,7 @@ public static class SaleDetailSnapshot
             Quantity = quantity,
             LineTotal = total,
             LineDiscount = listTotal - total,
-            DiscountPercentage = discounted && discount!.Kind == DiscountKind.Percentage
+            DiscountPercentage = discounted && discount!.Kind == LineDiscountKind.Percentage
                 ? discount.Value : null,
             DiscountName = discounted ? discount!.Name : null
         };

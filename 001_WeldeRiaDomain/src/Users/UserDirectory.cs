@@ -51,9 +51,9 @@ public sealed class UserDirectory
     public IReadOnlyList<UserFilterOption> FilterOptions()
     {
         List<UserFilterOption> options = [new(null, AllLabel)];
-        // False sorts before true, so administrators come first.
+        // False sorts before true, so the owner comes first.
         options.AddRange(_byId.Values.Where(user => user.IsActive)
-            .OrderBy(user => user.Role != UserRole.Administrator).ThenBy(user => user.Name, NameOrder)
+            .OrderBy(user => user.Role != UserRole.Owner).ThenBy(user => user.Name, NameOrder)
             .Select(user => new UserFilterOption(user.Id, user.Name)));
         // Deactivated users stay selectable, because past records still carry their ids.
         options.AddRange(_byId.Values.Where(user => !user.IsActive).OrderBy(user => user.Name, NameOrder)

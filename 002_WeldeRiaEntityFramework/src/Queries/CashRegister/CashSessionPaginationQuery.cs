@@ -34,7 +34,7 @@ public class CashSessionOperationData
     public ShiftOperation ToOperation() => new(
         Id,
         OccurredAtUtc,
-        Enum.TryParse<ShiftOperationKind>(Kind, out var kind) ? kind : ShiftOperationKind.Attention,
+        Enum.TryParse<ShiftOperationKind>(Kind, out var kind) ? kind : ShiftOperationKind.DrawerOpened,
         PaymentMethod,
         Amount,
         Detail,

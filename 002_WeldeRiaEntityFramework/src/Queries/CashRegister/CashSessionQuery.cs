@@ -74,7 +74,7 @@ public class CashSessionQuery
 								 select payment).ToList();
 
 		var collectedFromCustomers = context.CustomerBalanceMovements.AsNoTracking().IgnoreAutoIncludes()
-			.Where(m => m.CashSessionId == sessionId && m.MovementType == CustomerBalanceMovementType.Collection)
+			.Where(m => m.CashSessionId == sessionId && m.MovementType == CustomerBalanceMovementType.Payment)
 			.ToList();
 		var returns = context.SaleReturns.AsNoTracking().IgnoreAutoIncludes().Where(r => r.CashSessionId == sessionId)
 			.ToList();
@@ -278,7 +278,7 @@ public class CashSessionQuery
 		// sin venta de por medio, y cuentan igual que un cobro más.
 		foreach (var movement in context.CustomerBalanceMovements.AsNoTracking().IgnoreAutoIncludes()
 					 .Where(m => m.CashSessionId == sessionId
-					             && m.MovementType == CustomerBalanceMovementType.Collection)
+					             && m.MovementType == CustomerBalanceMovementType.Payment)
 					 .ToList())
 		{
 			var part = movement.ToPaymentPart();
@@ -309,7 +309,7 @@ public class CashSessionQuery
 			{
 				Id = m.Id,
 				OccurredAtUtc = m.MovementDateTime,
-				Kind = m.MovementType == CashMovementType.In
+				Kind = m.MovementType == CashMovementType.CashIn
 					? "CashIn"
 					: "CashOut",
 				PaymentMethod = string.Empty,
@@ -581,7 +581,7 @@ public class CashSessionQuery
 				.FirstOrDefault(c => c.CurrencyCode == movement.CurrencyCode);
 			var beforeMovements = cash?.ExpectedAmount ?? 0;
 
-			if (movement.MovementType == CashMovementType.Out
+			if (movement.MovementType == CashMovementType.CashOut
 			    && !CurrencyCash.CanWithdraw(movement.Amount, beforeMovements))
 				throw new InvalidOperationException("No puedes retirar más efectivo del que hay en caja");
 

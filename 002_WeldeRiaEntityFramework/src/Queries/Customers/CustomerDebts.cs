@@ -22,7 +22,7 @@ public static class CustomerDebts
         {
             CustomerId = customer.Id,
             CustomerNameSnapshot = customer.CustomerName,
-            MovementType = CustomerBalanceMovementType.DebtCharge,
+            MovementType = CustomerBalanceMovementType.CreditSale,
             Amount = amount,
             MovementDateTime = utcNow,
             SaleId = saleId,
@@ -104,7 +104,7 @@ public static class CustomerDebts
         {
             CustomerId = customer.Id,
             CustomerNameSnapshot = customer.CustomerName,
-            MovementType = CustomerBalanceMovementType.DebtPayment,
+            MovementType = CustomerBalanceMovementType.Payment,
             Amount = amount,
             MovementDateTime = utcNow,
             CashSessionId = cashSessionId,

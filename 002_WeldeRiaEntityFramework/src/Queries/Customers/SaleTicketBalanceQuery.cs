@@ -53,7 +53,7 @@ namespace WeldeRia.EntityFramework.Queries.Customers
                 .IgnoreAutoIncludes()
                 .Where(m => m.CustomerId == customerId
                     && m.SaleId == saleId
-                    && m.MovementType == CustomerBalanceMovementTypes.Sale)
+                    && m.MovementType == CustomerBalanceMovementType.CreditSale)
                 .Select(m => new { m.BalanceBefore, m.BalanceAfter })
                 .FirstOrDefault();
             // Only the first matching sale movement is read; the before-balance is passed through

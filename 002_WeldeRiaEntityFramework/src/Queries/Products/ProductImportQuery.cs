@@ -123,7 +123,7 @@ public class ProductImportQuery
                 context.ProductInventoryMovements.Add(new ProductInventoryMovement
                 {
                     ProductId = product.Id,
-                    MovementType = InventoryMovementType.Entry,
+                    MovementType = InventoryMovementType.InitialStock,
                     Quantity = product.Stock,
                     MovementDateTime = movementDate,
                     StockSnapshot = 0m,

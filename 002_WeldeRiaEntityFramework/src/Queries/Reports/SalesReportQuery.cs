@@ -33,7 +33,7 @@ public class SalesReportQuery
             // The database narrows by UTC first, then each row is converted and rechecked, so only
             // the first filter runs in SQL.
             var sales = context.Sales.AsNoTracking()
-                .Where(s => !s.Deleted && s.SaleDateTime >= startUtc && s.SaleDateTime < endUtc)
+                .Where(s => s.SaleDateTime >= startUtc && s.SaleDateTime < endUtc)
                 .Select(s => new { s.Id, s.SaleDateTime, s.UserId })
                 .AsEnumerable()
                 .Where(s => Inside(s.SaleDateTime))
@@ -41,10 +41,10 @@ public class SalesReportQuery
                 .ToList();
 
             var returns = context.SaleReturns.AsNoTracking()
-                .Where(r => !r.Deleted && r.ReturnDateTime >= startUtc && r.ReturnDateTime < endUtc)
-                .Select(r => new
+                .Where(r => r.ReturnDateTime >= startUtc && r.ReturnDateTime < endUtc)
+                .Join(context.Sales, r => r.SaleId, s => s.Id, (r, s) => new
                 {
-                    r.Id, r.SaleId, r.Number, r.Sale.SaleDateTime, r.Sale.UserId,
+                    r.Id, r.SaleId, s.Number, s.SaleDateTime, s.UserId,
                     r.ReturnDateTime, r.CompletesSale, r.RefundMethod, r.RefundAmount, r.DebtAmount,
                 })
                 .AsEnumerable()
@@ -57,15 +57,19 @@ public class SalesReportQuery
 
             // Lines and payments are kept only for sales that passed the local-range check, not
             // for every row in the widened window.
-            var saleIds = new HashSet<int>(sales.Select(s => s.Id));
-            var returnIds = new HashSet<int>(returns.Select(r => r.Id));
+            var saleIds = new HashSet<int>(sales.Select(s => s.SaleId));
+            var returnIds = new HashSet<int>(returns.Select(r => r.ReturnId));
 
-            // Item lines and return lines carry no deleted flag here; they are filtered only by
-            // parent membership, after all rows are read.
-            var lines = context.SaleItems.AsNoTracking()
+            // Item lines and return lines are filtered only by parent membership, after all rows
+            // are read. A line's category is its product's current one, none when the product is
+            // gone.
+            var lines = context.SaleDetails.AsNoTracking()
                 .Select(l => new
                 {
-                    l.SaleId, l.ProductId, l.ProductName, l.ProductCategory, l.Pcs,
+                    l.SaleId, l.ProductId, l.ProductName,
+                    ProductCategory = context.Products.Where(p => p.Id == l.ProductId)
+                        .Select(p => p.Category!.CategoryName).FirstOrDefault(),
+                    Pcs = l.Quantity,
                     l.LineTotal, l.LineDiscount, l.SaleDiscountShare, l.UnitCost, l.CashRoundingShare,
                 })
                 .AsEnumerable()
@@ -75,19 +79,21 @@ public class SalesReportQuery
                     l.LineDiscount, l.SaleDiscountShare, l.UnitCost, l.CashRoundingShare))
                 .ToList();
 
-            var payments = context.Payments.AsNoTracking()
-                .Where(p => !p.Deleted && p.SaleId != null)
+            var payments = context.SalePayments.AsNoTracking()
                 .Select(p => new { p.SaleId, p.PaymentMethod, p.Amount })
                 .AsEnumerable()
-                .Where(p => saleIds.Contains(p.SaleId!.Value))
-                .Select(p => new ReportPayment(p.SaleId!.Value, p.PaymentMethod, p.Amount))
+                .Where(p => saleIds.Contains(p.SaleId))
+                .Select(p => new ReportPayment(p.SaleId, p.PaymentMethod, p.Amount))
                 .ToList();
 
-            var returnLines = context.SaleReturnItems.AsNoTracking()
-                .Select(l => new
+            var returnLines = context.SaleReturnLines.AsNoTracking()
+                .Join(context.SaleDetails, l => l.SaleDetailId, d => d.Id, (l, d) => new
                 {
-                    l.SaleReturnId, l.ProductId, l.ProductName, l.ProductCategory, l.Pcs,
-                    l.Amount, l.UnitCost,
+                    l.SaleReturnId, d.ProductId, d.ProductName,
+                    ProductCategory = context.Products.Where(p => p.Id == d.ProductId)
+                        .Select(p => p.Category!.CategoryName).FirstOrDefault(),
+                    Pcs = l.Quantity,
+                    l.Amount, d.UnitCost,
                 })
                 .AsEnumerable()
                 .Where(l => returnIds.Contains(l.SaleReturnId))
@@ -96,7 +102,7 @@ public class SalesReportQuery
                     l.Amount, l.UnitCost))
                 .ToList();
 
-            return new SalesReportInput(granularity, sales, lines, payments, returns, returnLines);
+            return new SalesReportInput(range, granularity, sales, lines, payments, returns, returnLines);
         }, cancellationToken);
     }
 

@@ -155,7 +155,7 @@ public class SaleReturnQuery
                     // L352: a split refund — only for the main option, with the
                     // foreign amount the screen showed; the main-cash remainder
                     // must match what it offered.
-                    if (foreignOption.Value.Option != RefundOption.Main
+                    if (foreignOption.Value.Option != RefundOption.Cash
                         || request.ExpectedForeignAmount is not decimal expected)
                     {
                         return new SaleReturnOutcome(null, SaleReturnRefusal.Changed);
@@ -288,7 +288,7 @@ public class SaleReturnQuery
                 context.ProductInventoryMovements.Add(new ProductInventoryMovement
                 {
                     ProductId = product.Id,
-                    MovementType = InventoryMovementType.Return,
+                    MovementType = InventoryMovementType.StockIncrease,
                     Quantity = asked.Quantity,
                     MovementDateTime = nowUtc,
                     StockSnapshot = before,
@@ -550,9 +550,9 @@ public class SaleReturnQuery
                 Amount = group.Sum(line => line.Amount)
             })
             .ToDictionary(row => row.SaleDetailId);
-        // The products behind the lines: a line sold by SoldBy.Service or in
+        // The products behind the lines: a line sold by SoldBy.Bulk or in
         // a fractional quantity is returned whole (IsBulk), and only a
-        // product that tracks stock goes back on the shelf (Restocks).
+        // product that tracks stock goes back on the shelf (TracksStock).
         var productIds = sale.SaleDetails
             .Select(detail => detail.ProductId)
             .OfType<int>()
@@ -584,9 +584,9 @@ public class SaleReturnQuery
                     detail.LineTotal,
                     already?.Quantity ?? 0m,
                     already?.Amount ?? 0m,
-                    IsBulk: product is not null && product.SoldBy == SoldBy.Service
+                    IsBulk: product is not null && product.SoldBy == SoldBy.Bulk
                             || detail.Quantity != decimal.Truncate(detail.Quantity),
-                    Restocks: product?.TracksStock ?? false,
+                    TracksStock: product?.TracksStock ?? false,
                     // L373: the line's own discount, plus its share of the
                     // sale-wide one.
                     LineDiscount: detail.LineDiscount,

@@ -10,7 +10,7 @@ namespace WeldeRia.EntityFramework.Queries.Returns;
 /// listing row (returning from the picker by choice).
 /// `ExpectedSplit` is the caller's *estimate* of what we should refund
 /// — the commit re-derives the real split against live prior-return
-/// state and refuses with `RefundChanged` if they differ. The estimate
+/// state and refuses with `Changed` if they differ. The estimate
 /// must still agree on `FromDebt` though: whether the sale was on
 /// credit can't change after the fact, so a mismatch there is a caller
 /// bug, not stale data.

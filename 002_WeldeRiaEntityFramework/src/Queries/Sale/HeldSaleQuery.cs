@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using WeldeRia.Domain.Models;
+using WeldeRia.Domain.Sales;
 using WeldeRia.EntityFramework;
 
 namespace WeldeRia.EntityFramework.Queries.Sale;
@@ -33,7 +34,18 @@ public class HeldSaleQuery(IDbContextFactory<ZenravanDbContext> contextFactory)
             using var context = _contextFactory.CreateDbContext();
             // SaveChanges fills in the generated Id, so the returned ticket can be passed to Save
             // later.
-            var ticket = new HeldSale { HeldAtUtc = utcNow };
+            // The new ticket is named one past the highest ticket number open now, and it becomes
+            // the ticket on screen.
+            var numbers = context.HeldSales.Select(h => h.Name).AsEnumerable()
+                .Select(name => name.StartsWith(HeldSales.TicketPrefix + " ", StringComparison.Ordinal)
+                    && int.TryParse(name[(HeldSales.TicketPrefix.Length + 1)..], out var number) ? number : 0);
+            context.HeldSales.ExecuteUpdate(h => h.SetProperty(x => x.IsOnScreen, false));
+            var ticket = new HeldSale
+            {
+                Name = HeldSales.TicketName(HeldSales.NextTicketNumber(numbers.ToList())),
+                HeldAtUtc = utcNow,
+                IsOnScreen = true
+            };
             context.HeldSales.Add(ticket);
             context.SaveChanges();
             return ticket;
@@ -45,6 +57,8 @@ public class HeldSaleQuery(IDbContextFactory<ZenravanDbContext> contextFactory)
         return Task.Run(() =>
         {
             using var context = _contextFactory.CreateDbContext();
+            // The ticket shown is the one resumed at the next start.
+            context.HeldSales.ExecuteUpdate(h => h.SetProperty(x => x.IsOnScreen, x => x.Id == ticketId));
             return context.HeldSales
                 .Include(h => h.Lines)
                 .AsNoTracking()
