@@ -221,7 +221,7 @@ public partial class AutoBackupViewModel : ObservableObject
         IsRunning = true;
         IsNoticeVisible = false;
 
-        var progress = new AutoBackupProgressViewModel(_service, closing: true);
+        var progress = new AutoBackupProgressViewModel(_service, onClosing: true);
         var closingWindow = new ClosingBackupWindow { DataContext = progress, Owner = window };
         try
         {

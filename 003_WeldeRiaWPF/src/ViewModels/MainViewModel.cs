@@ -24,9 +24,7 @@ using WeldeRia.WPF.ViewModels.Settings;
 using WeldeRia.WPF.ViewModels.Update;
 using WeldeRia.WPF.Views;
 using MaterialDesignThemes.Wpf;
-using WeldeRia.WPF.Views.CashRegister;
 using WeldeRia.WPF.Views.License;
-using WeldeRia.WPF.Views.Legal;
 using WeldeRia.WPF.Views.Settings;
 using WeldeRia.WPF.Views.Update;
 using WeldeRia.WPF.Views.WhatsNew;
@@ -391,12 +389,12 @@ namespace WeldeRia.WPF.ViewModels
                 active, _licenseStore.CanBuyPro, _settingsStore.PromotionNoticeSeen,
                 _promotionShownThisStart, _otherNoticeShownThisStart);
 
-            if (step == PromotionNoticeStep.None)
+            if (step == PromotionNoticeStep.Nothing)
                 return;
 
             // Only the promotion step backs off from an open dialog; the flag is already set, so
             // it is not retried this start.
-            if (step == PromotionNoticeStep.Promotion && DialogHost.IsDialogOpen("RootDialog"))
+            if (step == PromotionNoticeStep.Show && DialogHost.IsDialogOpen("RootDialog"))
                 return;
 
             // Recorded as seen before the dialog opens, so closing the app while it is showing
@@ -405,7 +403,7 @@ namespace WeldeRia.WPF.ViewModels
             catch (Exception ex) { Serilog.Log.Error(ex, "Could not record the promotion's notice as seen"); }
 
             // This step only records the promotion as seen without showing it again this start.
-            if (step == PromotionNoticeStep.StartNotRepeated)
+            if (step == PromotionNoticeStep.RecordAsSeen)
                 return;
 
             _showingNotice = true;
@@ -443,7 +441,7 @@ namespace WeldeRia.WPF.ViewModels
         {
             get
             {
-                return ExchangeRates.PromptIsDue(_settingsStore.AskExchangeRateDaily, _settingsStore.ForeignCurrencies.Count, _settingsStore.ExchangeRateAnsweredOn, DateOnly.FromDateTime(DateTime.Now), _session.Allows(UserPermissions.SalesProcess));
+                return ExchangeRates.PromptIsDue(_settingsStore.AskExchangeRateDaily, _settingsStore.ForeignCurrencies.Count, _settingsStore.ExchangeRateAnsweredOn, DateOnly.FromDateTime(DateTime.Now), _session.Allows(UserPermissions.UpdateExchangeRate));
             }
         }
 
@@ -591,10 +589,10 @@ namespace WeldeRia.WPF.ViewModels
 
             // Recorded before the dialog shows, as with the other notices, so a force quit while
             // it is open does not show the tour again.
-            try { _settingsStore.SaveWhatsNewSeen("3.5.0"); }
-            catch (Exception ex) { Serilog.Log.Error(ex, "Could not record the tour of {Edition} as seen", "3.5.0"); }
+            try { _settingsStore.SaveWhatsNewSeen(WhatsNewTour.Edition); }
+            catch (Exception ex) { Serilog.Log.Error(ex, "Could not record the tour of {Edition} as seen", WhatsNewTour.Edition); }
 
-            return _licenseStore.TrialJustStarted ? WhatsNewAudience.NewTrial : WhatsNewAudience.ExistingTrial;
+            return _licenseStore.TrialJustStarted ? WhatsNewAudience.NewInstall : WhatsNewAudience.Upgrade;
         }
 
         private void OnViewChanged(object viewModel)
@@ -609,8 +607,8 @@ namespace WeldeRia.WPF.ViewModels
 
         private static UserPermissions? SectionPermission(string title) => title switch
         {
-            "Productos" => UserPermissions.ManageProducts,
-            "Clientes" => UserPermissions.ManageCustomers,
+            "Productos" => UserPermissions.Products,
+            "Clientes" => UserPermissions.Customers,
             "Reportes" => UserPermissions.ViewReports,
             // Ventas and Caja are the cashier's own work and have no gate.
             _ => null
@@ -703,7 +701,7 @@ namespace WeldeRia.WPF.ViewModels
             // A second request while one is already open must not open another one.
             if (DialogHost.IsDialogOpen("RootDialog")) return;
 
-            if (await _authorization.RequestAsync(UserPermissions.ManageSettings, "Entrar a Ajustes", "Ajustes") is null)
+            if (await _authorization.RequestAsync(UserPermissions.Settings, "Entrar a Ajustes", "Ajustes") is null)
                 return;
 
             var view = new SettingsDialog();

@@ -67,16 +67,14 @@ namespace WeldeRia.WPF.ViewModels.Legal
         {
             try
             {
-                // The version number passed here and in both log calls must be kept the same when
-                // the terms text changes.
-                _settingsStore.SaveTermsAccepted(1, System.DateTime.UtcNow);
-                Log.Information("Terms version {Version} accepted", 1);
+                _settingsStore.SaveTermsAccepted(TermsOfUse.Version, System.DateTime.UtcNow);
+                Log.Information("Terms version {Version} accepted", TermsOfUse.Version);
             }
             catch (System.Exception ex)
             {
                 // Failing to record the acceptance is logged but deliberately not
                 // allowed to strand the cashier on this screen.
-                Log.Error(ex, "Could not record the terms version {Version} as accepted", 1);
+                Log.Error(ex, "Could not record the terms version {Version} as accepted", TermsOfUse.Version);
             }
 
             // Raised even when saving failed, so subscribers cannot assume the acceptance was

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Windows;
-using System.Windows.Threading;
 using WeldeRia.Domain.Licensing;
 using WeldeRia.WPF.Services;
 using WeldeRia.WPF.Services.Licensing;
@@ -53,7 +52,7 @@ public partial class ActivateProDialogViewModel : ObservableObject
                 await RedeemAsync(input.Value, cancellationToken).ConfigureAwait(true);
                 break;
 
-            case ActivationInputKind.LocalActivationCode:
+            case ActivationInputKind.LicenseToken:
                 Announce(_licenseStore.Activate(input.Value));
                 break;
 
@@ -76,9 +75,9 @@ public partial class ActivateProDialogViewModel : ObservableObject
                 CurrentAppVersion.Version ?? "unknown",
                 cancellationToken).ConfigureAwait(true);
 
-            // An Ok outcome with no token is still a failure: there is nothing to hand to the
+            // An Activated outcome with no token is still a failure: there is nothing to hand to the
             // license store.
-            if (response.Outcome != ActivationOutcome.Ok || response.Token is null)
+            if (response.Outcome != ActivationOutcome.Activated || response.Token is null)
             {
                 Show(LicenseActivationMessages.For(response.Outcome, response.Detail), MessageBoxImage.Warning);
                 return;
@@ -100,7 +99,7 @@ public partial class ActivateProDialogViewModel : ObservableObject
     /// </summary>
     private void Announce(LicenseVerificationOutcome outcome)
     {
-        if (outcome == LicenseVerificationOutcome.Ok)
+        if (outcome == LicenseVerificationOutcome.Valid)
         {
             ActivationSucceeded = true;
             return;

@@ -44,7 +44,7 @@ namespace WeldeRia.WPF.ViewModels.Products
             // keeps the command disabled.
             return quantityToAdd is null || quantityToAdd > decimal.Zero
                 ? ValidationResult.Success
-                : new ValidationResult(instance.SoldBy == SoldBy.Metric
+                : new ValidationResult(instance.SoldBy == SoldBy.Bulk
                     ? "La cantidad a agregar debe ser mayor que 0"
                     : "La cantidad mínima a agregar es 1");
         }

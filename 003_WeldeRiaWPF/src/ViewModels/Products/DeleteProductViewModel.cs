@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using WeldeRia.EntityFramework;
-using WeldeRia.Domain.Models;
 using System.IO;
 using WeldeRia.WPF.Services;
 

@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,7 +16,6 @@ using WeldeRia.EntityFramework;
 using WeldeRia.EntityFramework.Queries.Products;
 using WeldeRia.WPF.Services;
 using WeldeRia.WPF.Stores;
-using WeldeRia.WPF.Views.Products;
 
 namespace WeldeRia.WPF.ViewModels.Products;
 

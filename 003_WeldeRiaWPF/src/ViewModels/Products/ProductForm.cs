@@ -24,7 +24,7 @@ public static class ProductForm
             return "Requerido";
         }
         // Bulk products accept fractional minimums; per-unit products must give a whole quantity.
-        if (!isBulk && !QuantityInput.HasAllowedDecimals(minimum.Value, SoldBy.EachUnit))
+        if (!isBulk && !QuantityInput.HasAllowedDecimals(minimum.Value, SoldBy.Unit))
         {
             return "Sin decimales";
         }

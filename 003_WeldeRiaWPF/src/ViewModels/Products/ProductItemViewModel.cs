@@ -2,7 +2,6 @@ namespace WeldeRia.WPF.ViewModels.Products;
 
 using System.Globalization;
 using System.Windows;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Domain.Sales;
 using MaterialDesignThemes.Wpf;
@@ -184,7 +183,7 @@ public partial class ProductItemViewModel
                 var inventoryMovement = new ProductInventoryMovement
                 {
                     ProductId = Id,
-                    MovementType = InventoryMovementType.ManualIncrease,
+                    MovementType = InventoryMovementType.StockIncrease,
                     Quantity = quantityToAdd,
                     MovementDateTime = DateTime.UtcNow,
                     StockAfterMovement = product.Stock,
@@ -270,7 +269,7 @@ public partial class ProductItemViewModel
                 var inventoryMovement = new ProductInventoryMovement
                 {
                     ProductId = Id,
-                    MovementType = InventoryMovementType.ManualReduction,
+                    MovementType = InventoryMovementType.StockDecrease,
                     Quantity = quantityToReduce,
                     MovementDateTime = DateTime.UtcNow,
                     StockAfterMovement = product.Stock,

@@ -404,8 +404,8 @@ public partial class ProductsKardexDialogViewModel : ObservableValidator
     private static string MovementTypeLabel(InventoryMovementType type) => type switch
     {
         InventoryMovementType.InitialStock => "INICIAL",
-        InventoryMovementType.StockEntry => "ENTRADA",
-        InventoryMovementType.StockOut => "SALIDA",
+        InventoryMovementType.StockIncrease => "ENTRADA",
+        InventoryMovementType.StockDecrease => "SALIDA",
         _ => type.ToString(),
     };
     #endregion

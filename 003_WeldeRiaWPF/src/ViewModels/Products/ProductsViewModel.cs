@@ -12,7 +12,6 @@ using WeldeRia.Domain.Models;
 using WeldeRia.Domain.Pricing;
 using WeldeRia.Domain.Products;
 using WeldeRia.Domain.Sales;
-using WeldeRia.Domain.Settings;
 using WeldeRia.Domain.Text;
 using WeldeRia.Domain.Users;
 using WeldeRia.EntityFramework;
@@ -121,7 +120,7 @@ namespace WeldeRia.WPF.ViewModels.Products
             SettingsStore settingsStore,
             UserSessionStore session)
         {
-            CanViewCost = session.Allows(UserPermissions.ViewProductCosts);
+            CanViewCost = session.Allows(UserPermissions.ViewCost);
 
             _crudService = crudService;
             _productInsightsQuery = productInsightsQuery;
@@ -248,7 +247,7 @@ namespace WeldeRia.WPF.ViewModels.Products
                     itemViewModel.UnitPrice = product.UnitPrice;
                     itemViewModel.WholesalePrice = product.WholesalePrice;
                     // Resolved minimum: the named tier's, or the store default one.
-                    itemViewModel.WholesaleMinimum = product.WholesaleMinimumOf(_settingsStore.MinQuantityToWholesale);
+                    itemViewModel.WholesaleMinimum = SalePricing.WholesaleMinimumOf(product, _settingsStore.MinQuantityToWholesale);
                     itemViewModel.CostPrice = product.CostPrice;
                     itemViewModel.Stock = product.Stock;
                     itemViewModel.TracksStock = product.TracksStock;
@@ -330,7 +329,7 @@ namespace WeldeRia.WPF.ViewModels.Products
 
         private async Task LoadBestSellerProductsAsync()
         {
-            var list = await _productInsightsQuery.GetBestSellersAsync(take: 3);
+            var list = await _productInsightsQuery.GetBestSellersAsync(maximumResults: 3);
 
             // SellerAt pads missing positions with empty strings. For example, with two best
             // sellers, Top3 is "" instead of failing with an out-of-range index.
@@ -349,7 +348,7 @@ namespace WeldeRia.WPF.ViewModels.Products
 
         private async Task LoadLowStockProducts()
         {
-            var list = await _productInsightsQuery.GetLowestStockAsync(take: 3);
+            var list = await _productInsightsQuery.GetLowestStockAsync(maximumResults: 3);
 
             Top1LowStockProductName = LowStockAt(list, 0);
             Top1LowStockQuantity = LowStockQuantityAt(list, 0);
@@ -374,7 +373,7 @@ namespace WeldeRia.WPF.ViewModels.Products
         /// "unidad"/"unidades".
         /// </summary>
         private static string LowStockQuantity(ProductStockLevel level) =>
-            level.SoldBy == SoldBy.Weight ? QuantityInput.Render(level.Stock, CultureInfo.CurrentCulture) : Plural.Count((int)level.Stock, "unidad", "unidades");
+            level.SoldBy == SoldBy.Bulk ? QuantityInput.Render(level.Stock, CultureInfo.CurrentCulture) : Plural.Count((int)level.Stock, "unidad", "unidades");
 
         [RelayCommand]
         private async Task ExportToPdf()

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Serilog;
-using WeldeRia.Domain.Models;
 using WeldeRia.Domain.Reports;
 using WeldeRia.Domain.Sales;
 using WeldeRia.Domain.Text;
@@ -117,10 +116,10 @@ public partial class SalesReportViewModel : ObservableObject, IDisposable, IView
 
     /// <summary>The rows table's own heading and the heading of the column the row label sits in — both read off the grouping, so the table tells what the rows are grouped by.</summary>
     [ObservableProperty]
-    private string rowsTitle = SalesReportText.RowsTitle(ReportGranularity.Daily);
+    private string rowsTitle = SalesReportText.RowsTitle(ReportGranularity.Day);
 
     [ObservableProperty]
-    private string rowHeader = SalesReportText.RowHeader(ReportGranularity.Daily);
+    private string rowHeader = SalesReportText.RowHeader(ReportGranularity.Day);
 
     /// <summary>
     ///     The rows the sales are grouped by, held pre-formatted.
@@ -186,7 +185,7 @@ public partial class SalesReportViewModel : ObservableObject, IDisposable, IView
 
         ApplyLicense();
         SelectPeriodOption(ReportPeriodKind.Today);
-        SelectCard(ReportMetric.Sales);
+        SelectCard(ReportMetric.NetSales);
 
         _licenseStore.LicenseChanged += OnLicenseChanged;
     }
@@ -367,7 +366,7 @@ public partial class SalesReportViewModel : ObservableObject, IDisposable, IView
             card.IsSelected = card.Metric == metric;
     }
 
-    private ReportMetric ChartedMetric => Cards.FirstOrDefault(card => card.IsSelected)?.Metric ?? ReportMetric.Sales;
+    private ReportMetric ChartedMetric => Cards.FirstOrDefault(card => card.IsSelected)?.Metric ?? ReportMetric.NetSales;
 
     private void OnLicenseChanged()
     {
@@ -419,7 +418,7 @@ public partial class SalesReportViewModel : ObservableObject, IDisposable, IView
         // chart never plots a figure the user may not see.
         if (selected is not null && (selected.IsLocked || !selected.IsVisible))
         {
-            SelectCard(ReportMetric.Sales);
+            SelectCard(ReportMetric.NetSales);
         }
     }
 
@@ -571,7 +570,7 @@ public partial class SalesReportViewModel : ObservableObject, IDisposable, IView
 
         IsEmpty = now.IsEmpty;
 
-        ShowCard(ReportMetric.Sales, now.NetSales, previous.NetSales, previousPeriod, hadSales, card =>
+        ShowCard(ReportMetric.NetSales, now.NetSales, previous.NetSales, previousPeriod, hadSales, card =>
         {
             card.TitleHelp = SalesReportText.NetSalesHelpFor(now, Currency);
             card.Breakdown = SalesReportText.NetSalesBreakdown(now, Currency);
@@ -835,7 +834,7 @@ public partial class SalesReportViewModel : ObservableObject, IDisposable, IView
 
             var data = new SalesReportExportData(
                 Period: ReportPeriods.DescribeRange(_range, Dates),
-                CreatedAt: createdAt,
+                GeneratedAt: createdAt,
                 Currency: Currency,
                 ShowsProfit: ShowsProfit,
                 ShowsUsers: ShowsUsers,
@@ -845,7 +844,7 @@ public partial class SalesReportViewModel : ObservableObject, IDisposable, IView
                 Rows: Rows,
                 Chart: Chart,
                 ChartTitle: ChartTitle,
-                Legend: Chart.Previous is null ? null : (CurrentLegend, PreviousLegend));
+                Legends: Chart.Previous is null ? null : (CurrentLegend, PreviousLegend));
 
             write(data, dialog.FileName);
             ExportedFile.Open(dialog.FileName);

@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations;
 using WeldeRia.WPF.ViewModels.Settings.Users;
 using System.IO;
 using System.Windows;

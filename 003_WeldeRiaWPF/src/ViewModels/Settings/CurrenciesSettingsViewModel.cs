@@ -175,7 +175,7 @@ public partial class CurrenciesSettingsViewModel : ObservableObject, ISettingsSe
         // Adding a currency that already has a row does nothing, which keeps one row per currency.
         if (choice is null || Rows.Any(r => r.CurrencyId == choice.Currency.Id)) return;
 
-        var row = new ExchangeRateRowViewModel(choice.Currency, rate: null,
+        var row = new ExchangeRateRowViewModel(choice.Currency, original: null,
             CurrentMainSymbol()) { NeedsFocus = true };
         AddRow(row);
         RefreshAvailable();

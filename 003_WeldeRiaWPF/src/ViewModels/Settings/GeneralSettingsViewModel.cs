@@ -67,7 +67,7 @@ public partial class GeneralSettingsViewModel : ObservableValidator, ISettingsSe
         DateStyles = Enum.GetValues<DateStyle>()
             .Select(style => new FormatOption<DateStyle>(
                 style,
-                new DateTimeDisplay(style, TimeStyle.HourMinute).Date(today) + " (" + DateTimeDisplay.Describe(style) + ")"))
+                new DateTimeDisplay(style, TimeStyle.Hours24).Date(today) + " (" + DateTimeDisplay.Describe(style) + ")"))
             .ToList();
 
         // A fixed 14:30 example shows how each style handles afternoon hours, such as a 12-hour or
@@ -76,7 +76,7 @@ public partial class GeneralSettingsViewModel : ObservableValidator, ISettingsSe
         TimeStyles = Enum.GetValues<TimeStyle>()
             .Select(style => new FormatOption<TimeStyle>(
                 style,
-                new DateTimeDisplay(DateStyle.ShortNumeric, style).Time(afternoon) + " (" + DateTimeDisplay.Describe(style) + ")"))
+                new DateTimeDisplay(DateStyle.DayMonthYear, style).Time(afternoon) + " (" + DateTimeDisplay.Describe(style) + ")"))
             .ToList();
 
         SelectedDateStyle = settingsStore.DateStyle;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using WeldeRia.WPF.Stores;
 
 namespace WeldeRia.WPF.ViewModels.Settings;
 

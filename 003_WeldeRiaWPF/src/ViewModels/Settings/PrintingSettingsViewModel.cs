@@ -181,7 +181,7 @@ namespace WeldeRia.WPF.ViewModels.Settings
             try
             {
                 // Opening the drawer needs its permission — ask before testing it.
-                var auth = await _authorization.RequestAsync(UserPermissions.OpenCashDrawer, "Abrir el cajón");
+                var auth = await _authorization.RequestAsync(UserPermissions.OpenDrawer, "Abrir el cajón");
                 // A null result means permission was not granted, so the drawer is not touched and
                 // IsDrawerTested keeps its value.
                 if (auth is null) { return; }

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Velopack;
+using WeldeRia.Domain;
 
 namespace WeldeRia.WPF.ViewModels.Update
 {
@@ -48,7 +49,7 @@ namespace WeldeRia.WPF.ViewModels.Update
             // The connection check runs on a worker thread so the dialog keeps painting while it
             // waits, up to 10000 ms.
             var internetCheck = await Task.Run(() =>
-                CheckInternetViewModel.CheckForInternetConnection(10000, "https://pos-updates.example"));
+                CheckInternetViewModel.CheckForInternetConnection(10000, AppIdentity.UpdateFeedUrl));
 
             if (!internetCheck)
             {

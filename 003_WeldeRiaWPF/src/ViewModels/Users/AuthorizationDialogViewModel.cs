@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.Input;
 using WeldeRia.Domain.Users;
 using WeldeRia.WPF.Stores;
@@ -54,7 +53,7 @@ public sealed class AuthorizationDialogViewModel
         var (check, candidate) = await _session.IdentifyAsync(pin);
 
         // Wrong PIN or lockout stays on this dialog and shows the session's remaining wait.
-        if (check is not PinCheck.Valid)
+        if (check is not PinCheck.Accepted)
         {
             Pin.Show(check, () => _session.WaitLeft);
             return;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
@@ -155,10 +154,11 @@ public partial class PinEntryViewModel : ObservableObject
 
         switch (check)
         {
-            case PinCheck.Incorrect:
+            case PinCheck.Wrong:
                 Error = "PIN incorrecto";
                 break;
 
+            case PinCheck.Locked:
             case PinCheck.MustWait:
                 ShowWait(waitLeft);
                 break;

@@ -12,7 +12,6 @@ using WeldeRia.EntityFramework.Queries.Users;
 using WeldeRia.WPF.Services.Licensing;
 using WeldeRia.WPF.Stores;
 using WeldeRia.WPF.ViewModels.License;
-using WeldeRia.WPF.ViewModels.Settings;
 using WeldeRia.WPF.ViewModels.Settings.Users;
 using WeldeRia.WPF.Views.License;
 
@@ -79,6 +78,9 @@ public partial class SignInViewModel : ObservableObject
             }
         };
     }
+
+    /// <summary>Only a purchased licence lets the owner ask the support for a rescue code.</summary>
+    private bool CanAskSupport => _licenseStore.LicenseId is not null;
 
     /// <summary>Puts the screen back: the keypad again, and the wait still in force, if there is one.</summary>
     public void Prepare()

@@ -83,7 +83,7 @@ public partial class WhatsNewDialogViewModel : ObservableObject
     {
         LicenseState.Trial =>
             $"Tu prueba Pro sigue: te {(_licenseStore.TrialDaysRemaining == 1 ? "queda" : "quedan")} {Plural.Count(_licenseStore.TrialDaysRemaining, "día", "días")}.",
-        LicenseState.Expired =>
+        LicenseState.TrialExpired =>
             "Tu prueba Pro terminó: con Pro vuelves a tener todo esto.",
         _ => string.Empty
     };

@@ -1,6 +1,5 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
-using WeldeRia.Domain.Users;
 
 namespace WeldeRia.WPF.ViewModels.Settings.Users;
 

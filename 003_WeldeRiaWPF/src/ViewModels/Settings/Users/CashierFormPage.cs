@@ -19,6 +19,9 @@ public sealed partial class CashierFormPage : UsersPage
     }
 
     public int? CashierId { get; }
+
+    /// <summary>True when the form edits an existing cashier rather than adding one.</summary>
+    public bool IsEditing => this.CashierId.HasValue;
     public bool HasNameError => this.NameError.Length > 0;
     public bool HasPinError => this.PinError.Length > 0;
 

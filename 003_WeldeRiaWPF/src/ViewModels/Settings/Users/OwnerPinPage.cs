@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using WeldeRia.WPF.Stores;
 using WeldeRia.WPF.ViewModels.Users;
@@ -46,7 +45,7 @@ public sealed class OwnerPinPage : UsersPage
     {
         var (result, user) = await _session.IdentifyAsync(pin);
         // A right PIN alone is not enough: the identified user must exist and be the owner.
-        if (result is PinCheck.Ok && user is not null && user.IsOwner)
+        if (result is PinCheck.Accepted && user is not null && user.IsOwner)
         {
             // Cleared before the callback so the PIN does not stay in the field once the wizard
             // moves on.
@@ -56,7 +55,7 @@ public sealed class OwnerPinPage : UsersPage
         }
 
         // Anyone else is refused exactly as a wrong PIN, countdown included.
-        Pin.Show(result is PinCheck.Ok ? PinCheck.Incorrect : result, () => _session.WaitLeft);
+        Pin.Show(result is PinCheck.Accepted ? PinCheck.Wrong : result, () => _session.WaitLeft);
     }
 
     /// <summary>

@@ -3,12 +3,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using WeldeRia.Domain.Licensing;
-using WeldeRia.Domain.Models;
 using WeldeRia.Domain.Users;
 using WeldeRia.EntityFramework.Queries.Users;
 using WeldeRia.WPF.Services;
-using WeldeRia.WPF.ViewModels.Settings;
-using WeldeRia.WPF.ViewModels.Settings.Users;
 using WeldeRia.WPF.Stores;
 
 namespace WeldeRia.WPF.ViewModels.Settings.Users;
@@ -93,9 +90,9 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
         {
             ShowPage(new OwnerPinPage(
                 _session,
-                Title: "Usuarios",
-                unlock: () => { _unlocked = true; ShowPage(null); },
-                back: () => { ShowPage(null); LeaveRequested?.Invoke(); }));
+                title: "Usuarios",
+                accepted: () => { _unlocked = true; ShowPage(null); },
+                cancelled: () => { ShowPage(null); LeaveRequested?.Invoke(); }));
         }
     }
 
@@ -172,7 +169,7 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
         if (HasOwner) return;
 
         _ownerData = new OwnerDataPage(
-            back: BackToList,
+            cancelled: BackToList,
             next: ownerData =>
             {
                 // The owner is not saved yet; CreateOwnerAsync runs only after the key is
@@ -205,14 +202,14 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
             cashierId: id,
             name: name,
             permissions: permissions,
-            generatePin: async () =>
+            generate: async () =>
             {
                 // Check against everyone, the owner included — one PIN can't open two people.
                 var taken = await _users.GetPinTakenCheckAsync(id);
                 return PinRules.Generate(taken);
             },
-            back: BackToList,
-            next: SaveCashierAsync));
+            cancelled: BackToList,
+            save: SaveCashierAsync));
     }
 
     private async Task SaveCashierAsync(CashierFormPage form)
@@ -231,7 +228,7 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
             // Only a well-formed PIN is looked up, so a malformed one gets its format error
             // without a database query.
             var pinTaken = PinRules.IsWellFormed(newPin) && await _users.IsPinTakenAsync(newPin, form.CashierId);
-            form.PinError = PinRules.Validate(newPin, existingPin: null, taken: pinTaken) ?? string.Empty;
+            form.PinError = PinRules.Validate(newPin, null, pinTaken) ?? string.Empty;
         }
 
         if (form.HasNameError || form.HasPinError) return;
@@ -261,7 +258,7 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
         // others exist, returns to the list.
         if (form.CashierId == null && usersWereOff)
         {
-            ShowPage(new RestartPage(onRestart: () =>
+            ShowPage(new RestartPage(restart: () =>
                 ApplicationRestart.Restart(_logger, "adding the first cashier")));
             return;
         }
@@ -273,15 +270,15 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
     private void DeactivateCashier(CashierRow row)
     {
         ShowPage(new ConfirmPage(
-            Title: $"¿Dar de baja a \"{row.Name}\"?",
-            Body: "Ya no podrá entrar. Las ventas y movimientos de caja que hizo hasta " +
+            title: $"¿Dar de baja a \"{row.Name}\"?",
+            message: "Ya no podrá entrar. Las ventas y movimientos de caja que hizo hasta " +
                   "hoy siguen mostrando su nombre en el \"Registro de ventas\" y el " +
                   "\"Historial de cajas\".",
-            Note: string.Empty,
-            NextLabel: "Dar de baja",
-            Recommended: false,
-            back: BackToList,
-            next: async () =>
+            danger: string.Empty,
+            confirmLabel: "Dar de baja",
+            countdown: false,
+            cancelled: BackToList,
+            confirmed: async () =>
             {
                 try
                 {
@@ -305,11 +302,11 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
     private void EditOwner()
     {
         ShowPage(new EditOwnerPage(
-            ownerName: OwnerName,
+            name: OwnerName,
             recoveryWhatsApp: _snapshot.Access?.RecoveryWhatsApp,
-            isPaidPlanOk: _licenseStore.State == LicenseState.Valid,
-            back: BackToList,
-            next: SaveOwnerAsync));
+            licencePurchased: !_licenseStore.CanBuyPro,
+            cancelled: BackToList,
+            save: SaveOwnerAsync));
     }
 
     private async Task SaveOwnerAsync(EditOwnerPage form)
@@ -355,13 +352,13 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
     private void NewRecoveryKey()
     {
         ShowPage(new ConfirmPage(
-            Title: "¿Crear una clave de recuperación nueva?",
-            Body: string.Empty,
-            Note: "La clave actual dejará de servir.",
-            NextLabel: "Crear clave nueva",
-            Recommended: true,
-            back: BackToList,
-            next: () =>
+            title: "¿Crear una clave de recuperación nueva?",
+            message: string.Empty,
+            danger: "La clave actual dejará de servir.",
+            confirmLabel: "Crear clave nueva",
+            countdown: true,
+            cancelled: BackToList,
+            confirmed: () =>
             {
                 ShowKeyPage(RecoveryKey.Generate(), replacing: true);
                 return Task.CompletedTask;
@@ -378,7 +375,7 @@ public partial class UsersSettingsViewModel : ObservableValidator, ISettingsSect
             next: () => ShowPage(new ConfirmKeyPage(
                 key,
                 showKeyAgain: ShowKeyAgain,
-                next: () => KeyConfirmedAsync(key, replacing))));
+                confirmed: () => KeyConfirmedAsync(key, replacing))));
 
         ShowPage(_keyPage);
         // The reveal flow starts only after the page is shown; ShowKeyAgain skips it so a second
