@@ -623,7 +623,7 @@ public partial class EditProductViewModel : ObservableValidator
         }
     }
 
-    private static bool IsSupportedImageExtension(string filePath)
+    internal static bool IsSupportedImageExtension(string filePath)
     {
         var extension = System.IO.Path.GetExtension(filePath);
 
@@ -632,7 +632,7 @@ public partial class EditProductViewModel : ObservableValidator
                extension.Equals(".jpeg", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool IsFileSizeValid(string filePath)
+    internal static bool IsFileSizeValid(string filePath)
     {
         var fileInfo = new System.IO.FileInfo(filePath);
         // 20 × 1024 × 1024 = 20,971,520 bytes; a file of exactly that size is accepted.
@@ -641,7 +641,7 @@ public partial class EditProductViewModel : ObservableValidator
         return fileInfo.Length <= twentyMegaBytes;
     }
 
-    private static System.Windows.Media.Imaging.BitmapImage LoadPreviewImage(string filePath)
+    internal static System.Windows.Media.Imaging.BitmapImage LoadPreviewImage(string filePath)
     {
         using var stream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
         var image = new System.Windows.Media.Imaging.BitmapImage();

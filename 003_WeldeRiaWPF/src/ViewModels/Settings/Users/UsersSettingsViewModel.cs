@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using WeldeRia.Domain.Licensing;
 using WeldeRia.Domain.Users;
 using WeldeRia.EntityFramework.Queries.Users;
 using WeldeRia.WPF.Services;
