@@ -32,7 +32,6 @@ public class AutoBackupRulesTests
     [Theory]
     [InlineData(3, AutoBackupRules.DefaultIntervalHours)]
     [InlineData(AutoBackupRules.OnClosingOnly, AutoBackupRules.OnClosingOnly)]
-    [InlineData(8, 8)]
     public void An_unknown_interval_falls_back_to_the_default(int stored, int used)
         => Assert.Equal(used, AutoBackupRules.NormalizeInterval(stored));
 

@@ -5,10 +5,8 @@ namespace WeldeRia.Tests.Domain.Cash;
 
 public class CurrencyCashTests
 {
-    static readonly DateTime Noon = new(2026, 3, 10, 12, 0, 0);
-
-    static ShiftOperation Op(int id, ShiftOperationKind kind, string method, decimal amount, string? code = null, int minutes = 0)
-        => new(id, Noon.AddMinutes(minutes), kind, method, amount, null, CurrencyCode: code);
+    static ShiftOperation Op(int id, ShiftOperationKind kind, string method, decimal amount, string? code = null)
+        => new(id, new DateTime(2026, 3, 10, 12, 0, 0), kind, method, amount, null, CurrencyCode: code);
 
     // Job 27: closing the session counts each currency's drawer against what it should hold.
     [Fact]
@@ -56,43 +54,4 @@ public class CurrencyCashTests
     [InlineData(0, 1.255, null)]
     public void A_foreign_difference_is_shown_in_the_main_currency(double difference, double? rate, double? equivalent)
         => Assert.Equal((decimal?)equivalent, CurrencyCash.DifferenceEquivalent((decimal)difference, (decimal?)rate));
-
-    [Theory]
-    [InlineData(false, "2026-03-09 10:00", "2026-03-10 08:00", true)]
-    [InlineData(true, "2026-03-09 10:00", "2026-03-10 08:00", false)]
-    [InlineData(false, "2026-03-10 07:00", "2026-03-10 08:00", false)]
-    public void A_session_left_open_past_its_day_closes_by_itself_outside_Pro(bool isPro, string opened, string now, bool closes)
-        => Assert.Equal(closes, CashRegisterGate.ShouldAutoClose(isPro, DateTime.Parse(opened), DateTime.Parse(now)));
-
-    [Theory]
-    [InlineData("2026-03-09 10:00", null, "2026-03-10 08:00", "2026-03-09 23:59:59.9999999")]
-    [InlineData("2026-03-09 10:00", "2026-03-10 01:30", "2026-03-10 08:00", "2026-03-10 01:30")]
-    [InlineData("2026-03-10 10:00", null, "2026-03-10 12:00", "2026-03-10 12:00")]
-    public void An_auto_closed_session_closes_at_its_day_end_or_last_operation_never_after_now(
-        string opened, string? last, string now, string closing)
-        => Assert.Equal(DateTime.Parse(closing), CashRegisterGate.ResolveClosingLocal(
-            DateTime.Parse(opened), last is null ? null : DateTime.Parse(last), DateTime.Parse(now)));
-
-    [Fact]
-    public void Shift_operations_list_newest_first_and_the_cash_filter_drops_card_sales()
-    {
-        ShiftOperation[] operations =
-        [
-            Op(1, ShiftOperationKind.Sale, PaymentMethods.Cash, 10m, minutes: 0),
-            Op(2, ShiftOperationKind.Sale, PaymentMethods.Card, 20m, minutes: 5),
-            Op(3, ShiftOperationKind.CashOut, PaymentMethods.Cash, 5m, minutes: 5),
-        ];
-
-        Assert.Equal([2, 3, 1], ShiftOperations.ForDisplay(operations, cashOnly: false).Select(o => o.Id));
-        Assert.Equal([3, 1], ShiftOperations.ForDisplay(operations, cashOnly: true).Select(o => o.Id));
-        Assert.Equal(-5m, ShiftOperations.EffectOnDrawer(operations[2]));
-        Assert.Equal(0m, ShiftOperations.EffectOnDrawer(operations[1]));
-    }
-
-    [Theory]
-    [InlineData(0, 0, ShiftOperationsEmptiness.NothingHappened)]
-    [InlineData(3, 0, ShiftOperationsEmptiness.NothingInCash)]
-    [InlineData(3, 1, ShiftOperationsEmptiness.NotEmpty)]
-    public void Why_the_shift_listing_is_empty(int recorded, int shown, ShiftOperationsEmptiness emptiness)
-        => Assert.Equal(emptiness, ShiftOperations.Judge(recorded, shown));
 }

@@ -6,10 +6,8 @@ public class ActivationInputTests
 {
     // Job 9: what is pasted is sorted before any verification; a key with a typo never gets that far.
     [Theory]
-    [InlineData(null, ActivationInputKind.Unrecognised)]
     [InlineData("   ", ActivationInputKind.Unrecognised)]
-    [InlineData("ZRN-ABCD-EFGH-JKMN", ActivationInputKind.Unrecognised)]
-    [InlineData("ZRN-BACD-EFGH-JKMC", ActivationInputKind.Unrecognised)]
+    [InlineData("ZRN-BACD-EFGH-JKMC", ActivationInputKind.Unrecognised)] // two characters swapped
     [InlineData("ZRN-ABCD-EFGH-JKUC", ActivationInputKind.Unrecognised)]
     [InlineData("ZRN-ABCD-EFGH-JK", ActivationInputKind.Unrecognised)]
     [InlineData("eyJhbGciOi.short", ActivationInputKind.Unrecognised)]

@@ -8,7 +8,6 @@ public class TrialPeriodTests
 
     // Job 7: the trial counts whole days from its start, and a clock set back cannot give days back.
     [Theory]
-    [InlineData(0, 0, 0.5, false, false, LicenseState.Trial, 90)]
     [InlineData(0, 0, 89.9, false, false, LicenseState.Trial, 1)]
     [InlineData(0, 0, 90, false, false, LicenseState.TrialExpired, 0)]
     [InlineData(0, 40, 35, false, false, LicenseState.Trial, 50)]

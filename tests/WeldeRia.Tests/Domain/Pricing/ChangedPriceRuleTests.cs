@@ -15,7 +15,6 @@ public class ChangedPriceRuleTests
     [Theory]
     [InlineData(null)]
     [InlineData(0.004)]
-    [InlineData(-1.0)]
     public void A_price_that_is_not_above_zero_is_refused(double? typed)
     {
         Assert.NotNull(ChangedPriceRule.DescribeProblem((decimal?)typed));

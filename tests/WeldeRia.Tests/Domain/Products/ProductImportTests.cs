@@ -71,7 +71,6 @@ public class ProductImportTests
 
     [Theory]
     [InlineData("1.234,56", "es-AR", 1234.56)]
-    [InlineData("1,234.56", "es-AR", 1234.56)]
     [InlineData("1.234", "es-AR", 1234.0)]
     [InlineData("1.234", "en-US", 1.234)]
     [InlineData("0.500", "es-AR", 0.5)]

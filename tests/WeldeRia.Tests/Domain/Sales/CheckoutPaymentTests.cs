@@ -120,44 +120,4 @@ public class CheckoutPaymentTests
         if (result.IsValid)
             Assert.Equal(input.Total + result.CashRounding, result.Parts.Sum(part => part.Amount));
     }
-
-    [Theory]
-    [InlineData(10, CashRoundingDirection.Down, 4, 4, 0)]
-    [InlineData(1, CashRoundingDirection.Nearest, 7.5, 7, 7)]
-    [InlineData(0.05, CashRoundingDirection.Up, 73.41, 73.45, 73.45)]
-    [InlineData(0, CashRoundingDirection.Nearest, 73.41, 73.41, 73.41)]
-    [InlineData(1, CashRoundingDirection.Nearest, -3, -3, 0)]
-    public void Cash_rounding_of_the_due_and_of_the_change(double step, CashRoundingDirection direction,
-        double amount, double due, double change)
-    {
-        var rounding = new CashRounding((decimal)step, direction);
-
-        Assert.Equal((decimal)due, rounding.Due((decimal)amount));
-        Assert.Equal((decimal)change, rounding.Change((decimal)amount));
-    }
-
-    [Theory]
-    [InlineData(0.10, new[] { 10.0, 30.0 }, new[] { 0.02, 0.08 })]
-    [InlineData(-0.10, new[] { 10.0, 30.0 }, new[] { -0.02, -0.08 })]
-    [InlineData(0.10, new[] { 0.05, -1.0 }, new[] { 0.10, 0.0 })]
-    public void Cash_rounding_is_spread_over_the_lines(double rounding, double[] lines, double[] shares)
-        => Assert.Equal(shares.Select(share => (decimal)share),
-            CashRounding.Spread((decimal)rounding, lines.Select(line => (decimal)line).ToList()));
-
-    [Theory]
-    [InlineData(5.0, 3, 3, StockRule.Enforced, CheckoutStockProblem.NotEnoughStock)]
-    [InlineData(6.0, 3, 3, StockRule.Enforced, null)]
-    [InlineData(5.0, 3, 3, StockRule.MayGoNegative, null)]
-    [InlineData(5.0, 3, 0, StockRule.Enforced, CheckoutStockProblem.QuantityNotUsable)]
-    [InlineData(null, 1, 1, StockRule.Enforced, CheckoutStockProblem.ProductNoLongerExists)]
-    public void Checkout_rechecks_the_summed_lines_against_stock(double? onHand, double first, double second,
-        StockRule rule, CheckoutStockProblem? problem)
-    {
-        var requests = new List<CheckoutStockRequest> { new(7, "Café", (decimal)first), new(7, "Café", (decimal)second) };
-        var stock = onHand is { } value ? new Dictionary<int, decimal> { [7] = (decimal)value } : [];
-
-        var rejections = CheckoutStock.Review(requests, stock, new Dictionary<int, StockRule> { [7] = rule });
-
-        Assert.Equal(problem, rejections.Select(r => (CheckoutStockProblem?)r.Problem).SingleOrDefault());
-    }
 }

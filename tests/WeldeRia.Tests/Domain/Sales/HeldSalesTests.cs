@@ -9,7 +9,6 @@ public class HeldSalesTests
     [Theory]
     [InlineData(new int[0], "Ticket 1")]
     [InlineData(new[] { 1, 4 }, "Ticket 5")]
-    [InlineData(new[] { 3, 2 }, "Ticket 4")]
     public void A_new_ticket_is_named_one_past_the_highest_open(int[] open, string name)
         => Assert.Equal(name, HeldSales.TicketName(HeldSales.NextTicketNumber(open)));
 

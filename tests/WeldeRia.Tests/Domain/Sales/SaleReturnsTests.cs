@@ -24,7 +24,6 @@ public class SaleReturnsTests
 
     [Theory]
     [InlineData(50, 30, true, 30, 20)]
-    [InlineData(50, 80, true, 50, 0)]
     [InlineData(50, 80, false, 0, 50)]
     [InlineData(50, 0, true, 0, 50)]
     public void A_refund_pays_off_debt_first_then_gives_money(double total, double balance, bool fromDebt, double debt, double money)

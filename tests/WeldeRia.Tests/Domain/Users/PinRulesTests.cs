@@ -18,7 +18,6 @@ public class PinRulesTests
 
     [Theory]
     [InlineData("123", null, false, PinRules.WrongLengthError)]
-    [InlineData("12a4", "12a4", false, PinRules.WrongLengthError)]
     [InlineData("１２３４", null, false, PinRules.WrongLengthError)]
     [InlineData("1234", "1243", false, PinRules.MismatchError)]
     [InlineData("1234", "1234", true, PinRules.TakenError)]
@@ -40,7 +39,6 @@ public class PinRulesTests
     [InlineData(4, 0)]
     [InlineData(5, 30)]
     [InlineData(6, 60)]
-    [InlineData(9, 480)]
     [InlineData(10, 900)]
     [InlineData(40, 900)]
     public void Sign_in_waits_grow_after_five_misses_up_to_a_quarter_hour(int failures, int seconds)

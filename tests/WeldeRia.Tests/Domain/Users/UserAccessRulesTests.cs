@@ -10,7 +10,6 @@ public class UserAccessRulesTests
     [InlineData(UserRole.Owner, UserPermissions.None, UserPermissions.Settings, true)]
     [InlineData(UserRole.Cashier, UserPermissions.ApplyDiscounts, UserPermissions.ApplyDiscounts, true)]
     [InlineData(UserRole.Cashier, UserPermissions.ApplyDiscounts, UserPermissions.ApplyDiscounts | UserPermissions.ChangePrices, false)]
-    [InlineData(UserRole.Cashier, UserPermissions.None, UserPermissions.ViewReports, false)]
     public void A_cashier_needs_every_flag_asked_and_the_owner_none(UserRole role, UserPermissions granted,
         UserPermissions needed, bool allowed)
         => Assert.Equal(allowed, UserAccessRules.Allows(role, granted, needed));

@@ -1,6 +1,6 @@
 using WeldeRia.Domain.Currencies;
 
-namespace WeldeRia.Tests.Domain.Text;
+namespace WeldeRia.Tests.Domain.Currencies;
 
 public class ExchangeRatesTests
 {

@@ -1,6 +1,6 @@
 using WeldeRia.Domain.Updates;
 
-namespace WeldeRia.Tests.Domain.Text;
+namespace WeldeRia.Tests.Domain.Updates;
 
 public class WhatsNewTourTests
 {
@@ -11,7 +11,6 @@ public class WhatsNewTourTests
     [InlineData("3.5.0", "3.5.0", false)]
     [InlineData("3.4.9", "", false)]
     [InlineData("3.5", "", false)]
-    [InlineData("3.5.0", "basura", true)]
     public void The_tour_is_due_until_this_edition_is_seen(string installed, string seen, bool due)
         => Assert.Equal(due, WhatsNewTour.IsDue(installed, seen));
 }

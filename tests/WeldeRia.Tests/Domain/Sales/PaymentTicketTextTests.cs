@@ -2,7 +2,7 @@ using System.Globalization;
 using WeldeRia.Domain.Currencies;
 using WeldeRia.Domain.Sales;
 
-namespace WeldeRia.Tests.Domain.Text;
+namespace WeldeRia.Tests.Domain.Sales;
 
 public class PaymentTicketTextTests
 {
