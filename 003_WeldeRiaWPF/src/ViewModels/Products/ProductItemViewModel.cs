@@ -142,12 +142,12 @@ public partial class ProductItemViewModel
     {
         var view = new AddProductStockDialog();
         var viewModel = App.AppHost!.Services.GetRequiredService<AddProductStockDialogViewModel>();
-        view.DataContext = viewModel;
         viewModel.Id = Id;
         viewModel.ProductName = ProductName;
         viewModel.CurrentStock = Stock;
         viewModel.SoldBy = SoldBy;
         viewModel.ProductsViewModel = ProductsViewModel!;
+        view.DataContext = viewModel;
 
         // The dialog hands back the quantity and the reason as a tuple; any other result, such as
         // a cancel, leaves stock untouched.
@@ -234,11 +234,11 @@ public partial class ProductItemViewModel
     {
         var view = new RemoveProductStockDialog();
         var viewModel = App.AppHost!.Services.GetRequiredService<RemoveProductStockDialogViewModel>();
-        view.DataContext = viewModel;
         viewModel.Id = Id;
         viewModel.ProductName = ProductName;
         viewModel.CurrentStock = Stock;
         viewModel.SoldBy = SoldBy;
+        view.DataContext = viewModel;
 
         if (await DialogHost.Show(view, "RootDialog") is ValueTuple<decimal, string> values)
         {
