@@ -1,7 +1,6 @@
 using System.Globalization;
 using ClosedXML.Excel;
 using WeldeRia.Domain.Text;
-using WeldeRia.WPF.ViewModels.CashRegister;
 
 namespace WeldeRia.WPF.Services
 {
@@ -1690,11 +1689,11 @@ namespace WeldeRia.WPF.Services
                 {
                     // Percentages arrive as whole numbers. The "0.0 %" format multiplies by 100,
                     // so for example 25 is stored as 0.25 and displays as "25.0 %".
-                    cell.Value = figure.Kind == Domain.Reports.ReportFigureKind.Percentage ? number / 100m : number;
+                    cell.Value = figure.Kind == Domain.Reports.ReportFigureKind.Percent ? number / 100m : number;
                     cell.Style.NumberFormat.Format = figure.Kind switch
                     {
                         Domain.Reports.ReportFigureKind.Count => "#,##0",
-                        Domain.Reports.ReportFigureKind.Percentage => "0.0 %",
+                        Domain.Reports.ReportFigureKind.Percent => "0.0 %",
                         _ => moneyFormat,
                     };
                 }

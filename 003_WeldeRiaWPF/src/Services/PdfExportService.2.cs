@@ -86,7 +86,7 @@ namespace WeldeRia.WPF.Services
                             // this ticket. An empty sequence adds nothing below the total.
                             foreach (var payment in Swp.TicketRefundLines.For(ticket))
                             {
-                                AddTicketLabeledAmount(col, payment.Label, payment.Amount);
+                                AmountLine(col, payment.Label, payment.Amount);
                             }
 
                             // A null, empty or whitespace-only reason leaves out the whole
@@ -104,94 +104,11 @@ namespace WeldeRia.WPF.Services
         }
 
         /// <summary>
-        /// Builds the thermal sale ticket document.
+        /// Builds the thermal sale ticket document: the roll layout of
+        /// <see cref="GenerateTicketDocumentAsync"/>, which builds synchronously, in the ticket's own profile.
         /// </summary>
-        private static IDocument BuildSaleTicketDocument(SaleTicketExportData ticket)
-        {
-            // This method reads the currency symbol once, and every money value on the sale ticket
-            // uses that same symbol.
-            var profile = ticket.Profile;
-            var currencySymbol = ticket.CurrencySymbol;
-
-            return Document.Create((IDocumentContainer container) =>
-            {
-                _ = container.Page((PageDescriptor page) =>
-                {
-                    ConfigureTicketPage(page, profile);
-
-                    page.Content()
-                        .Column((ColumnDescriptor col) =>
-                        {
-                            AddTicketBusinessHeader(col, profile, ticket.LogoPath, ticket.BusinessName, ticket.BusinessAddress, ticket.BusinessPhone);
-                            AddTicketSeparator(col, 2);
-
-                            // The total appears twice on the ticket: here at large size under the
-                            // header, and again on the "Su pago" row below the lines.
-                            _ = col.Item().PaddingTop(2).Text(ReportMoney(currencySymbol, ticket.Total)).FontSize(profile.FontTotal);
-                            _ = col.Item().Text(Swp.TicketHeaderLine.Format("Fecha:", Dates.Date(ticket.IssuedAt), Dates.Time(ticket.IssuedAt), profile.PdfCharsPerLine));
-                            // Unlike the refund ticket, the cashier line is always printed, even
-                            // if CashierName has no value.
-                            _ = col.Item().Text(Swp.TicketHeaderLine.Labeled("Cajero:", ticket.CashierName, profile.PdfCharsPerLine));
-                            _ = col.Item().Text(Swp.TicketHeaderLine.Labeled("Cliente:", ticket.CustomerName, profile.PdfCharsPerLine));
-                            AddTicketSeparator(col, 2);
-
-                            foreach (var line in ticket.Lines)
-                            {
-                                _ = col.Item().PaddingTop(2).Text(line.ProductName);
-                                col.Item().Row(row =>
-                                {
-                                    _ = row.RelativeItem().PaddingLeft(profile.DescPaddingLeftMm, Unit.Millimetre).Text(line.QuantityText);
-                                    _ = row.AutoItem().PaddingLeft(2, Unit.Millimetre).Text(ReportMoney(currencySymbol, line.Amount));
-                                });
-                            }
-
-                            AddTicketSeparator(col, 2);
-                            // The rounding row appears only when Rounding is nonzero, matching the
-                            // refund ticket.
-                            if (ticket.Rounding != 0)
-                            {
-                                col.Item().Row(row =>
-                                {
-                                    _ = row.RelativeItem().Text("Redondeo:");
-                                    _ = row.AutoItem().PaddingLeft(2, Unit.Millimetre).Text(Dom.Sales.CashRounding.Signed(ticket.Rounding, System.Globalization.CultureInfo.CurrentCulture, currencySymbol));
-                                });
-                            }
-
-                            col.Item().PaddingTop(2).Row(row =>
-                            {
-                                _ = row.RelativeItem().Text("Su pago:").FontSize(profile.FontTotal);
-                                _ = row.AutoItem().PaddingLeft(2, Unit.Millimetre).Text(ReportMoney(currencySymbol, ticket.Total)).FontSize(profile.FontTotal);
-                            });
-                            // Payment rows follow the "Su pago" total, one per entry from
-                            // TicketPaymentLines.
-                            foreach (var payment in Swp.TicketPaymentLines.For(ticket))
-                            {
-                                AddTicketLabeledAmount(col, payment.Label, payment.Amount);
-                            }
-
-                            // Change is shown only when it is positive. A zero or negative Change
-                            // prints no "Vuelto" row.
-                            if (ticket.Change > 0)
-                            {
-                                col.Item().PaddingTop(2).Row(row =>
-                                {
-                                    _ = row.RelativeItem().Text("Vuelto:").FontSize(profile.FontTotal);
-                                    _ = row.AutoItem().PaddingLeft(2, Unit.Millimetre).Text($"{currencySymbol}{ticket.Change:N2}").FontSize(profile.FontTotal);
-                                });
-                            }
-
-                            AddTicketSeparator(col, 2);
-                            _ = col.Item().AlignCenter().PaddingTop(4).Text("Gracias por su compra").FontSize(profile.FontTotal);
-                            // The extra note is printed only when FbrEnabled is set. Otherwise the
-                            // ticket ends with the thanks line.
-                            if (ticket.FbrEnabled)
-                            {
-                                _ = col.Item().AlignCenter().Text("Documento sin valor tributario").FontSize(profile.FontFooter);
-                            }
-                        });
-                });
-            });
-        }
+        private static IDocument BuildSaleTicketDocument(SaleTicketExportData ticket) =>
+            GenerateTicketDocumentAsync(ticket, ticket.Profile).GetAwaiter().GetResult();
 
         /// <summary>
         /// Writes the customer list to filePath as a landscape A4 PDF. Each customer becomes one
@@ -245,7 +162,7 @@ namespace WeldeRia.WPF.Services
                                 // matching the six column widths.
                                 foreach (var titulo in new[] { "Nombre del cliente", "Teléfono", "Correo", "Dirección", "Nota" })
                                 {
-                                    _ = header.Cell().Element(HeaderCellStyle).Text(titulo).SemiBold().FontColor(Colors.White);
+                                    _ = header.Cell().Element(HeaderStyle).Text(titulo).SemiBold().FontColor(Colors.White);
                                 }
 
                                 _ = header.Cell().Element(MoneyHeaderCellStyle).Text("Deuda").SemiBold().FontColor(Colors.White);
@@ -326,7 +243,7 @@ namespace WeldeRia.WPF.Services
                         {
                             foreach (var titulo in new[] { "Fecha", "Tipo", "Nombre del producto", "Cantidad", "Stock antes", "Stock después", "Motivo" })
                             {
-                                _ = header.Cell().Element(HeaderCellStyle).Text(titulo).SemiBold().FontColor(Colors.White);
+                                _ = header.Cell().Element(HeaderStyle).Text(titulo).SemiBold().FontColor(Colors.White);
                             }
                         });
 
@@ -360,8 +277,8 @@ namespace WeldeRia.WPF.Services
         }
 
         /// <summary>
-        /// Writes sales and returns into one table. Every sale row comes first, in input order,
-        /// followed by every returned item. The rows are not merged by date.
+        /// Writes the sales into one table, in input order, and the returns on pages of their own
+        /// after it.
         /// </summary>
         public void ExportSalesRecordToPdf(IEnumerable<SalesRecordExportData> sales, IReadOnlyList<SaleReturnExportData> returns, string filePath, DateTime generationDate, string filterDescription, string currencySymbol, bool showsUsers = false)
         {
@@ -369,8 +286,7 @@ namespace WeldeRia.WPF.Services
             // rounding and once to write rows.
             var materializedSales = sales.ToList();
             // A single sale with nonzero CashRounding switches the whole report to the rounded
-            // layout. That layout adds the Gravado, IVA and Redondeo columns and relabels the
-            // first header as "Factura". Return rows follow the same choice.
+            // layout, which adds the Redondeo column.
             var rounded = materializedSales.Any(sale => sale.CashRounding != 0);
             Document.Create(container =>
             {
@@ -392,117 +308,95 @@ namespace WeldeRia.WPF.Services
 
                     page.Content().PaddingVertical(1, Unit.Centimetre).Table(table =>
                     {
-                        // Column count is 9, plus 1 when showsUsers, plus 3 when rounded, giving 9
-                        // to 13. The header and every row must emit exactly that many cells,
-                        // because QuestPDF places cells left to right and wraps to the next row by
-                        // count.
                         table.ColumnsDefinition(columns =>
                         {
-                            columns.RelativeColumn(1);
-                            columns.RelativeColumn(1);
-                            columns.RelativeColumn(2);
-                            columns.RelativeColumn(1);
-                            columns.RelativeColumn(1);
-                            columns.RelativeColumn(2);
-                            if (showsUsers) columns.RelativeColumn(1);
+                            columns.RelativeColumn(1.2f);  // N. venta
+                            columns.RelativeColumn(2.2f);  // Fecha
+                            columns.RelativeColumn(2.0f);  // Método de pago
+                            columns.RelativeColumn(1.8f);  // Referencia
+                            columns.RelativeColumn(2.6f);  // Cliente
+                            // The optional Usuario column is added only when showsUsers is
+                            // true. Keep this in step with the header loop's skip and with the
+                            // row cell under the same flag.
+                            if (showsUsers)
+                            {
+                                columns.RelativeColumn(2.2f);  // Usuario
+                            }
+                            columns.RelativeColumn(1.6f);  // Descuento
+                            // The Redondeo column is added only when rounded is true. It must
+                            // match the conditional header cell and the conditional row cell
+                            // below, or the table misaligns.
                             if (rounded)
                             {
-                                columns.RelativeColumn(1); // Gravado
-                                columns.RelativeColumn(1); // IVA
-                                columns.RelativeColumn(1); // Redondeo
+                                columns.RelativeColumn(1.6f);  // Redondeo
                             }
-                            columns.RelativeColumn(1);
-                            columns.RelativeColumn(1);
-                            columns.RelativeColumn(2);
+                            columns.RelativeColumn(1.8f);  // Total
+                            columns.RelativeColumn(1.6f);  // Devolución
                         });
 
                         table.Header(header =>
                         {
-                            // Both title sets have six entries, matching the six leading widths.
-                            string[] titulos = rounded
-                                ? ["Factura", "Fecha", "Cliente", "Estado", "Pago", "Producto"]
-                                : ["Numero de venta", "Fecha", "Cliente", "Estado", "Pago", "Producto"];
-                            foreach (var titulo in titulos)
+                            // This list, the column widths and the per-row cells must stay in
+                            // the same order and be filtered by the same flags. QuestPDF fills
+                            // table cells left to right, row by row, so one cell too many or
+                            // too few shifts every later cell into the wrong column.
+                            var headerColumns = new[] { "N.º de venta", "Fecha", "Método de pago", "Referencia", "Cliente", "Usuario" };
+                            foreach (var column in headerColumns)
                             {
-                                _ = header.Cell().Element(HeaderCellStyle).Text(titulo).SemiBold().FontColor(Colors.White);
+                                if (column == "Usuario" && !showsUsers)
+                                    continue;
+
+                                header.Cell().Element(HeaderStyle)
+                                     .Text(column)
+                                     .SemiBold().FontColor(Colors.White);
                             }
 
+                            // Money headers use their own style, separate from the text
+                            // headers above.
+                            header.Cell().Element(MoneyHeaderCellStyle)
+                                 .Text("Descuento")
+                                 .SemiBold().FontColor(Colors.White);
                             if (rounded)
                             {
-                                _ = header.Cell().Element(MoneyHeaderCellStyle).Text("Gravado").SemiBold().FontColor(Colors.White);
-                                _ = header.Cell().Element(MoneyHeaderCellStyle).Text("IVA").SemiBold().FontColor(Colors.White);
-                                _ = header.Cell().Element(MoneyHeaderCellStyle).Text("Redondeo").SemiBold().FontColor(Colors.White);
+                                header.Cell().Element(MoneyHeaderCellStyle)
+                                     .Text("Redondeo")
+                                     .SemiBold().FontColor(Colors.White);
                             }
-
-                            _ = header.Cell().Element(QuantityHeaderCellStyle).Text("Cantidad").SemiBold().FontColor(Colors.White);
-                            _ = header.Cell().Element(MoneyHeaderCellStyle).Text("Precio").SemiBold().FontColor(Colors.White);
-
-                            _ = header.Cell().Element(MoneyHeaderCellStyle).Text("Total").SemiBold().FontColor(Colors.White);
-
-                            if (showsUsers)
-                                _ = header.Cell().Element(HeaderCellStyle).Text("Vendedor").SemiBold().FontColor(Colors.White);
+                            header.Cell().Element(MoneyHeaderCellStyle)
+                                 .Text("Total")
+                                 .SemiBold().FontColor(Colors.White);
+                            // Devolución uses the plain header style, unlike the money
+                            // columns, to match its text cell in each row.
+                            header.Cell().Element(HeaderStyle)
+                                 .Text("Devolución")
+                                 .SemiBold().FontColor(Colors.White);
                         });
 
-                        foreach (var sale in materializedSales)
+                        foreach (var item in materializedSales)
                         {
-                            // ReportNumber receives the rounded flag, so the first column shows
-                            // the number that fits its header for the chosen layout.
-                            _ = table.Cell().Element(CellStyle).Text(ReportNumber(sale.SaleNumber, sale.DocumentNumber, rounded));
-                            _ = table.Cell().Element(CellStyle).Text(Dates.DateAndTimeWithSeconds(sale.EntryDateTime));
-                            _ = table.Cell().Element(CellStyle).Text(sale.CustomerName);
-                            _ = table.Cell().Element(CellStyle).Text(sale.StateLabel);
-                            _ = table.Cell().Element(CellStyle).Text(sale.PaymentMethodLabel);
-                            _ = table.Cell().Element(CellStyle).Text(sale.ProductNames);
-                            // These three cells must be written under the same rounded condition
-                            // as the widths and headers, or every later cell in the table shifts.
+                            table.Cell().Element(CellStyle).Text(item.SaleNumber.ToString());
+                            table.Cell().Element(CellStyle).Text($"{Dates.DateAndTime(item.SaleDateTimeLocal)}");
+                            table.Cell().Element(CellStyle).Text(item.PaymentMethod);
+                            table.Cell().Element(CellStyle).Text(item.Reference);
+                            table.Cell().Element(CellStyle).Text(item.CustomerName);
+                            // Emit this cell only under the same condition that defined the
+                            // column. A null user name still produces an empty cell, so the
+                            // row keeps its width.
+                            if (showsUsers)
+                            {
+                                table.Cell().Element(CellStyle).Text(item.UserName ?? string.Empty);
+                            }
+                            // A discount of zero or less leaves the cell empty instead of
+                            // printing a zero amount.
+                            table.Cell().Element(MoneyCellStyle).Text(item.DiscountAmount > 0 ? ReportMoney(currencySymbol, item.DiscountAmount) : string.Empty);
                             if (rounded)
                             {
-                                _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, sale.TaxadQuantity));
-                                _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, sale.AppliedTax));
-                                _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, sale.Rounding));
+                                // Any non-zero rounding is printed, negative included. Only an
+                                // exact zero leaves the cell blank.
+                                table.Cell().Element(MoneyCellStyle).Text(item.CashRounding != 0 ? ReportMoney(currencySymbol, item.CashRounding) : string.Empty);
                             }
-
-                            _ = table.Cell().Element(QuantityCellStyle).Text(sale.QuantitySold);
-                            _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, sale.UnitPrice));
-
-                            _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, sale.TotalPrice));
-
-                            // The seller cell is added only when showsUsers is set, keeping sale
-                            // rows the same length as the header.
-                            if (showsUsers)
-                                _ = table.Cell().Element(CellStyle).Text(sale.UserName);
-                        }
-
-                        // Each return adds one row per item, and a return with no items adds no
-                        // row. The date is taken from the return, not from the original sale.
-                        foreach (var saleReturn in returns)
-                        {
-                            foreach (var item in saleReturn.Items)
-                            {
-                                _ = table.Cell().Element(CellStyle).Text(ReportNumber(item.SaleNumber, item.DocumentNumber, rounded));
-                                _ = table.Cell().Element(CellStyle).Text(Dates.DateAndTimeWithSeconds(saleReturn.EntryDateTime));
-                                _ = table.Cell().Element(CellStyle).Text(item.CustomerName);
-                                // The state column is fixed to "DEVOLUCION" for every returned
-                                // item instead of using a state label.
-                                _ = table.Cell().Element(CellStyle).Text("DEVOLUCION");
-                                _ = table.Cell().Element(CellStyle).Text(item.PaymentMethodLabel);
-                                _ = table.Cell().Element(CellStyle).Text(item.ProductName);
-                                if (rounded)
-                                {
-                                    _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, item.TaxableTotal));
-                                    _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, item.TaxAmount));
-                                    _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, item.Rounding));
-                                }
-
-                                // Return rows mirror the sale row layout cell for cell. Any column
-                                // added to sale rows needs the matching cell here too.
-                                _ = table.Cell().Element(QuantityCellStyle).Text(item.ReturnedQuantity);
-                                _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, item.UnitPrice));
-                                _ = table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, item.RefundAmount));
-
-                                if (showsUsers)
-                                    _ = table.Cell().Element(CellStyle).Text(item.UserName);
-                            }
+                            table.Cell().Element(MoneyCellStyle).Text(ReportMoney(currencySymbol, item.TotalSaleAmount));
+                            table.Cell().Element(CellStyle).Text(item.ReturnLabel);
                         }
                     });
 
@@ -515,6 +409,12 @@ namespace WeldeRia.WPF.Services
                         _ = text.TotalPages();
                     });
                 });
+
+                // The returns follow on pages of their own, as the spreadsheet puts them on a sheet of their own.
+                if (returns.Count > 0)
+                {
+                    AddReturnsPages(container, returns, generationDate, filterDescription, currencySymbol);
+                }
             }).GeneratePdf(filePath);
         }
     }

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using WeldeRia.Domain.Text;
 
 namespace WeldeRia.WPF.Services;
 
@@ -85,7 +83,7 @@ public partial class PdfExportService
                         foreach (string headerText in leftHeaders)
                         {
                             header.Cell()
-                                .Element(HeaderCellStyle)
+                                .Element(HeaderStyle)
                                 .Text(headerText)
                                 .FontColor(Colors.White)
                                 .SemiBold();
@@ -191,7 +189,7 @@ public partial class PdfExportService
                             foreach (string headerText in left)
                             {
                                 header.Cell()
-                                    .Element(HeaderCellStyle)
+                                    .Element(HeaderStyle)
                                     .Text(headerText)
                                     .FontColor(Colors.White)
                                     .SemiBold();
@@ -244,13 +242,11 @@ public partial class PdfExportService
         string currencySymbol = report.CurrencySymbol;
         // The report counts as multi-currency when it has any currency lines or when any
         // payment-method line carries a currency code. This one flag switches the header and title
-        // colours and adds the "Moneda" column to the payment-method table, so all of those must
-        // stay tied to it.
+        // colours, so both must stay tied to it.
         bool multiCurrency = report.CurrencyLines.Count > 0 ||
                              report.SalesByPaymentMethod.Any(p => p.CurrencyCode != null);
         // The multi-currency layout uses a light grey header with black text in place of blue with
-        // white. headerForeground is also applied to the total rows, so it must stay readable on
-        // the cell style used there.
+        // white.
         string headerBackground = multiCurrency ? Colors.Grey.Lighten2 : Colors.Blue.Darken3;
         string headerForeground = multiCurrency ? Colors.Black : Colors.White;
         string titleColor = multiCurrency ? Colors.Black : Colors.Blue.Darken3;
@@ -280,155 +276,66 @@ public partial class PdfExportService
                         .FontColor(Colors.Grey.Darken1);
                 });
 
+                // The tables are drawn by the cash-report composer, in the spreadsheet's order.
+                var composer = new pp(report, currencySymbol, headerBackground, headerForeground);
                 page.Content()
                     .PaddingVertical(1, Unit.Centimetre)
                     .Column(column =>
                     {
                         column.Spacing(12);
 
-                        // The summary rows below are printed in a fixed order: movements first,
-                        // then expected, closing and difference, then sales, returns and supplier
-                        // totals.
-                        var resumen = report.Summary;
-                        column.Item().Table(table =>
+                        void SectionTitle(string title) =>
+                            column.Item().PaddingTop(4).Text(title).FontSize(12).SemiBold().FontColor(titleColor);
+
+                        column.Item().Text(report.BusinessName).FontSize(11).FontColor(Colors.Grey.Darken1);
+
+                        SectionTitle("Ventas por método de pago");
+                        column.Item().Table(composer.ComposePaymentMethodTable);
+
+                        if (report.ShowsUsers)
                         {
-                            table.ColumnsDefinition(columns =>
-                            {
-                                columns.RelativeColumn();
-                                columns.RelativeColumn();
-                            });
-
-                            // This always adds two cells, a label and a value, so the two-column
-                            // summary stays aligned even when a value is missing. A null value
-                            // prints "—" instead of an amount. A non-null value is formatted with
-                            // N2, so 1500 prints as the symbol followed by "1,500.00" under the
-                            // current culture.
-                            void SummaryRow(string label, decimal? value)
-                            {
-                                table.Cell().Element(CellStyle).Text(label);
-                                if (value.HasValue)
-                                    table.Cell().Element(MoneyCellStyle).Text($"{currencySymbol}{value.Value:N2}");
-                                else
-                                    table.Cell().Element(CellStyle).Text("—");
-                            }
-
-                            SummaryRow(report.OpeningCashLabel, resumen.OpeningCash);
-                            SummaryRow("Efectivo ventas", resumen.SalesCashOnly);
-                            SummaryRow("Depósitos extra", resumen.ExtraCashDrawerDeposits);
-                            SummaryRow("Depósitos bancarios", resumen.CashDeposits);
-                            SummaryRow("Retiros bancarios", resumen.CashWithdrawals);
-                            SummaryRow("Retiros extra", resumen.ExtraCashDrawerWithdrawals);
-
-                            SummaryRow("Efectivo esperado", resumen.ExpectedCashOnHand);
-                            SummaryRow(report.ClosingCashLabel, resumen.ClosingCash);
-                            SummaryRow(report.CashDifferenceLabel, resumen.CashDifference);
-
-                            SummaryRow("Ventas totales", resumen.ActualSalesTotal);
-                            SummaryRow("Ventas realizadas", resumen.ActualSalesCount);
-                            SummaryRow("Ventas devueltas", resumen.ReturnsTotal);
-                            SummaryRow("Devoluciones realizadas", resumen.ReturnsCount);
-                            SummaryRow("Pagos a proveedores", resumen.SupplierPaymentsTotal);
-                            SummaryRow("Deudas a proveedores", resumen.SupplierDebtsRegisteredTotal);
-                        });
-
-                        // The currency table and its title are rendered only when there are
-                        // currency lines. With none, the section is skipped completely.
-                        if (report.CurrencyLines.Count > 0)
-                        {
-                            column.Item().Text(report.CurrencySectionTitle).SemiBold().FontSize(11);
-                            column.Item().Table(table =>
-                            {
-                                table.ColumnsDefinition(columns =>
-                                {
-                                    columns.RelativeColumn();
-                                    columns.RelativeColumn();
-                                    columns.RelativeColumn();
-                                    columns.RelativeColumn();
-                                    columns.RelativeColumn();
-                                });
-
-                                // There are five headers for the five columns defined above. Each
-                                // line in the loop below must also add five cells in this order.
-                                foreach (string headerText in new[] { "Moneda", "Apertura", "Cierre", "Diferencia", "Cotización" })
-                                {
-                                    table.Cell()
-                                        .Element(HeaderCellStyle)
-                                        .Text(headerText)
-                                        .FontColor(headerForeground)
-                                        .SemiBold();
-                                }
-
-                                foreach (CashSessionCurrencyLine line in report.CurrencyLines)
-                                {
-                                    table.Cell().Element(CellStyle).Text(DisplayValue(line.DisplayValueFrom(line.CurrencyName)));
-                                    table.Cell().Element(MoneyCellStyle).Text(DisplayValue(line.DisplayValueFrom(FormatAmount(line.OpeningCash))));
-                                    table.Cell().Element(MoneyCellStyle).Text(DisplayValue(line.DisplayValueFrom(FormatAmount(line.ClosingCash))));
-                                    table.Cell().Element(MoneyCellStyle).Text(DisplayValue(line.DisplayValueFrom(FormatAmount(line.CashDifference))));
-                                    table.Cell().Element(CellStyle).Text(DisplayValue(line.ExchangeRateDisplay));
-                                }
-                            });
+                            SectionTitle("Ventas por usuario");
+                            column.Item().Table(composer.ComposeUserTable);
                         }
 
-                        column.Item().Text("Ventas por método de pago").SemiBold().FontSize(11);
-                        column.Item().Table(table =>
+                        SectionTitle("Arqueo de efectivo");
+                        if (report.CurrencyLines.Count > 0)
                         {
-                            table.ColumnsDefinition(columns =>
+                            // One column per currency, a few currencies to a table so the
+                            // columns stay readable.
+                            foreach (var chunk in report.CurrencyLines.Chunk(4))
                             {
-                                // This is two columns for a single-currency report and three for a
-                                // multi-currency one. Each header row and each data row below must
-                                // add exactly that many cells, or QuestPDF will shift the later
-                                // cells onto the wrong columns.
-                                columns.RelativeColumn(3);
-                                if (multiCurrency)
-                                    columns.RelativeColumn(10);
-                                columns.RelativeColumn();
-                            });
-
-                            table.Cell().Element(HeaderCellStyle).Text("Método").SemiBold().FontColor(headerForeground);
-                            // This is added only in multi-currency mode, to match the conditional
-                            // column in the column definition.
-                            if (multiCurrency)
-                                table.Cell().Element(HeaderCellStyle).Text("Moneda").SemiBold().FontColor(headerForeground);
-                            table.Cell().Element(MoneyHeaderCellStyle).Text("Total").SemiBold().FontColor(headerForeground);
-
-                            foreach (CashSessionReportLine line in report.SalesByPaymentMethod)
-                            {
-                                table.Cell().Element(CellStyle).Text(line.PaymentMethodName);
-                                // A null code is shown as "—" so the cell still exists and the row
-                                // keeps its column count.
-                                if (multiCurrency)
-                                    table.Cell().Element(CellStyle).Text(line.CurrencyCode ?? "—");
-                                // A line with a currency code is prefixed with that code instead
-                                // of the report's symbol, so amounts in other currencies are never
-                                // shown under the base symbol. For example, code "USD" with a
-                                // total of 1234.5 gives "USD" followed by the FormatAmount text.
-                                table.Cell().Element(MoneyCellStyle).Text(
-                                    (line.CurrencyCode is null
-                                        ? ReportMoney(currencySymbol, line.TotalAmount)
-                                        : $"{line.CurrencyCode}{FormatAmount(line.TotalAmount)}"));
+                                column.Item().Table(table => composer.ComposeCurrencyCountTable(table, chunk));
                             }
+                        }
+                        else
+                        {
+                            column.Item().Width(360).Table(composer.ComposeCashSummaryTable);
+                        }
 
-                            string[] extraRows = multiCurrency
-                                ? ["", ""]
-                                : [""];
+                        SectionTitle("Operaciones del turno");
+                        column.Item().Text(report.OperationsAreCashOnly
+                                ? "Solo las operaciones que movieron efectivo."
+                                : "Todas las operaciones del turno, hayan movido efectivo o no.")
+                            .FontSize(8).FontColor(Colors.Grey.Darken1);
+                        if (report.Operations.Count == 0)
+                        {
+                            column.Item().Text("Sin operaciones registradas en este turno.").FontColor(Colors.Grey.Darken1);
+                        }
+                        else
+                        {
+                            column.Item().Table(composer.ComposeOperationsTable);
+                        }
 
-                            // A totals row puts its label in the first column, fills the middle
-                            // cells with the empty strings in extraRows, and places the amount
-                            // last.
-                            void TotalRow(string label, string amount)
-                            {
-                                table.Cell().Element(CellStyle).Text(label).FontColor(headerForeground);
-                                foreach (string extra in extraRows)
-                                    table.Cell().Element(CellStyle).Text(extra);
-                                table.Cell().Element(MoneyCellStyle).Text(amount).FontColor(headerForeground);
-                            }
+                        if (!string.IsNullOrWhiteSpace(report.OpeningNote))
+                        {
+                            column.Item().Text($"Nota de apertura: {report.OpeningNote}");
+                        }
 
-                            // These totals come pre-formatted from report.Totals and go through
-                            // DisplayValue instead of ReportMoney.
-                            TotalRow(report.TotalSalesLabel, DisplayValue(report.Totals.SalesTotal));
-                            TotalRow("Depósitos caja (marcados)", DisplayValue(report.Totals.CashDeposits));
-                            TotalRow("Retiros caja (marcados)", DisplayValue(report.Totals.CashWithdrawals));
-                        });
+                        if (!string.IsNullOrWhiteSpace(report.ClosingNote))
+                        {
+                            column.Item().Text($"Nota de cierre: {report.ClosingNote}");
+                        }
                     });
 
                 page.Footer()

@@ -1,15 +1,10 @@
 using System.Globalization;
-using System.IO;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using SkiaSharp;
-using WeldeRia.Domain.Configuration;
 using WeldeRia.Domain.Reports;
 using WeldeRia.Domain.Sales;
-using WeldeRia.Domain.Text;
-using WeldeRia.WPF.ViewModels.CashSessions;
-using WeldeRia.WPF.ViewModels.Reports;
 
 namespace WeldeRia.WPF.Services;
 

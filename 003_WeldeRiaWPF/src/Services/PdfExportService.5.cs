@@ -1,8 +1,5 @@
 using WeldeRia.Domain.Sales;
-using WeldeRia.Domain.Entities;
-using WeldeRia.WPF.Models;
 using WeldeRia.WPF.Services.Printing;
-using WeldeRia.WPF.ViewModels.Reports;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -41,8 +38,8 @@ public partial class PdfExportService
         CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        profile ??= TicketPaperProfiles.Pos80;
-        string currencySymbol = ReportCurrency.SymbolOrFallback(ticket.CurrencySymbol);
+        profile ??= TicketPaperProfile.Mm80;
+        string currencySymbol = ticket.CurrencySymbol;
         var document = Document.Create(container => container.Page(page =>
         {
             // A continuous size fixes only the width; the page grows to fit its content, which
@@ -80,7 +77,7 @@ public partial class PdfExportService
                     col.Item().AlignCenter().Text("Tel: " + ticket.BusinessPhone).FontSize(profile.FontFooter);
                 }
 
-                Separator(col, 2);
+                AddTicketSeparator(col, 2);
 
                 col.Item().PaddingTop(2).Text($"Venta #:   {ticket.SaleNumber}");
                 col.Item().Text(TicketHeaderLine.Format("Fecha:", Dates.Date(ticket.SaleDateTime), Dates.Time(ticket.SaleDateTime), profile.PdfCharsPerLine));
@@ -92,7 +89,7 @@ public partial class PdfExportService
                 }
                 col.Item().Text(TicketHeaderLine.Labeled("Cliente:", ticket.CustomerName, profile.PdfCharsPerLine));
 
-                Separator(col, 2);
+                AddTicketSeparator(col, 2);
 
                 foreach (var line in ticket.Lines)
                 {
@@ -111,11 +108,11 @@ public partial class PdfExportService
                     }
                 }
 
-                Separator(col, 2);
+                AddTicketSeparator(col, 2);
 
                 foreach (var d in TicketDiscountLines.BeforeTotal(ticket))
                 {
-                    Row(col, d.Label, d.Amount);
+                    AmountLine(col, d.Label, d.Amount);
                 }
 
                 // The total is formatted directly with the symbol and two decimals rather than
@@ -133,7 +130,7 @@ public partial class PdfExportService
                 // the total so it reads as information, not as part of the sum.
                 if (TicketDiscountLines.Savings(ticket) is { } s)
                 {
-                    Row(col, s.Label, s.Amount);
+                    AmountLine(col, s.Label, s.Amount);
                 }
 
                 foreach (var line in TicketPaymentLines.For(ticket))
@@ -145,16 +142,14 @@ public partial class PdfExportService
                     });
                 }
 
-                // Balance lines use the ticket's raw currency symbol, not the fallback symbol
-                // computed above, so they follow whatever the balance helper does with a missing
-                // symbol.
+                // Balance lines use the ticket's currency symbol too.
                 var balanceLines = TicketBalanceLines.For(ticket.CustomerBalance, ticket.CurrencySymbol);
                 if (balanceLines.Count > 0)
                 {
-                    Separator(col, 2);
+                    AddTicketSeparator(col, 2);
                     foreach (var line in balanceLines)
                     {
-                        // igual que Row(): si no cabe, etiqueta arriba y valor a la derecha debajo
+                        // si no cabe, etiqueta arriba y valor a la derecha debajo
                         if (line.Label.Length + line.Amount.Length + 2 > profile.PdfCharsPerLine)
                         {
                             col.Item().Text(line.Label);
@@ -162,12 +157,12 @@ public partial class PdfExportService
                         }
                         else
                         {
-                            Row(col, line.Label, line.Amount);
+                            AmountLine(col, line.Label, line.Amount);
                         }
                     }
                 }
 
-                Separator(col, 2);
+                AddTicketSeparator(col, 2);
                 col.Item().PaddingTop(4).AlignCenter().Text(TicketFooterNote).FontSize(profile.FontFooter);
             });
         }));
@@ -175,173 +170,5 @@ public partial class PdfExportService
         // Nothing here awaits; the document is built synchronously and wrapped in a completed
         // task, and cancellation is checked only once before building.
         return Task.FromResult<IDocument>(document);
-    }
-
-    /// <summary>
-    /// Genera un PDF del registro de ventas.
-    /// </summary>
-    public async Task<string> GenerateSalesReportPdfAsync(
-        List<SalesRecordExportData> sales,
-        SalesReportPdfExportOptions? options = null,
-        IReadOnlyList<SaleReturnExportData>? returns = null)
-    {
-        // Generar nombre único de archivo en C:\WeldeRia\Data
-        string folder = @"C:\WeldeRia\Data";
-        // Creating the folder first lets the first report run on a fresh machine; CreateDirectory
-        // would also accept an existing folder.
-        if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
-        // The file name includes the time to the second, so two reports generated within the same
-        // second resolve to the same path and the later one overwrites the earlier.
-        string fileName = $"Ventas_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
-        string fullPath = Path.Combine(folder, fileName);
-
-        // Preparar datos de la tabla
-        var generationDate = options?.GeneratedAt ?? DateTime.Now;
-        // A filter description takes precedence over the date range description, and only when
-        // both are missing does the header show the placeholder.
-        var filterDescription = options?.FilterDescription ?? options?.DateRangeDescription ?? "Rango: -";
-        var showsUsers = options?.ShowUserColumn == true;
-        var rounded = options?.RoundTo2Decimals == true;
-        // One symbol is taken from the sales list and reused for every money cell and for the
-        // returns pages, so all amounts in a report share it.
-        string currencySymbol = ReportCurrency.SymbolFromSales(sales);
-
-        // Crear documento PDF
-        var document = Document.Create(container =>
-        {
-            container.Page(page =>
-            {
-                page.Size(QuestPDF.Helpers.PageSizes.A4.Landscape());
-                page.Margin(2, Unit.Centimetre);
-                page.PageColor(Colors.White);
-
-                // This sets the default font for the sales pages only; the returns pages are added
-                // by their own method and set their own styles.
-                page.DefaultTextStyle(x => x.FontSize(10).FontFamily("Arial"));
-
-                // Header
-                page.Header().Column(column =>
-                {
-                    column.Item().Text("Registro de ventas")
-                        .FontSize(20).SemiBold().FontColor(Colors.Blue.Darken3);
-
-                    column.Item().Text($"Generado el: {Dates.DateAndTimeWithSeconds(generationDate)}")
-                        .FontSize(10).FontColor(Colors.Grey.Darken1);
-
-                    column.Item().Text(filterDescription)
-                        .FontSize(10).FontColor(Colors.Grey.Darken1);
-                });
-
-                // Content - Tabla
-                page.Content().PaddingVertical(1, Unit.Centimetre).Table(table =>
-                {
-                    // Definir columnas
-                    table.ColumnsDefinition(columns =>
-                    {
-                        // Widths are relative shares, not fixed sizes: fifteen columns sum to 18.4
-                        // units, so on landscape A4 less 2 cm margins each unit gets about 1/18.4
-                        // of the usable width, and adding the user column (1.8) narrows every
-                        // other column.
-                        columns.RelativeColumn(0.8f); // Nro
-                        columns.RelativeColumn(1.5f); // Fecha
-                        columns.RelativeColumn(1.2f); // Hora
-                        columns.RelativeColumn(1.5f); // No. Factura
-                        columns.RelativeColumn(2f);   // Cliente
-                        columns.RelativeColumn(1.2f); // Monto
-                        columns.RelativeColumn(1f);   // Efectivo
-                        columns.RelativeColumn(1f);   // Débito
-                        columns.RelativeColumn(1f);   // Crédito
-                        columns.RelativeColumn(1f);   // Transf.
-                        columns.RelativeColumn(1f);   // Depósito
-                        columns.RelativeColumn(1f);   // Cheque
-                        columns.RelativeColumn(1f);   // Neto
-                        columns.RelativeColumn(1.2f); // Vuelto
-                        columns.RelativeColumn(1f);   // Crédito
-                        // The column definition, the header cells and the per-row cells must stay
-                        // in step; if one of them gains or loses a cell under this flag, the table
-                        // shifts every following value into the wrong column.
-                        if (showsUsers)
-                        {
-                            columns.RelativeColumn(1.8f); // Usuario
-                        }
-                    });
-
-                    // Header de la tabla
-                    table.Header(header =>
-                    {
-                        header.Cell().Element(HeaderStyle).Text("Nro").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Fecha").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Hora").Bold();
-                        header.Cell().Element(HeaderStyle).Text("No. Factura").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Cliente").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Monto").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Efectivo").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Débito").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Crédito").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Transf.").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Depósito").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Cheque").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Neto").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Vuelto").Bold();
-                        header.Cell().Element(HeaderStyle).Text("Crédito").Bold();
-                        if (showsUsers)
-                        {
-                            header.Cell().Element(HeaderStyle).Text("Usuario").Bold();
-                        }
-                    });
-
-                    // Filas de datos
-                    foreach (var item in sales)
-                    {
-                        table.Cell().Element(CellStyle).Text(item.Index.ToString());
-                        table.Cell().Element(CellStyle).Text(item.Date);
-                        table.Cell().Element(CellStyle).Text(item.Time);
-                        table.Cell().Element(CellStyle).Text(item.InvoiceNumber);
-                        table.Cell().Element(CellStyle).Text(item.Customer);
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.Total, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.CashAmount, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.DebitCardAmount, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.CreditCardAmount, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.TransferAmount, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.DepositAmount, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.CheckAmount, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.NetAmount, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.ChangeAmount, rounded));
-                        table.Cell().Element(CellStyle).Text(ReportMoney(currencySymbol, item.CreditAmount, rounded));
-                        if (showsUsers)
-                        {
-                            // A sale with no user shows a dash so the cell is never empty and the
-                            // row keeps its height consistent.
-                            table.Cell().Element(CellStyle).Text(item.UserName ?? "-");
-                        }
-                    }
-                });
-
-                // Footer
-                page.Footer().AlignCenter().Text(text =>
-                {
-                    text.Span("Generado automáticamente por WeldeRia")
-                        .FontSize(9).FontColor(Colors.Grey.Medium);
-                    // The page count covers the whole document, including the returns pages added
-                    // after the sales page.
-                    text.Span(" - Página ");
-                    text.CurrentPageNumber();
-                    text.Span(" de ");
-                    text.TotalPages();
-                });
-            });
-
-            // Agregar páginas de retornos después de las ventas
-            if (returns != null && returns.Count > 0)
-            {
-                AddReturnsPages(container, returns, generationDate, filterDescription, currencySymbol);
-            }
-        });
-
-        // Rendering and writing happen synchronously on the calling thread; the await below
-        // returns an already completed task, so large reports block the caller until the file is
-        // written.
-        document.GeneratePdf(fullPath);
-        return await Task.FromResult(fullPath);
     }
 }

@@ -14,7 +14,7 @@ namespace WeldeRia.WPF.Services;
 /// </summary>
 public partial class PdfExportService
 {
-    private const string TicketFooterNote = "Documento sin valor tributario";
+    internal const string TicketFooterNote = "Documento sin valor tributario";
 
     private static DateTimeDisplay Dates => DateTimeDisplayService.Current;
 
@@ -22,6 +22,8 @@ public partial class PdfExportService
     {
         // QuestPDF requires explicit license acceptance; this app uses the community license.
         QuestPDF.Settings.License = LicenseType.Community;
+        // Arial and Consolas are system fonts, which QuestPDF ignores unless told.
+        QuestPDF.Settings.UseSystemFonts = true;
     }
 
     /// <summary>
@@ -83,19 +85,19 @@ public partial class PdfExportService
 
                     table.Header(header =>
                     {
-                        header.Cell().Element(HeaderCellStyle).Text("Código").SemiBold().FontColor(Colors.White);
-                        header.Cell().Element(HeaderCellStyle).Text("Nombre del producto").SemiBold().FontColor(Colors.White);
+                        header.Cell().Element(HeaderStyle).Text("Código").SemiBold().FontColor(Colors.White);
+                        header.Cell().Element(HeaderStyle).Text("Nombre del producto").SemiBold().FontColor(Colors.White);
                         header.Cell().Element(MoneyHeaderCellStyle).Text("Precio unitario").SemiBold().FontColor(Colors.White);
                         header.Cell().Element(MoneyHeaderCellStyle).Text("Precio por mayor").SemiBold().FontColor(Colors.White);
-                        header.Cell().Element(HeaderCellStyle).Text("Por mayor desde").SemiBold().FontColor(Colors.White);
+                        header.Cell().Element(HeaderStyle).Text("Por mayor desde").SemiBold().FontColor(Colors.White);
                         if (withCost)
                         {
                             header.Cell().Element(MoneyHeaderCellStyle).Text("Precio de costo").SemiBold().FontColor(Colors.White);
                         }
-                        header.Cell().Element(HeaderCellStyle).Text("Stock").SemiBold().FontColor(Colors.White);
-                        header.Cell().Element(HeaderCellStyle).Text("Se vende por").SemiBold().FontColor(Colors.White);
-                        header.Cell().Element(HeaderCellStyle).Text("Categoría").SemiBold().FontColor(Colors.White);
-                        header.Cell().Element(HeaderCellStyle).Text("Estado").SemiBold().FontColor(Colors.White);
+                        header.Cell().Element(HeaderStyle).Text("Stock").SemiBold().FontColor(Colors.White);
+                        header.Cell().Element(HeaderStyle).Text("Se vende por").SemiBold().FontColor(Colors.White);
+                        header.Cell().Element(HeaderStyle).Text("Categoría").SemiBold().FontColor(Colors.White);
+                        header.Cell().Element(HeaderStyle).Text("Estado").SemiBold().FontColor(Colors.White);
                     });
 
                     // An empty product sequence still produces a valid document with only the

@@ -23,7 +23,7 @@ public class ProductExportData
     /// <summary>
     /// Any value other than ByWeight, including one added later, shows as "Unidad".
     /// </summary>
-    public string SoldByLabel => SoldBy == Domain.Models.SoldBy.ByWeight ? "A granel" : "Unidad";
+    public string SoldByLabel => SoldBy == Domain.Models.SoldBy.Bulk ? "A granel" : "Unidad";
     public string? CategoryName { get; set; }
     public bool Status { get; set; }
 }

@@ -18,7 +18,7 @@ public sealed record ReportChartData(
 {
     /// <summary>No data to show.</summary>
     public static ReportChartData Empty { get; } = new(
-        ReportMetric.Sales, ReportChartKind.Bars, [], [], null);
+        ReportMetric.NetSales, ReportChartKind.Bars, [], [], null);
 }
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WeldeRia.Domain.Currencies;
 using WeldeRia.Domain.Sales;
 using WeldeRia.EntityFramework.Queries.Returns;
 

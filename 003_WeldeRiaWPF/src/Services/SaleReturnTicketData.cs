@@ -1,4 +1,3 @@
-using System.Globalization;
 using WeldeRia.Domain.Sales;
 
 namespace WeldeRia.WPF.Services;

@@ -120,7 +120,7 @@ public class SaleTicketLineData
             // Without a discount the list price is already what each unit costs.
             if (!HasDiscount) return Price;
             if (DiscountPercentage is { } percent)
-                return Discounts.DiscountedUnitPrice(Price, new LineDiscount(LineDiscountKind.Item, percent, null));
+                return Discounts.DiscountedUnitPrice(Price, new LineDiscount(LineDiscountKind.Percentage, percent, null));
             // A flat discount has no rate for the unit price, but Amount still is per line.
             return Quantity > 0m ? SalePricing.RoundMoney(Amount / Quantity) : Price;
         }

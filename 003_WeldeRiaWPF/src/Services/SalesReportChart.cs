@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using LiveChartsCore;
-using LiveChartsCore.Kernel;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.SKCharts;
@@ -85,7 +84,7 @@ namespace WeldeRia.WPF.Services
                 new LiveChartsCore.SkiaSharpView.Axis
                 {
                     Labeler = value => SalesReportText.ScaleValue(metric, value),
-                    MinStep = metric == ReportMetric.Count ? 1 : 0,
+                    MinStep = metric == ReportMetric.SalesCount ? 1 : 0,
                     MinLimit = allowsNegative ? null : 0,
                     LabelsPaint = new SolidColorPaint(colors.Labels),
                     TextSize = textSize,

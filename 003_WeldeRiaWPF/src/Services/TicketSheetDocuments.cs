@@ -35,7 +35,12 @@ public static class TicketSheetDocuments
     /// <summary>
     /// Runs before any document is created, so QuestPDF has a license set before the first compose.
     /// </summary>
-    static TicketSheetDocuments() => Settings.License = LicenseType.Community;
+    static TicketSheetDocuments()
+    {
+        QuestPDF.Settings.License = LicenseType.Community;
+        // The sheets ask for Arial, a system font, which QuestPDF ignores unless told.
+        QuestPDF.Settings.UseSystemFonts = true;
+    }
 
     /// <summary>
     /// Read on every use, so a change to the current display settings shows on the next ticket
@@ -420,7 +425,7 @@ public static class TicketSheetDocuments
 
     private sealed class PageFooter(string document) : IDynamicComponent
     {
-        public DynamicComponentComposeResult Compose(DynamicContext context)
+        public DynamicComponentComposeResult Compose(QuestPDF.Elements.DynamicContext context)
         {
             var content = context.CreateElement(element =>
             {

@@ -2,7 +2,6 @@ using System.Printing;
 using System.Threading;
 using System.Windows.Documents;
 using System.Windows.Xps;
-using System.Windows.Xps.Packaging;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 using Serilog;
@@ -81,52 +80,85 @@ internal static class SheetPrinter
         string jobName,
         string? logoPath)
     {
-        // A fresh GUID per job keeps concurrent or leftover temp files from colliding.
-        var file = Path.Combine(Path.GetTempPath(), $"WeldeRia-{Guid.NewGuid():N}.xps");
-        try
+        // QuestPDF 2026.8 dropped XPS output, so the pages are rendered as images once and laid
+        // on fixed pages of the sheet's size for every copy.
+        var images = document.GenerateImages(new ImageGenerationSettings
         {
-            document.GenerateXps(file);
+            ImageFormat = ImageFormat.Png,
+            RasterDpi = RasterDpi,
+        }).ToList();
 
-            // Applied to the file before it is reopened, so every copy reads the adjusted glyphs.
-            XpsGlyphAdvances.Apply(file);
+        using var server = new LocalPrintServer();
+        using var queue = Find(server, printerName)
+            ?? throw new InvalidOperationException($"No se encontró la impresora \"{printerName}\".");
 
-            using var server = new LocalPrintServer();
-            using var queue = Find(server, printerName)
-                ?? throw new InvalidOperationException($"No se encontró la impresora \"{printerName}\".");
+        // Settled once and reused for every copy; null means the driver's own preferences are
+        // used.
+        var ticket = TicketFor(queue, sheet);
+        // Each copy is its own print job, since the ticket asks for one copy; zero copies
+        // sends nothing.
+        for (var i = 0; i < copies; i++)
+        {
+            // Rebuilt per copy because the logo is added to the built pages, and a second
+            // pass on the same tree would draw it again.
+            var pages = FixedPages(images);
+            TryAddLogo(pages, logoPath);
 
-            // Settled once and reused for every copy; null means the driver's own preferences are
-            // used.
-            var ticket = TicketFor(queue, sheet);
-            // Each copy is its own print job, since the ticket asks for one copy; zero copies
-            // sends nothing.
-            for (var i = 0; i < copies; i++)
+            queue.CurrentJobSettings.Description = jobName;
+
+            // CreateXpsDocumentWriter is a static method defined on PrintQueue itself.
+            var writer = PrintQueue.CreateXpsDocumentWriter(queue);
+            if (ticket is null)
             {
-                // Reopened per copy because the logo is added to the loaded pages, and a second
-                // pass on the same tree would draw it again.
-                using var xps = new XpsDocument(file, FileAccess.Read);
-                var pages = xps.GetFixedDocumentSequence();
-                TryAddLogo(pages, logoPath);
-
-                queue.CurrentJobSettings.Description = jobName;
-
-                // CreateXpsDocumentWriter is a static method defined on PrintQueue itself.
-                var writer = PrintQueue.CreateXpsDocumentWriter(queue);
-                if (ticket is null)
-                {
-                    writer.Write(pages);
-                }
-                else
-                {
-                    writer.Write(pages, ticket);
-                }
+                writer.Write(pages);
+            }
+            else
+            {
+                writer.Write(pages, ticket);
             }
         }
-        finally
+    }
+
+    /// <summary>The resolution the sheet's pages are rendered at before they are printed.</summary>
+    private const int RasterDpi = 300;
+
+    /// <summary>
+    /// One fixed page per rendered page image, the image filling the page at the size the
+    /// document laid it out (1/96 inch units).
+    /// </summary>
+    private static FixedDocumentSequence FixedPages(IReadOnlyList<byte[]> images)
+    {
+        var document = new FixedDocument();
+        foreach (var png in images)
         {
-            // Only IO and access errors are swallowed, so a failed delete never hides the print
-            // error raised above.
-            try { File.Delete(file); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* TEMP reaps it */ }
+            var source = new System.Windows.Media.Imaging.BitmapImage();
+            source.BeginInit();
+            source.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            source.StreamSource = new MemoryStream(png);
+            source.EndInit();
+            source.Freeze();
+
+            var width = source.PixelWidth * 96.0 / RasterDpi;
+            var height = source.PixelHeight * 96.0 / RasterDpi;
+            var page = new FixedPage { Width = width, Height = height };
+            page.Children.Add(new System.Windows.Controls.Image
+            {
+                Source = source,
+                Stretch = System.Windows.Media.Stretch.Fill,
+                Width = width,
+                Height = height,
+            });
+
+            var content = new PageContent();
+            ((System.Windows.Markup.IAddChild)content).AddChild(page);
+            document.Pages.Add(content);
         }
+
+        var sequence = new FixedDocumentSequence();
+        var reference = new DocumentReference();
+        reference.SetDocument(document);
+        sequence.References.Add(reference);
+        return sequence;
     }
 
     /// <summary>Matches the printer by its name or by its full name; every other queue is disposed.</summary>

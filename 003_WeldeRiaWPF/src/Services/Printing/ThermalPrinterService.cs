@@ -1,6 +1,5 @@
 using System.Printing;
 using WeldeRia.Domain.Sales;
-using WeldeRia.WPF.Services.Printing;
 
 namespace WeldeRia.WPF.Services.Printing;
 
