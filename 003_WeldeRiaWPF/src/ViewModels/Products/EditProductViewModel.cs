@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,7 +16,6 @@ using WeldeRia.EntityFramework;
 using WeldeRia.EntityFramework.Queries.Products;
 using WeldeRia.WPF.Services;
 using WeldeRia.WPF.Stores;
-using WeldeRia.WPF.Views.Products;
 
 namespace WeldeRia.WPF.ViewModels.Products;
 
@@ -625,7 +623,7 @@ public partial class EditProductViewModel : ObservableValidator
         }
     }
 
-    private static bool IsSupportedImageExtension(string filePath)
+    internal static bool IsSupportedImageExtension(string filePath)
     {
         var extension = System.IO.Path.GetExtension(filePath);
 
@@ -634,7 +632,7 @@ public partial class EditProductViewModel : ObservableValidator
                extension.Equals(".jpeg", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool IsFileSizeValid(string filePath)
+    internal static bool IsFileSizeValid(string filePath)
     {
         var fileInfo = new System.IO.FileInfo(filePath);
         // 20 × 1024 × 1024 = 20,971,520 bytes; a file of exactly that size is accepted.
@@ -643,7 +641,7 @@ public partial class EditProductViewModel : ObservableValidator
         return fileInfo.Length <= twentyMegaBytes;
     }
 
-    private static System.Windows.Media.Imaging.BitmapImage LoadPreviewImage(string filePath)
+    internal static System.Windows.Media.Imaging.BitmapImage LoadPreviewImage(string filePath)
     {
         using var stream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
         var image = new System.Windows.Media.Imaging.BitmapImage();
