@@ -9,9 +9,6 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using SkiaSharp;
-using WeldeRia.Domain.Entities;
-using WeldeRia.Domain.Enums;
-using WeldeRia.Domain.Results;
 
 namespace WeldeRia.WPF.Services;
 
