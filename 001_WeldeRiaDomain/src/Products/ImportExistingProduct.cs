@@ -22,10 +22,9 @@ public sealed record ImportExistingProduct(
     public decimal CostPrice { get; init; }
 
     /// <summary>
-    /// A non-nullable string with no initializer, so it stays null when an object initializer
-    /// leaves it out.
+    /// No initializer, so it stays null when an object initializer leaves it out.
     /// </summary>
-    public string CategoryName { get; init; }
+    public string? CategoryName { get; init; }
 
     /// <summary>
     /// Both flags default to true, so an item built without them counts as active and

@@ -406,7 +406,7 @@ public static class SaleReturns
     /// </summary>
     public static decimal ForeignRefund(
         decimal moneyAmount, decimal debtAmount, ForeignRefundOption option, IReadOnlyList<SalePaymentPart> payments,
-        bool completesSale, IReadOnlyList<(string CurrencyCode, decimal ForeignAmount, decimal DebtAmount)> earlier)
+        bool completesSale, IReadOnlyList<(string? CurrencyCode, decimal ForeignAmount, decimal DebtAmount)> earlier)
     {
         // Any debt part, or any part in another currency, rules out handing back the exact foreign
         // amount taken; an empty payment list does too.

@@ -40,10 +40,10 @@ public sealed class CustomerKardexRow
     /// It renders in the culture active when it is read. Use <see cref="DetailFor"/> when the
     /// caller already knows which culture to speak.
     /// </summary>
-    public string Detail => DetailFor(CultureInfo.CurrentCulture);
+    public string? Detail => DetailFor(CultureInfo.CurrentCulture);
 
     /// <inheritdoc cref="Detail"/> Worded for the given culture rather than the ambient one.
-    public string DetailFor(IFormatProvider provider)
+    public string? DetailFor(IFormatProvider provider)
     {
         // Foreign-currency wording needs all three of code, rate and foreign amount; if any is
         // missing the row falls back to the payment method, then to the sale number, and may end

@@ -18,7 +18,7 @@ public sealed record ReturnableSale(
     IReadOnlyList<SalePaymentPart> Payments,
     IReadOnlyList<ReturnableLine> Lines,
     decimal? SaleDiscountPercentage = null,
-    IReadOnlyList<(string Mode, decimal Amount, decimal Qty)>? EarlierReturns = null,
+    IReadOnlyList<(string? Mode, decimal Amount, decimal Qty)>? EarlierReturns = null,
     decimal EarlierGiven = 0m)
 {
     /// <summary>What the sale charged for its lines.</summary>

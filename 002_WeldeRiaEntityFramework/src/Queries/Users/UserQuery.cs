@@ -72,7 +72,7 @@ public class UserQuery
         transaction.Commit();
     });
 
-    public Task<User?> FindByPinAsync(string pin) => Task.Run(() =>
+    public Task<User?> FindByPinAsync(string pin) => Task.Run<User?>(() =>
     {
         // A malformed PIN returns no user without reading the database.
         if (!PinRules.IsWellFormed(pin))

@@ -8,9 +8,9 @@ namespace WeldeRia.EntityFramework.Queries.Users;
 /// credentials. One object so the Users panel reads it all at once.
 /// </summary>
 public sealed record UsersSnapshot(
-    User Owner,
+    User? Owner,
     IReadOnlyList<User> Cashiers,
-    UserAccess Access)
+    UserAccess? Access)
 {
     /// <summary>
     /// Counts only cashiers still able to sign in; deactivated ones stay in the list but are not
