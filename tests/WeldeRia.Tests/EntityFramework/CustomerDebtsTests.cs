@@ -33,6 +33,7 @@ public class CustomerDebtsTests
                     .Select(m => (m.MovementType, m.BalanceBefore, m.BalanceAfter, m.CashSessionId)));
         }
         var totals = await new CashSessionQuery(db).GetSessionTotalsAsync(shift);
+        // In dollars the payment counts the 14.29 the debt took, not the change.
         Assert.Equal(("USD", 14.29m), (Assert.Single(totals.CustomerPaymentsByMethod).CurrencyCode, totals.CustomerPaymentsByMethod[0].ForeignTotal));
         // The change leaves the main drawer: 50 - 40; the dollars land in their own.
         Assert.Equal((40m, 10m, 20m), (totals.ForeignPaymentChange, totals.CurrencyInputs[0].ExpectedAmount, totals.CurrencyInputs[1].ExpectedAmount));
