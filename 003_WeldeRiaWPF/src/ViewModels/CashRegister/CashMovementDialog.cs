@@ -43,7 +43,7 @@ public partial class CashMovementDialogViewModel : ObservableValidator
             // options stay, so assigning an empty dictionary leaves the list unchanged.
             CurrencyOptions = [.. CurrencyOptions, .. value.Keys
                 .Where(code => CurrencyOptions.All(c => c.CurrencyCode != code))
-                .Select(code => new CurrencyAmountItem(code, _mainSymbol))];
+                .Select(code => new CurrencyAmountItem(code, _mainSymbol, opening: false))];
             OnPropertyChanged(nameof(CurrencyOptions));
             OnPropertyChanged(nameof(ShowsCurrencies));
             OnPropertyChanged(nameof(SelectedAvailableCash));
@@ -65,7 +65,7 @@ public partial class CashMovementDialogViewModel : ObservableValidator
 
     public IReadOnlyList<CurrencyAmountItem> CurrencyOptions { get; private set; }
     public bool ShowsCurrencies => CurrencyOptions.Count > 1;
-    public bool IsWithdrawal => MovementType is CashMovementType.WithdrawalOut;
+    public bool IsWithdrawal => MovementType == CashMovementType.CashOut;
     public string Title => IsWithdrawal ? "Retiro de efectivo" : "Ingreso de efectivo";
     public string AmountHint => IsWithdrawal ? "Monto a retirar" : "Monto a ingresar";
 
@@ -92,8 +92,8 @@ public partial class CashMovementDialogViewModel : ObservableValidator
         // The main currency is always first, followed by the configured foreign currencies.
         CurrencyOptions =
         [
-            new CurrencyAmountItem(null, _mainSymbol),
-            .. settingsStore.ForeignCurrencies.Select(c => new CurrencyAmountItem(c.Item1.Code, _mainSymbol))
+            new CurrencyAmountItem(null, _mainSymbol, opening: false),
+            .. settingsStore.ForeignCurrencies.Select(c => new CurrencyAmountItem(c.Item1.Code, _mainSymbol, opening: false))
         ];
         // The first option has a null code, which stands for the main currency throughout this
         // dialog.

@@ -20,7 +20,6 @@ using WeldeRia.WPF.Converters;
 using WeldeRia.WPF.Services.Printing;
 using WeldeRia.WPF.Stores;
 using WeldeRia.WPF.Views.CashRegister;
-using WeldeRia.Domain.Sales;
 
 namespace WeldeRia.WPF.ViewModels.CashRegister;
 
@@ -55,12 +54,12 @@ public partial class CashRegisterViewModel : ObservableObject, IDisposable
     public IReadOnlyList<CashCurrencyReport> ForeignCashCards =>
         ForeignCashLines
             .Select(c => new CashCurrencyReport(c.CurrencyCode, c.CurrencyCode, c.Input, c.ExpectedAmount,
-                PrimaryExpected: null, PrimaryIntegerAmount: null, WholeCountPending: null, Currency))
+                CountedAmount: null, DifferenceAmount: null, ClosingExchangeRate: null, Currency))
             .ToList();
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowsCashSummary))] private bool canViewExpectedCash;
 
     /// <summary>
-    /// The summary is hidden from staff without SeeAmounts only when foreign currency is configured
+    /// The summary is hidden from staff without ViewExpectedCash only when foreign currency is configured
     /// or present in the operations; with no foreign currency at all it is always shown.
     /// </summary>
     public bool ShowsCashSummary => CanViewExpectedCash || (_settings.ForeignCurrencies.Count is 0 && !ShowsOperationCurrencies);
@@ -81,7 +80,7 @@ public partial class CashRegisterViewModel : ObservableObject, IDisposable
     /// <summary>El resumen aparece o se ajusta apenas el cajero entra o sale, aunque la caja siga abierta.</summary>
     private void OnSessionChanged()
     {
-        CanViewExpectedCash = _session.Allows(UserPermissions.SeeAmounts);
+        CanViewExpectedCash = _session.Allows(UserPermissions.ViewExpectedCash);
     }
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasCashRefunds))] private decimal cashRefunds;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasCashRounding)), NotifyPropertyChangedFor(nameof(CashRoundingText))] private decimal cashRounding;
@@ -91,7 +90,7 @@ public partial class CashRegisterViewModel : ObservableObject, IDisposable
     public bool HasCashRounding => CashRounding != 0m;
 
     public CultureText CashRoundingText =>
-        new(culture => CashRounding.Signed(culture, Currency));
+        new(culture => Domain.Sales.CashRounding.Signed(CashRounding, culture, Currency));
 
     public bool ShowContent => !IsLoading && HasOpenSession;
 
@@ -142,7 +141,7 @@ public partial class CashRegisterViewModel : ObservableObject, IDisposable
         _authorization = authorization;
         _session = session;
         _drawer = drawer;
-        CanViewExpectedCash = session.Allows(UserPermissions.SeeAmounts);
+        CanViewExpectedCash = session.Allows(UserPermissions.ViewExpectedCash);
         _session.Changed += OnSessionChanged;
         _contextFactory = contextFactory;
         _query = query;
@@ -235,8 +234,8 @@ public partial class CashRegisterViewModel : ObservableObject, IDisposable
     {
         Operations.Clear();
 
-        foreach (ShiftOperation operation in _allOperations.ForDisplay(ShowOnlyCash))
-            Operations.Add(ShiftOperationPresentation.ToItem(operation, sale: null, Currency));
+        foreach (ShiftOperation operation in ShiftOperations.ForDisplay(_allOperations, ShowOnlyCash))
+            Operations.Add(ShiftOperationPresentation.ToItem(operation, null, Currency));
 
         OnPropertyChanged(nameof(EmptyOperationsMessage));
         OnPropertyChanged(nameof(HasNoOperations));
@@ -431,7 +430,7 @@ public partial class CashRegisterViewModel : ObservableObject, IDisposable
         CloseCashSessionDialogViewModel viewModel = App.AppHost!.Services.GetRequiredService<CloseCashSessionDialogViewModel>();
         // Permission is read again here because the acting user may have changed since the screen
         // loaded.
-        viewModel.CanViewExpectedCash = _session.Allows(UserPermissions.SeeAmounts);
+        viewModel.CanViewExpectedCash = _session.Allows(UserPermissions.ViewExpectedCash);
         viewModel.OpeningAmount = input.OpeningAmount;
         viewModel.CashSales = input.CashSales;
         viewModel.CustomerPayments = input.CustomerPayments;

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
 using WeldeRia.Domain.Cash;
 using WeldeRia.Domain.Currencies;
-using WeldeRia.Domain.Models;
 using WeldeRia.Domain.Sales;
 using WeldeRia.Domain.Users;
 using WeldeRia.EntityFramework.Common;

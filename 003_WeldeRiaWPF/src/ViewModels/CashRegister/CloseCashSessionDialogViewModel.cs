@@ -6,8 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
 using WeldeRia.Domain.Cash;
-using WeldeRia.Domain.Currencies;
-using WeldeRia.WPF.Commands;
 using WeldeRia.WPF.Stores;
 
 namespace WeldeRia.WPF.ViewModels.CashRegister;
@@ -39,7 +37,7 @@ public partial class CloseCashSessionDialogViewModel : ObservableValidator
                 CanViewExpectedCash,
                 line.CurrencyCode is { } code ? settings.ForeignCurrencyFor(code)?.Rate : null,
                 Currency,
-                onAmountChanged: () => CloseSessionCommand.NotifyCanExecuteChanged()))
+                changed: () => CloseSessionCommand.NotifyCanExecuteChanged()))
             .ToList();
         // CurrencyCounts and HasForeignCounts are plain properties, so the view is told explicitly
         // that both changed.

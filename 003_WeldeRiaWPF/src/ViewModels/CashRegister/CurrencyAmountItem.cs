@@ -169,7 +169,7 @@ public partial class CurrencyAmountItem : ObservableValidator
             _ => "Cuenta el efectivo para ver la diferencia"
         };
         // With no count there is no difference to quote, only the prompt.
-        if (Verdict == CashCountVerdict.None)
+        if (Verdict == CashCountVerdict.NotCounted)
         {
             return confirmation;
         }

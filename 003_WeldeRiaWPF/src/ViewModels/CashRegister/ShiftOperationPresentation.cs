@@ -15,8 +15,8 @@ public static class ShiftOperationPresentation
     public static string EmptyMessage(int operationCount, int displayedCount)
         => ShiftOperations.Judge(operationCount, displayedCount) switch
         {
-            ShiftOperationsEmptiness.NoOperations => "Este turno no registra operaciones",
-            ShiftOperationsEmptiness.NoMovementsShown => "Ninguna operación de este turno movió efectivo",
+            ShiftOperationsEmptiness.NothingHappened => "Este turno no registra operaciones",
+            ShiftOperationsEmptiness.NothingInCash => "Ninguna operación de este turno movió efectivo",
             _ => null,
         };
 
@@ -28,39 +28,37 @@ public static class ShiftOperationPresentation
                                             UserDirectory? users = null,
                                             string? mainSymbol = null)
     {
-        ShiftOperationItem item = new()
+        string? authorizer = users?.NameOf(operation.AuthorizedById);
+
+        return new ShiftOperationItem
         {
             UserName = users?.Describe(operation.UserId) ?? string.Empty,
+            // Without a directory, or when the name lookup gives null, the authorization text stays
+            // empty.
+            AuthorizedText = authorizer is null ? string.Empty : $"autorizó {authorizer}",
+
+            // Marking the value as UTC makes ToLocalTime always convert it, even if it arrives tagged
+            // as local; a local-tagged value would otherwise come back unchanged.
+            OccurredAtLocal = DateTime.SpecifyKind(operation.OccurredAtUtc, DateTimeKind.Utc).ToLocalTime(),
+            KindLabel = KindLabel(operation.Kind),
+            MethodLabel = MethodLabel(operation),
+
+            // El signo sigue a la dirección, no al importe.
+            SignedAmount = operation.Kind == ShiftOperationKind.DrawerOpened
+                ? null
+                : ShiftOperations.IsOutgoing(operation.Kind) ? -operation.Amount : operation.Amount,
+
+            MovesCash = ShiftOperations.MovesCash(operation),
+
+            // Without an explicit symbol, the row falls back to the shared main symbol; the notes
+            // below use the same fallback.
+            MainSymbol = mainSymbol ?? MoneyDisplayService.MainSymbol,
+            CurrencyCode = operation.CurrencyCode,
+            ExchangeRate = operation.ExchangeRate,
+            Detail = operation.Detail,
+
+            DetailNotesText = DescribeNotes(operation, mainSymbol ?? MoneyDisplayService.MainSymbol),
         };
-
-        string? authorizer = users?.NameOf(operation.AuthorizedById);
-        // Without a directory, or when the name lookup gives null, the authorization text stays
-        // empty.
-        item.AuthorizedText = authorizer is null ? string.Empty : $"autorizó {authorizer}";
-
-        // Marking the value as UTC makes ToLocalTime always convert it, even if it arrives tagged
-        // as local; a local-tagged value would otherwise come back unchanged.
-        item.OccurredAtLocal = DateTime.SpecifyKind(operation.OccurredAtUtc, DateTimeKind.Utc).ToLocalTime();
-        item.KindLabel = KindLabel(operation.Kind);
-        item.MethodLabel = MethodLabel(operation);
-
-        // El signo sigue a la dirección, no al importe.
-        item.SignedAmount = operation.Kind == ShiftOperationKind.CashDrawerOpened
-            ? null
-            : ShiftOperations.IsOutgoing(operation.Kind) ? -operation.Amount : operation.Amount;
-
-        item.MovesCash = ShiftOperations.MovesCash(operation);
-
-        // Without an explicit symbol, the row falls back to the shared main symbol; the notes
-        // below use the same fallback.
-        item.MainSymbol = mainSymbol ?? MoneyDisplayService.MainSymbol;
-        item.CurrencyCode = operation.CurrencyCode;
-        item.ExchangeRate = operation.ExchangeRate;
-        item.Detail = operation.Detail;
-
-        item.DetailNotesText = DescribeNotes(operation, mainSymbol ?? MoneyDisplayService.MainSymbol);
-
-        return item;
     }
 
     /// <summary>
@@ -92,19 +90,19 @@ public static class ShiftOperationPresentation
     private static string KindLabel(ShiftOperationKind kind) => kind switch
     {
         ShiftOperationKind.Sale => "Venta",
-        ShiftOperationKind.Settlement => "Abono",
-        ShiftOperationKind.Deposit => "Ingreso",
-        ShiftOperationKind.Withdrawal => "Retiro",
-        ShiftOperationKind.PaidIn => "Devolución",
-        ShiftOperationKind.CashDrawerOpened => "Cajón",
-        ShiftOperationKind.Reconciliation => "Vuelto",
+        ShiftOperationKind.CustomerPayment => "Abono",
+        ShiftOperationKind.CashIn => "Ingreso",
+        ShiftOperationKind.CashOut => "Retiro",
+        ShiftOperationKind.Refund => "Devolución",
+        ShiftOperationKind.DrawerOpened => "Cajón",
+        ShiftOperationKind.ChangeForForeignPayment => "Vuelto",
         _ => "Retiro",
     };
 
     private static string MethodLabel(ShiftOperation operation)
     {
         // Deposits and withdrawals always show as cash, whatever payment method is stored on them.
-        if (operation.Kind is ShiftOperationKind.Deposit or ShiftOperationKind.Withdrawal)
+        if (operation.Kind is ShiftOperationKind.CashIn or ShiftOperationKind.CashOut)
         {
             return "Efectivo";
         }

@@ -68,7 +68,7 @@ public partial class ApplyPaymentDialogViewModel : ObservableValidator
     public ApplyPaymentDialogViewModel(SettingsStore settings)
         : this(
             settings.CurrencySymbol,
-            settings.ForeignCurrencies.Select(c => new ForeignCurrency(c.Currency.Code, c.Other.Rate)).ToList(),
+            settings.ForeignCurrencies.Select(c => new ForeignCurrency(c.Currency.Code, c.Rate.Rate)).ToList(),
             settings.CashRounding)
     {
     }
@@ -98,11 +98,11 @@ public partial class ApplyPaymentDialogViewModel : ObservableValidator
     public bool IsChangeSplit => ShowsChange && (SelectedChangeCurrency?.Split ?? false);
 
     public Converters.CultureText ChangeProblemText => new(provider =>
-        _foreignPayment is { Problem: DebtPaymentProblem.ChangeTooLarge } p && p.ChangeMaxCode is { } code
+        _foreignPayment is { Problem: DebtPaymentProblem.ChangeOverLimit } p && p.ChangeMaxCode is { } code
             ? ChangeSplit.TooMuch(code, p.ChangeMax, provider)
             : "");
 
-    public bool HasChangeProblem => _foreignPayment?.Problem == DebtPaymentProblem.ChangeTooLarge;
+    public bool HasChangeProblem => _foreignPayment?.Problem == DebtPaymentProblem.ChangeOverLimit;
 
     public string SelectedPaymentMethod =>
         IsCardPayment ? "Tarjeta" : IsTransferPayment ? "Transferencia" : "Efectivo";
@@ -369,8 +369,8 @@ public partial class ApplyPaymentDialogViewModel : ObservableValidator
 
         return problem switch
         {
-            DebtPaymentProblem.AboveTheBalance => new ValidationResult("No puedes abonar una cantidad mayor a la deuda total"),
-            DebtPaymentProblem.ZeroAmount => amount > 0
+            DebtPaymentProblem.OverDebt => new ValidationResult("No puedes abonar una cantidad mayor a la deuda total"),
+            DebtPaymentProblem.Zero => amount > 0
                 ? new ValidationResult("El monto a pagar no puede ser 0")
                 : ValidationResult.Success,
             _ => ValidationResult.Success
@@ -387,27 +387,27 @@ public partial class ApplyPaymentDialogViewModel : ObservableValidator
         // computed.
         var result = _foreignPayment is { } f
             ? new ApplyPaymentResult(
-                amount: f.Amount,
-                paymentMethod: f.Method,
-                currencyCode: f.Currency.Code,
-                exchangeRate: f.Currency.Rate,
-                foreignAmount: f.ForeignAmount,
-                foreignChange: f.ForeignChange,
-                mainChange: f.MainChange,
-                changeCurrencyCode: f.ChangeCurrencyCode,
-                changeExchangeRate: f.ChangeExchangeRate,
-                cashRounding: f.CashRounding)
+                Amount: f.Amount,
+                PaymentMethod: f.Method,
+                CurrencyCode: f.Currency.Code,
+                ExchangeRate: f.Currency.Rate,
+                ForeignAmount: f.ForeignAmount,
+                ForeignChange: f.ForeignChange,
+                MainChange: f.MainChange,
+                ChangeCurrencyCode: f.ChangeCurrencyCode,
+                ChangeExchangeRate: f.ChangeExchangeRate,
+                CashRounding: f.CashRounding)
             : new ApplyPaymentResult(
-                amount: _mainPayment?.Amount ?? PaymentAmount,
-                paymentMethod: SelectedPaymentMethod,
-                currencyCode: null,
-                exchangeRate: null,
-                foreignAmount: null,
-                foreignChange: null,
-                mainChange: null,
-                changeCurrencyCode: null,
-                changeExchangeRate: null,
-                cashRounding: _mainPayment?.CashRounding ?? 0m);
+                Amount: _mainPayment?.Amount ?? PaymentAmount,
+                PaymentMethod: SelectedPaymentMethod,
+                CurrencyCode: null,
+                ExchangeRate: null,
+                ForeignAmount: null,
+                ForeignChange: null,
+                MainChange: null,
+                ChangeCurrencyCode: null,
+                ChangeExchangeRate: null,
+                CashRounding: _mainPayment?.CashRounding ?? 0m);
 
         DialogHost.Close("RootDialog", result);
     }

@@ -375,10 +375,10 @@ public partial class CustomerKardexDialogViewModel : ObservableObject
 
     private static string MovementTypeLabel(CustomerBalanceMovementType type) => type switch
     {
-        CustomerBalanceMovementType.CRÉDITO => "CRÉDITO",
-        CustomerBalanceMovementType.PAGO => "PAGO",
-        CustomerBalanceMovementType.INICIAL => "INICIAL",
-        CustomerBalanceMovementType.DEVOLUCIÓN_CRÉDITO => "DEVOLUCIÓN",
+        CustomerBalanceMovementType.CreditSale => "CRÉDITO",
+        CustomerBalanceMovementType.Payment => "PAGO",
+        CustomerBalanceMovementType.InitialBalance => "INICIAL",
+        CustomerBalanceMovementType.Return => "DEVOLUCIÓN",
         _ => type.ToString()
     };
 }

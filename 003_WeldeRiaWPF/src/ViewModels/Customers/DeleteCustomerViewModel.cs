@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
-using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;
 using WeldeRia.Domain.Models;
 using WeldeRia.EntityFramework;

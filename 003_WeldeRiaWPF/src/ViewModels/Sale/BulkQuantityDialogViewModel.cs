@@ -5,7 +5,6 @@ using MaterialDesignThemes.Wpf;
 using WeldeRia.Domain.Models;
 using WeldeRia.Domain.Pricing;
 using WeldeRia.Domain.Sales;
-using WeldeRia.WPF.Converters;
 
 namespace WeldeRia.WPF.ViewModels.Sale;
 
@@ -47,8 +46,8 @@ public partial class BulkQuantityDialogViewModel : ObservableObject
             quantity = current.Quantity;
             // A typed amount is kept as typed; otherwise it is recomputed from the quantity so
             // wholesale pricing shows in the box.
-            amount = current.CustomAmount ?? AmountFor(current.Quantity);
-            _enteredByAmount = current.CustomAmount.HasValue;
+            amount = current.AmountAsked ?? AmountFor(current.Quantity);
+            _enteredByAmount = current.AmountAsked.HasValue;
             _isSynchronizing = false;
         }
     }
@@ -63,7 +62,7 @@ public partial class BulkQuantityDialogViewModel : ObservableObject
     /// sale line that works without one, so its stock is not shown beside
     /// the price.
     /// </summary>
-    public bool ShowsStock => StockRule != StockRule.NotTracked;
+    public bool ShowsStock => StockRule != StockRule.Untracked;
 
     public string CurrencySymbol { get; }
     public WholesaleTier? Wholesale { get; }
@@ -101,7 +100,7 @@ public partial class BulkQuantityDialogViewModel : ObservableObject
     {
         get
         {
-            if (StockRule != StockRule.CanOversell || HasProblem || Quantity is not { } chosen || chosen <= Stock)
+            if (StockRule != StockRule.MayGoNegative || HasProblem || Quantity is not { } chosen || chosen <= Stock)
             {
                 return string.Empty;
             }
@@ -128,7 +127,7 @@ public partial class BulkQuantityDialogViewModel : ObservableObject
             // quantity of exactly zero can be the "amount too low" case.
             if (Quantity != 0m)
             {
-                return CartQuantity.DescribeProblem(Quantity, Stock, SoldBy.Weight, null, StockRule);
+                return CartQuantity.DescribeProblem(Quantity, Stock, SoldBy.Bulk, null, StockRule);
             }
 
             // Zero reached by typing the quantity is not reported here; Accept stays withheld by
@@ -150,14 +149,14 @@ public partial class BulkQuantityDialogViewModel : ObservableObject
     /// boxes hold, so it cannot be pressed a second time.
     /// </summary>
     public bool CanAccept => !_acceptPressed
-        && CartQuantity.IsChargeable(Quantity, Stock, SoldBy.Weight, StockRule);
+        && CartQuantity.IsChargeable(Quantity, Stock, SoldBy.Bulk, StockRule);
 
     /// <summary>What Accept closes the dialog with.</summary>
     public BulkQuantityResult? Result
     {
         get
         {
-            if (!CartQuantity.IsChargeable(Quantity, Stock, SoldBy.Weight, StockRule))
+            if (!CartQuantity.IsChargeable(Quantity, Stock, SoldBy.Bulk, StockRule))
             {
                 return null;
             }

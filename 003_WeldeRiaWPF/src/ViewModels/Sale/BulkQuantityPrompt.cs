@@ -17,7 +17,7 @@ namespace WeldeRia.WPF.ViewModels.Sale;
 /// </summary>
 public static class BulkQuantityPrompt
 {
-    public static async Task<BulkQuantityResult?> AskAsync(string dialogIdentifier, string productName, decimal unitPrice, decimal stock, string currencySymbol, BulkQuantityResult? current = null, WholesaleTier? wholesale = null, StockRule stockRule = StockRule.ShouldStayStocked)
+    public static async Task<BulkQuantityResult?> AskAsync(string dialogIdentifier, string productName, decimal unitPrice, decimal stock, string currencySymbol, BulkQuantityResult? current = null, WholesaleTier? wholesale = null, StockRule stockRule = StockRule.Enforced)
     {
         // The view model is built per call, so each prompt starts from the given line and never
         // from an earlier dialog's state.

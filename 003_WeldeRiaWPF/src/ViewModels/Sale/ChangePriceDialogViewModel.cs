@@ -49,7 +49,7 @@ public partial class ChangePriceDialogViewModel : ObservableObject
         _quantity = quantity;
         _unchangedPrice = unchangedPrice;
         HasCurrent = hasCurrent;
-        PriceHint = soldBy == SoldBy.Weight ? "Precio" : "Precio por unidad";
+        PriceHint = soldBy == SoldBy.Bulk ? "Precio" : "Precio por unidad";
         // Writes the field, not the property, so the change handler does not run during
         // construction; the getters compute from it when first read.
         _price = currentPrice;

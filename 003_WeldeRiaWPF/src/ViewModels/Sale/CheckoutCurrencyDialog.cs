@@ -19,7 +19,7 @@ public partial class CheckoutChipItem : ObservableObject
     }
 
     public CheckoutCurrencyChip Chip { get; }
-    public ForeignCurrency? Currency => Chip.Currency;
+    public ForeignCurrency Currency => Chip.Currency;
     public string Code => Chip.Code;
     public CultureText Text { get; }
     public string AutomationId => "CurrencyChip_" + Code;

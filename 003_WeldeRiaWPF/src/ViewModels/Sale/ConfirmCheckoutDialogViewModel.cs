@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -18,12 +17,9 @@ using WeldeRia.WPF.Stores;
 using WeldeRia.EntityFramework;
 using WeldeRia.EntityFramework.Queries.Customers;
 using WeldeRia.Domain.Cash;
-using WeldeRia.Domain.Customers;
 using WeldeRia.Domain.Currencies;
 using WeldeRia.Domain.Models;
 using WeldeRia.Domain.Pricing;
-using WeldeRia.Domain.Stock;
-using WeldeRia.Domain.Validation;
 using WeldeRia.EntityFramework.Queries.Sale;
 
 namespace WeldeRia.WPF.ViewModels.Sale;
@@ -113,6 +109,12 @@ public partial class ConfirmCheckoutDialogViewModel : ObservableValidator
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsTransferForeign))]
     private CheckoutCurrencyOption selectedTransferCurrency = null!;
+
+    /// <summary>Whether the card is charged in a foreign currency (the main currency's option has none).</summary>
+    public bool IsCardForeign => SelectedCardCurrency?.Currency is not null;
+
+    /// <summary>Whether the transfer is charged in a foreign currency (the main currency's option has none).</summary>
+    public bool IsTransferForeign => SelectedTransferCurrency?.Currency is not null;
 
     [ObservableProperty]
     private CultureText cardCoveredText = CultureText.Empty;
@@ -488,7 +490,7 @@ var isMainPayment = IsMixedPayment || IsCashPayment;
         {
             Change = payment.Change;
             Missing = payment.Missing;
-            IsNonCashOverTotal = payment.Problem == CheckoutPaymentProblem.OverTicketTotal;
+            IsNonCashOverTotal = payment.Problem == CheckoutPaymentProblem.NonCashOverTotal;
             cardTicket = CheckoutCurrencies.CoveredBy(payment, "Tarjeta");
             transferTicket = CheckoutCurrencies.CoveredBy(payment, "Transferencia");
             foreach (var row in ForeignCashRows)
@@ -522,7 +524,7 @@ var isMainPayment = IsMixedPayment || IsCashPayment;
             _suggestingChangeOther = false;
         }
 
-        ChangeProblemText = payment.Problem == CheckoutPaymentProblem.ChangeMoreThanTheCurrencyHas
+        ChangeProblemText = payment.Problem == CheckoutPaymentProblem.ChangeOverLimit
             && payment.ChangeMaxCode is { } change
                 ? new CultureText(provider => ChangeSplit.TooMuch(change, payment.ChangeMax, provider))
                 : CultureText.Empty;
@@ -584,18 +586,18 @@ ChangeOtherWorthText = IsChangeSplit && SelectedChangeCurrency.Currency is { } c
     }
 
     private MixedPaymentInput MixedInput() => new(
-        ticketTotal: TotalSalePrice,
-        cashReceived: MixedCashReceived,
-        card: MixedCard,
-        transfer: MixedTransfer,
-        credit: IsCreditRadioVisible ? MixedCredit : 0,
-        cardReference: MixedCardReference,
-        transferReference: MixedTransferReference,
-        foreignCash: ForeignCashRows.Select(row => new ForeignCashInput(row.Currency, row.Received)).ToList(),
-        cardCurrency: SelectedCardCurrency?.Currency,
-        transferCurrency: SelectedTransferCurrency?.Currency,
-        changeRequest: ChangeRequest(),
-        rounding: _rounding);
+        Total: TotalSalePrice,
+        CashReceived: MixedCashReceived,
+        Card: MixedCard,
+        Transfer: MixedTransfer,
+        Credit: IsCreditRadioVisible ? MixedCredit : 0,
+        CardReference: MixedCardReference,
+        TransferReference: MixedTransferReference,
+        ForeignCash: ForeignCashRows.Select(row => new ForeignCashInput(row.Currency, row.Received)).ToList(),
+        CardCurrency: SelectedCardCurrency?.Currency,
+        TransferCurrency: SelectedTransferCurrency?.Currency,
+        Change: ChangeRequest(),
+        Rounding: _rounding);
 
     [RelayCommand(CanExecute = nameof(CanConfirmCheckout))]
     private async Task ConfirmCheckout()
@@ -823,7 +825,7 @@ ChangeOtherWorthText = IsChangeSplit && SelectedChangeCurrency.Currency is { } c
             committedPayment = payment;
             // Products sold by measure are noted so their ticket lines can be shown differently.
             bulkProductIds = products.Values
-                .Where(product => product.SoldBy == SoldBy.Measure)
+                .Where(product => product.SoldBy == SoldBy.Bulk)
                 .Select(product => product.Id)
                 .ToHashSet();
             FinishedMessage = $"{SaleNumbering.Describe(newSale.Number)} registrada";
@@ -1115,7 +1117,7 @@ ChangeOtherWorthText = IsChangeSplit && SelectedChangeCurrency.Currency is { } c
             context.ProductInventoryMovements.Add(new Domain.Models.ProductInventoryMovement
             {
                 ProductId = productId,
-                MovementType = InventoryMovementType.Sale,
+                MovementType = InventoryMovementType.StockDecrease,
                 Quantity = saleDetail.Quantity,
                 MovementDateTime = dateTime,
                 StockSnapshot = stockSnapshot,

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
@@ -220,7 +219,7 @@ public partial class DiscountDialogViewModel : ObservableObject
         get
         {
             // A kilogram line already prices per kilogram, so "per unit" is left out of the hint.
-            if (IsNewPrice) return _soldBy == SoldBy.Kilogram ? "Precio nuevo" : "Precio nuevo por unidad";
+            if (IsNewPrice) return _soldBy == SoldBy.Bulk ? "Precio nuevo" : "Precio nuevo por unidad";
             if (IsTotalToCharge) return "Total a cobrar";
             return "Monto a descontar";
         }

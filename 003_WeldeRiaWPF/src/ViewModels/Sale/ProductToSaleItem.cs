@@ -2,13 +2,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
 using System.Globalization;
-using System.Windows;
 using WeldeRia.Domain.Models;
 using WeldeRia.Domain.Pricing;
 using WeldeRia.Domain.Sales;
 using WeldeRia.WPF.Services;
 using WeldeRia.WPF.Stores;
-using WeldeRia.WPF.ViewModels;
 
 namespace WeldeRia.WPF.ViewModels.Sale;
 
@@ -18,6 +16,17 @@ public partial class ProductToSaleItem : ObservableObject
     private readonly SettingsStore _settingsStore;
     private readonly AlertNotifications _alerts;
     private const string RootDialogIdentifier = "RootDialog";
+
+    /// <summary>
+    /// A cart line that reads the sale settings and reports its refusals as alerts; the callers set
+    /// <see cref="Product" /> and the line's values in the object initializer.
+    /// </summary>
+    public ProductToSaleItem(SaleCartStore cart, SettingsStore settingsStore, AlertNotifications alerts)
+    {
+        _cart = cart;
+        _settingsStore = settingsStore;
+        _alerts = alerts;
+    }
 
     [ObservableProperty]
     private int productId;
@@ -134,6 +143,9 @@ public partial class ProductToSaleItem : ObservableObject
     /// A price set by hand wins over the list or wholesale price.
     /// </summary>
     public decimal RegularPrice => ChangedPrice ?? UnchangedPrice;
+
+    /// <summary>Whether a price set by hand is in force on this line.</summary>
+    public bool HasChangedPrice => ChangedPrice is not null;
 
     public bool CanChangePrice => ChangedPriceRule.CanChange(IsMiscellaneous, AmountAsked);
 
@@ -323,7 +335,7 @@ public partial class ProductToSaleItem : ObservableObject
 
         // Only when stock is tracked but selling without stock is allowed. The rule itself is
         // enforced by the prompt.
-        if (StockRule == StockRule.TrackedButSellable && result.Quantity > Stock)
+        if (StockRule == StockRule.MayGoNegative && result.Quantity > Stock)
             _cart.ConfirmSellingWithoutStock(ProductId);
 
         SetBulkQuantity(result);
@@ -338,7 +350,7 @@ public partial class ProductToSaleItem : ObservableObject
 
         // Asks once per product per cart. After ConfirmSellingWithoutStock records the product,
         // later presses go past stock without a prompt.
-        if (StockRule == StockRule.TrackedButSellable
+        if (StockRule == StockRule.MayGoNegative
             && wanted > Stock
             && !_cart.SoldWithoutStock.Contains(ProductId))
         {

@@ -1,7 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using WeldeRia.Domain.Sales;
-
 namespace WeldeRia.WPF.ViewModels.Sale;
 
 /// <summary>

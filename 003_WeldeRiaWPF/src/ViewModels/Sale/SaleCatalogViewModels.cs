@@ -42,7 +42,7 @@ public partial class SaleCatalogItem : ObservableObject
 
     /// <summary>How much of it is in stock — what the card's own counter displays. <c>—</c>
     /// for a manufactured product, whose stock isn't kept.</summary>
-    public string StockText => StockRule == StockRule.ManufacturedFromIngredients
+    public string StockText => StockRule == StockRule.Untracked
         ? "—"
         : QuantityInput.Render(Stock, System.Globalization.CultureInfo.CurrentCulture);
 
@@ -65,26 +65,26 @@ public partial class SaleCatalogItem : ObservableObject
     /// <summary>The amount as shown on the card's badge: plain for a weighed product; preceded by
     /// <c>×</c> otherwise.</summary>
     public string CartBadge =>
-        (SoldBy != SoldBy.Weight ? "×" : "") +
+        (SoldBy != SoldBy.Bulk ? "×" : "") +
         QuantityInput.Render(QuantityInCart, System.Globalization.CultureInfo.CurrentCulture);
 
     /// <summary>
-    /// An inactive product is never sellable. Under any rule other than TracksStock, stock is
+    /// An inactive product is never sellable. Under any rule other than Enforced, stock is
     /// ignored, so a product sold without stock or made from ingredients stays sellable at zero or
     /// below.
     /// </summary>
-    public bool CanBeSold => IsActive && (StockRule != StockRule.TracksStock || CartAddition.HasStockToSell(Stock, SoldBy));
+    public bool CanBeSold => IsActive && (StockRule != StockRule.Enforced || CartAddition.HasStockToSell(Stock, SoldBy));
 
     /// <summary>The label a card with nothing to sell shows, or an empty string — an inactive product and an
     /// out-of-stock one are told apart, and the rest show their stock at the corner.</summary>
     public string UnavailableLabel => !IsActive ? "Inactivo"
-        : StockRule == StockRule.TracksStock && !CartAddition.HasStockToSell(Stock, SoldBy) ? "Sin stock"
+        : StockRule == StockRule.Enforced && !CartAddition.HasStockToSell(Stock, SoldBy) ? "Sin stock"
         : string.Empty;
 
     /// <summary>Whether the <c>AGOTADO</c> tag should show — an active product that may be sold without
     /// stock and has run out of it; it stays sellable, so the tag is its only warning.</summary>
     public bool ShowsOutOfStockTag =>
-        IsActive && StockRule == StockRule.AllowsSellingWithoutStock && !CartAddition.HasStockToSell(Stock, SoldBy);
+        IsActive && StockRule == StockRule.MayGoNegative && !CartAddition.HasStockToSell(Stock, SoldBy);
 
     /// <summary>No amount to add right now: the <c>SaleView_final</c> footer shows
     /// <see cref="UnavailableLabel"/>.</summary>
@@ -171,7 +171,7 @@ public partial class SaleReturnItem : ObservableObject
     /// <param name="who">The heading's last part — <c>null</c> when there is none to name.</param>
     public SaleReturnItem(SalesRecordDialogViewModel owner, WeldeRia.EntityFramework.Queries.Returns.SaleReturnView saleReturn,
         int saleId, int saleNumber, DateTime saleDateTimeLocal, string customerName, bool isTheOnlyOne,
-        string? who = null, string? cashierName = null, bool touchesCurrencies = false)
+        string? who = null, string? cashierName = null)
     {
         _cashierName = cashierName;
         _owner = owner;

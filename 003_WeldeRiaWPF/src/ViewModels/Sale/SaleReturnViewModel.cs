@@ -55,6 +55,66 @@ public partial class SaleReturnViewModel : ObservableObject
     /// <summary>Impide que un segundo clic registre la devolución dos veces.</summary>
     private bool _saving;
 
+    /// <summary>
+    /// The return form for <paramref name="sale" />, opening on the sale's own way of paying: debt
+    /// when part of it went to the customer's debt and debt is offered, otherwise the method (and
+    /// currency) of its largest money part.
+    /// </summary>
+    /// <param name="requiresOpenSession">Read live: whether a return needs an open cash session.</param>
+    /// <param name="registerOpen">Whether a cash session was open when the form was opened.</param>
+    /// <param name="onSaved">Called with the return once it is registered.</param>
+    /// <param name="reloadForm">Called after the query refuses the return, to read the sale again.</param>
+    /// <param name="goBack">Called when the cashier leaves without registering.</param>
+    /// <param name="mainSymbol">The main currency's symbol, for every amount on screen.</param>
+    /// <param name="cashRounding">The cash rounding in force, the same as at checkout.</param>
+    public SaleReturnViewModel(
+        ReturnableSale sale,
+        SaleReturnQuery query,
+        Func<bool> requiresOpenSession,
+        bool registerOpen,
+        Func<SaleReturn, Task> onSaved,
+        Func<Task> reloadForm,
+        Action goBack,
+        string mainSymbol,
+        CashRounding? cashRounding)
+    {
+        _sale = sale;
+        _query = query;
+        _requiresOpenSession = requiresOpenSession;
+        _hasOpenSession = registerOpen;
+        _registered = onSaved;
+        _refused = reloadForm;
+        _cancelled = goBack;
+        _mainSymbol = mainSymbol;
+        _cashRounding = cashRounding;
+        reason = string.Empty;
+
+        Lines = new ObservableCollection<SaleReturnLineItem>(
+            sale.Lines.Select(line => new SaleReturnLineItem(line, OnLinesChanged, sale.SaleDiscountPercentage, mainSymbol)));
+        OffersDebt = SaleReturns.OffersDebt(sale.CustomerId.HasValue, sale.CustomerBalance);
+
+        // Each foreign money part can be given back as it came; foreign cash can also be split
+        // between that currency and the main one.
+        var choices = new List<ForeignRefundChoiceItem>();
+        foreach (var foreign in SaleReturns.ForeignOptions(sale.Payments))
+        {
+            choices.Add(new ForeignRefundChoiceItem(foreign, SelectForeign));
+            if (foreign.Option == RefundOption.Cash)
+            {
+                choices.Add(new ForeignRefundChoiceItem(foreign, SelectForeign, isSplit: true));
+            }
+        }
+        ForeignChoices = choices;
+
+        // Set through the fields, so no change handler runs while the form is being built.
+        var (moneyOption, moneyCurrency) = SaleReturns.DefaultMoneyChoice(sale.Payments);
+        option = SaleReturns.DefaultOption(sale.Payments, OffersDebt) == RefundOption.Debt ? RefundOption.Debt : moneyOption;
+        _optionCurrencyCode = option == RefundOption.Debt ? null : moneyCurrency;
+        restOption = moneyOption;
+        _restCurrencyCode = moneyCurrency;
+        SyncChoices();
+    }
+
     public int? UserId { get; init; }
 
     public int? AuthorizedById { get; init; }

@@ -316,16 +316,16 @@ public partial class SaleViewModel : ObservableObject, IDisposable
         // was already confirmed.
         switch (CartAddition.Decide(product.IsActive, product.Stock, inCart, product.SoldBy, product.StockRule, _cart.SoldWithoutStock.Contains(product.Id)))
         {
-            case CartAdditionOutcome.Add:
+            case CartAdditionOutcome.NewLine:
                 _cart.Add(NewCartLine(product));
                 break;
 
-            case CartAdditionOutcome.Increment:
+            case CartAdditionOutcome.IncreasedQuantity:
                 existingLine!.Quantity = existingLine.Quantity.GetValueOrDefault() + 1m;
                 break;
 
-            case CartAdditionOutcome.AskBulkQuantity:
-            case CartAdditionOutcome.ReviseBulkQuantity:
+            case CartAdditionOutcome.AskQuantity:
+            case CartAdditionOutcome.EditQuantity:
                 FocusSearchRequested?.Invoke();
                 // A new bulk line is made when the product has no line yet, or when the existing
                 // line is sold a different way. Otherwise the existing line's quantity is revised.
@@ -339,7 +339,7 @@ public partial class SaleViewModel : ObservableObject, IDisposable
                 }
                 break;
 
-            case CartAdditionOutcome.ConfirmSelling:
+            case CartAdditionOutcome.ConfirmSellingWithoutStock:
                 FocusSearchRequested?.Invoke();
                 // The last figure is the stock left after this unit. For example, with stock 3 and
                 // 3 already in the cart, it shows −1.
@@ -375,16 +375,16 @@ public partial class SaleViewModel : ObservableObject, IDisposable
             dialogIdentifier: RootDialogIdentifier,
             productName: product.ProductName,
             unitPrice: product.UnitPrice,
-            availableStock: product.Stock,
-            currency: Currency,
-            targetAmount: null,
-            wholesaleTier: SalePricing.TierFor(product.Product, _settingsStore.WholesalePolicy),
+            stock: product.Stock,
+            currencySymbol: Currency,
+            current: null,
+            wholesale: SalePricing.TierFor(product.Product, _settingsStore.WholesalePolicy),
             stockRule: product.StockRule);
         if (prompt == null) return false;
 
-        // With WarnOnce, asking for more than the stock counts as the confirmation, so the cashier
+        // With MayGoNegative, asking for more than the stock counts as the confirmation, so the cashier
         // is not warned again.
-        if (product.StockRule == StockRule.WarnOnce && prompt.Quantity > product.Stock)
+        if (product.StockRule == StockRule.MayGoNegative && prompt.Quantity > product.Stock)
             _cart.ConfirmSellingWithoutStock(product.Id);
 
         var line = NewCartLine(product);
@@ -489,6 +489,12 @@ public partial class SaleViewModel : ObservableObject, IDisposable
         UpdateCurrentTab();
     }
 
+    /// <summary>
+    /// Whether a new ticket may be opened: only once the tabs are loaded and while the ticket on
+    /// screen carries something, so empty tickets do not pile up.
+    /// </summary>
+    public bool CanOpenNewTicket => _tabsLoaded && !_cart.IsEmpty;
+
     private void UpdateCurrentTab()
     {
         if (_currentTab != null)
@@ -513,7 +519,7 @@ public partial class SaleViewModel : ObservableObject, IDisposable
         _openingDrawer = true;
         try
         {
-            var authorization = await _authorization.RequestAsync(UserPermissions.OpenCashDrawer, "Abrir el cajón");
+            var authorization = await _authorization.RequestAsync(UserPermissions.OpenDrawer, "Abrir el cajón");
             if (authorization != null)
                 await _drawer.OpenWithoutSaleAsync(authorization);
         }
@@ -701,7 +707,7 @@ public partial class SaleViewModel : ObservableObject, IDisposable
             {
                 // A target-total discount names the amount to charge. It only holds while the
                 // subtotal equals the stored one; otherwise it is dropped and the cashier is told.
-                if (kind == SaleDiscountKind.TargetTotal && _cart.Subtotal != ticket.Subtotal)
+                if (kind == SaleDiscountKind.TotalToCharge && _cart.Subtotal != ticket.Subtotal)
                     notices.Add("Se quitó el descuento \"Total a cobrar " + FormatMoney(value) + "\" porque cambiaron los productos.");
                 else
                     _cart.SetDiscount(new SaleDiscount(kind, value, ticket.SaleDiscountName));
@@ -789,17 +795,17 @@ public partial class SaleViewModel : ObservableObject, IDisposable
                 await AddToCart(byCode);
                 break;
 
-            case SaleSearchAction.AddFirstResult:
+            case SaleSearchAction.AddOnlyMatch:
                 // After the catch-up, the first row reflects the text just submitted rather than a
                 // stale filter.
                 await AddToCart(CatalogView.GetItemAt(0) as SaleCatalogItem);
                 break;
 
-            case SaleSearchAction.FocusResults:
+            case SaleSearchAction.GoToResults:
                 FocusResultsRequested?.Invoke();
                 break;
 
-            case SaleSearchAction.NotFound:
+            case SaleSearchAction.ReportNotFound:
                 Report(SaleSearch.DescribeNotFound(term));
                 break;
         }
@@ -952,7 +958,7 @@ public partial class SaleViewModel : ObservableObject, IDisposable
     {
         if (DialogHost.IsDialogOpen(RootDialogIdentifier)) return;
 
-        var authorization = await _authorization.RequestAsync(UserPermissions.Discount, "Aplicar descuentos");
+        var authorization = await _authorization.RequestAsync(UserPermissions.ApplyDiscounts, "Aplicar descuentos");
         if (authorization is null)
         {
             FocusSearchRequested?.Invoke();
@@ -963,8 +969,8 @@ public partial class SaleViewModel : ObservableObject, IDisposable
         var dialogViewModel = DiscountDialogViewModel.ForSale(
             subtotal: _cart.Subtotal,
             current: _cart.Discount,
-            savedDiscounts: savedDiscounts,
-            isLicensed: () => _licenseStore.IsProVersion);
+            saved: savedDiscounts,
+            isPro: () => _licenseStore.IsProVersion);
 
         var result = await DiscountPrompt.AskAsync(RootDialogIdentifier, dialogViewModel);
         if (result != null)
@@ -996,10 +1002,10 @@ public partial class SaleViewModel : ObservableObject, IDisposable
             var dialogViewModel = new ChangePriceDialogViewModel(
                 productName: line.ProductName,
                 quantity: quantity,
-                regularPrice: line.RegularPrice,
-                currentPrice: line.UnchangedPrice,
+                currentPrice: line.RegularPrice,
+                unchangedPrice: line.UnchangedPrice,
                 soldBy: line.SoldBy,
-                hasChanged: line.HasChangedPrice);
+                hasCurrent: line.HasChangedPrice);
 
             if (await DialogHost.Show(new ChangePriceDialog { DataContext = dialogViewModel }, RootDialogIdentifier) is ChangePriceDialogResult result)
             {
@@ -1022,7 +1028,7 @@ public partial class SaleViewModel : ObservableObject, IDisposable
 
         FocusSearchRequested?.Invoke();
 
-        var authorization = await _authorization.RequestAsync(UserPermissions.Discount, "Aplicar descuentos");
+        var authorization = await _authorization.RequestAsync(UserPermissions.ApplyDiscounts, "Aplicar descuentos");
         if (authorization is null)
         {
             FocusSearchRequested?.Invoke();
@@ -1031,13 +1037,13 @@ public partial class SaleViewModel : ObservableObject, IDisposable
 
         var savedDiscounts = await LoadSavedDiscountsAsync();
         var dialogViewModel = DiscountDialogViewModel.ForLine(
-            lineName: line.ProductName,
+            productName: line.ProductName,
             quantity: quantity,
-            regularPrice: line.RegularPrice,
+            unitPrice: line.RegularPrice,
             soldBy: line.SoldBy,
             current: line.Discount,
-            savedDiscounts: savedDiscounts,
-            isLicensed: () => _licenseStore.IsProVersion);
+            saved: savedDiscounts,
+            isPro: () => _licenseStore.IsProVersion);
 
         var result = await DiscountPrompt.AskAsync(RootDialogIdentifier, dialogViewModel);
         if (result != null)
@@ -1202,8 +1208,8 @@ public partial class SaleViewModel : ObservableObject, IDisposable
     {
         await _cashRegisterService.RefreshCurrentSessionAsync();
         bool requiresOpenSessionToSell = CashRegisterGate.RequiresOpenSessionToSell(
-            isLicensed: _licenseStore.IsProVersion,
-            requireOpenCashRegister: _settingsStore.RequireOpenCashRegister);
+            isPro: _licenseStore.IsProVersion,
+            requireSetting: _settingsStore.RequireOpenCashRegister);
 
         // A closed register only blocks selling when the gate requires an open session.
         IsCashRegisterRequiredAndClosed = requiresOpenSessionToSell && !_cashRegisterStore.IsOpen;

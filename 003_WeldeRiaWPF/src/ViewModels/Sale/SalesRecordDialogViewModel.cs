@@ -4,7 +4,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ClosedXML.Excel;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using Serilog;
@@ -278,7 +277,7 @@ public partial class SalesRecordDialogViewModel : ObservableObject, IDisposable
         // Otherwise OnSelectedUserOptionChanged would reload the page before LoadAsync does its
         // own first load.
         _isSelectingUserInternally = true;
-        if (_session.AreUsersOn && !_session.Allows(UserPermissions.SeeOtherUsersSales)
+        if (_session.AreUsersOn && !_session.Allows(UserPermissions.ViewOthersSales)
             && _session.Current is SignedInUser me)
         {
             // Ids, not the session's objects: the picker below is a different entity
@@ -873,8 +872,7 @@ public partial class SalesRecordDialogViewModel : ObservableObject, IDisposable
             SelectedSaleReturns.Add(new SaleReturnItem(
                 this, saleReturn, sale.Id, sale.Number, saleDateTime, customerName, returns.Count == 1,
                 ShowsUsers ? DescribeWho(saleReturn.UserId, saleReturn.AuthorizedById) : null,
-                ShowsUsers ? _users.NameOf(saleReturn.UserId) : null,
-                touchesOtherCurrency: CheckoutPayment.TouchesOtherCurrency(payments)));
+                ShowsUsers ? _users.NameOf(saleReturn.UserId) : null));
         }
         HasSelectedSaleReturns = SelectedSaleReturns.Count > 0;
 
@@ -897,7 +895,7 @@ public partial class SalesRecordDialogViewModel : ObservableObject, IDisposable
         }
 
         Authorization? authorization = await _authorization.RequestAsync(
-            UserPermissions.VoidSales, "Anular ventas");
+            UserPermissions.AnnulAndReturn, "Anular ventas");
         if (authorization is null)
         {
             return;
@@ -1063,7 +1061,7 @@ public partial class SalesRecordDialogViewModel : ObservableObject, IDisposable
         return context.Products
             .AsNoTracking()
             .IgnoreAutoIncludes()
-            .Where(product => productIds.Contains(product.Id) && product.SoldBy == ProductSaleUnit.Bulk)
+            .Where(product => productIds.Contains(product.Id) && product.SoldBy == SoldBy.Bulk)
             .Select(product => product.Id)
             .ToHashSet();
     }
