@@ -2,7 +2,6 @@ namespace WeldeRia.WPF.ViewModels.Products;
 
 using System.Globalization;
 using System.Windows;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Domain.Sales;
 using MaterialDesignThemes.Wpf;
@@ -143,12 +142,12 @@ public partial class ProductItemViewModel
     {
         var view = new AddProductStockDialog();
         var viewModel = App.AppHost!.Services.GetRequiredService<AddProductStockDialogViewModel>();
-        view.DataContext = viewModel;
         viewModel.Id = Id;
         viewModel.ProductName = ProductName;
         viewModel.CurrentStock = Stock;
         viewModel.SoldBy = SoldBy;
         viewModel.ProductsViewModel = ProductsViewModel!;
+        view.DataContext = viewModel;
 
         // The dialog hands back the quantity and the reason as a tuple; any other result, such as
         // a cancel, leaves stock untouched.
@@ -184,7 +183,7 @@ public partial class ProductItemViewModel
                 var inventoryMovement = new ProductInventoryMovement
                 {
                     ProductId = Id,
-                    MovementType = InventoryMovementType.ManualIncrease,
+                    MovementType = InventoryMovementType.StockIncrease,
                     Quantity = quantityToAdd,
                     MovementDateTime = DateTime.UtcNow,
                     StockAfterMovement = product.Stock,
@@ -235,11 +234,11 @@ public partial class ProductItemViewModel
     {
         var view = new RemoveProductStockDialog();
         var viewModel = App.AppHost!.Services.GetRequiredService<RemoveProductStockDialogViewModel>();
-        view.DataContext = viewModel;
         viewModel.Id = Id;
         viewModel.ProductName = ProductName;
         viewModel.CurrentStock = Stock;
         viewModel.SoldBy = SoldBy;
+        view.DataContext = viewModel;
 
         if (await DialogHost.Show(view, "RootDialog") is ValueTuple<decimal, string> values)
         {
@@ -270,7 +269,7 @@ public partial class ProductItemViewModel
                 var inventoryMovement = new ProductInventoryMovement
                 {
                     ProductId = Id,
-                    MovementType = InventoryMovementType.ManualReduction,
+                    MovementType = InventoryMovementType.StockDecrease,
                     Quantity = quantityToReduce,
                     MovementDateTime = DateTime.UtcNow,
                     StockAfterMovement = product.Stock,
