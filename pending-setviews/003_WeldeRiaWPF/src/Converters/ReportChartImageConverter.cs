@@ -23,10 +23,12 @@ public sealed class ReportChartImageConverter : IValueConverter
         if (value is not ReportChartData { Current.Count: > 0 } data)
             return null;
 
+        // OnLoad reads the whole stream at EndInit, so the stream can go right after.
+        using var png = new MemoryStream(SalesReportChart.RenderPng(data, ImageWidth, ImageHeight, Dpi));
         var image = new BitmapImage();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
-        image.StreamSource = new MemoryStream(SalesReportChart.RenderPng(data, ImageWidth, ImageHeight, Dpi));
+        image.StreamSource = png;
         image.EndInit();
         image.Freeze();
         return image;
