@@ -46,8 +46,8 @@ public partial class SalesSettingsViewModel : ObservableObject, ISettingsSection
     [ObservableProperty]
     private SaleCatalogLayoutOption selectedCatalogLayout;
 
-    /// <summary>The foreign currencies change can be given in.</summary>
-    public IReadOnlyList<CurrencyChoice> ChangeCurrencies { get; }
+    /// <summary>The currencies change can be given in; the empty first entry is the main currency.</summary>
+    public IReadOnlyList<CurrencyChoice?> ChangeCurrencies { get; }
 
     /// <summary>The currency change is given in; null gives it in the main currency.</summary>
     [ObservableProperty]
@@ -77,8 +77,8 @@ public partial class SalesSettingsViewModel : ObservableObject, ISettingsSection
         selectedCatalogLayout = CatalogLayouts.FirstOrDefault(option => option.Value == settingsStore.SaleCatalogLayout)
             ?? CatalogLayouts[0];
 
-        ChangeCurrencies = settingsStore.ForeignCurrencies.Select(pair => new CurrencyChoice(pair.Currency)).ToList();
-        selectedChangeCurrency = ChangeCurrencies.FirstOrDefault(choice => choice.Currency.Id == settingsStore.ChangeCurrencyId);
+        ChangeCurrencies = [null, .. settingsStore.ForeignCurrencies.Select(pair => new CurrencyChoice(pair.Currency))];
+        selectedChangeCurrency = ChangeCurrencies.FirstOrDefault(choice => choice?.Currency.Id == settingsStore.ChangeCurrencyId);
         ChangeWithCents = settingsStore.ForeignCurrencies
             .Select(pair => new ChangeWithCentsChoice(pair.Currency, settingsStore.ChangeWithCentsCurrencyIds.Contains(pair.Currency.Id)))
             .ToList();

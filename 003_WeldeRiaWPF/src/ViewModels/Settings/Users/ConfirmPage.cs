@@ -44,6 +44,8 @@ public sealed class ConfirmPage : UsersPage
                 this.ConfirmCommand.NotifyCanExecuteChanged();
             }
         };
+        // The read window runs from the moment the page is shown; without a countdown it is done.
+        this.Confirm.Start();
     }
 
     /// <summary>
