@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Media;
-using System.Windows;
 using MaterialDesignThemes.Wpf;
 using Serilog;
 

@@ -233,10 +233,10 @@ public sealed class AutoBackupService
         var reason = Classify(exception);
 
         // A full disk somewhere other than the folder's — the work area's, say — is not the folder's fault
-        if (reason == AutoBackupFailure.DiskSpace && !IsFolderDiskFull(folder))
+        if (reason == AutoBackupFailure.DiskFull && !IsFolderDiskFull(folder))
         {
             _logger.LogWarning("The disk that filled up is not {Folder}'s", folder);
-            reason = AutoBackupFailure.CopyFailed;
+            reason = AutoBackupFailure.Unexpected;
         }
 
         lock (_stateLock)
@@ -267,7 +267,7 @@ public sealed class AutoBackupService
     {
         // Checked first because a full disk also comes as an IOException that would otherwise
         // match below.
-        if (DiskSpace.IsDiskFull(exception)) return AutoBackupFailure.DiskSpace;
+        if (DiskSpace.IsDiskFull(exception)) return AutoBackupFailure.DiskFull;
 
         return exception switch
         {
@@ -275,12 +275,12 @@ public sealed class AutoBackupService
                 => AutoBackupFailure.FolderUnavailable,
 
             // Refused permission, or a write-protected medium
-            UnauthorizedAccessException => AutoBackupFailure.WriteProtected,
-            IOException { HResult: ErrorWriteProtect } => AutoBackupFailure.WriteProtected,
+            UnauthorizedAccessException => AutoBackupFailure.NoPermission,
+            IOException { HResult: ErrorWriteProtect } => AutoBackupFailure.NoPermission,
 
             IOException io when FolderUnavailableErrors.Contains(io.HResult) => AutoBackupFailure.FolderUnavailable,
 
-            _ => AutoBackupFailure.CopyFailed
+            _ => AutoBackupFailure.Unexpected
         };
     }
 
@@ -294,11 +294,11 @@ public sealed class AutoBackupService
                   || m.StartsWith("Cannot create", StringComparison.Ordinal)
             => AutoBackupFailure.FolderUnavailable,
 
-        { } m when m.StartsWith("There is not enough space", StringComparison.Ordinal) => AutoBackupFailure.DiskSpace,
+        { } m when m.StartsWith("There is not enough space", StringComparison.Ordinal) => AutoBackupFailure.DiskFull,
 
-        { } m when m.StartsWith("Access to the path", StringComparison.Ordinal) => AutoBackupFailure.WriteProtected,
+        { } m when m.StartsWith("Access to the path", StringComparison.Ordinal) => AutoBackupFailure.NoPermission,
 
-        _ => AutoBackupFailure.CopyFailed
+        _ => AutoBackupFailure.Unexpected
     };
 
     /// <summary>

@@ -6,7 +6,6 @@ using Serilog;
  using WeldeRia.Domain.Cash;
  using WeldeRia.Domain.Models;
  using WeldeRia.Domain.Sales;
- using WeldeRia.Domain.Text;
  using WeldeRia.Domain.Users;
  using WeldeRia.EntityFramework;
  using WeldeRia.EntityFramework.Queries.CashRegister;
@@ -201,13 +200,10 @@ public class CashRegisterService
     /// </summary>
     public static CashSessionInput BuildInput(CashSessionTotalsData totals, decimal openingAmount)
     {
-        // The first currency row is returned as it is, with only its opening amount replaced. The
-        // row inside the totals is changed as well.
+        // The first currency row is returned as it is, with only its opening amount replaced.
         if (totals.CurrencyInputs.Count > 0)
         {
-            var local = totals.CurrencyInputs[0].Input;
-            local.OpeningAmount = openingAmount;
-            return local;
+            return totals.CurrencyInputs[0].Input with { OpeningAmount = openingAmount };
         }
 
         // Rows that carry a currency code belong to foreign currencies and are left out of the

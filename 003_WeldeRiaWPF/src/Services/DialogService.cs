@@ -1,13 +1,7 @@
 using System.Windows.Controls;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.DependencyInjection;
-using WeldeRia.WPF.ViewModels.AI;
-using WeldeRia.WPF.ViewModels.Backups;
-using WeldeRia.WPF.ViewModels.CashRegister;
 using WeldeRia.WPF.ViewModels.License;
-using WeldeRia.WPF.Views.AI;
-using WeldeRia.WPF.Views.Backups;
-using WeldeRia.WPF.Views.CashRegister;
 using WeldeRia.WPF.Views.License;
 
 namespace WeldeRia.WPF.Services;

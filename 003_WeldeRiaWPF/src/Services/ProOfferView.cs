@@ -30,7 +30,7 @@ public sealed class ProOfferView
     public bool IsBlackFriday => _offer.IsBlackFriday;
 
     /// <summary>An offer worth putting a reason next to the price ("Mes de locura", "Black Friday").</summary>
-    public bool IsPromotion => _offer.Promotion != ProMonth.None;
+    public bool IsPromotion => _offer.Promotion != ProPromotion.None;
 
     /// <summary>The bare amount, in dollars — what the WhatsApp message carries.</summary>
     public string Amount => Money(_offer.Price);

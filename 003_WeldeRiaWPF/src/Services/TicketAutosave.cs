@@ -1,6 +1,5 @@
 using System.Threading;
 using WeldeRia.Domain.Models;
-using WeldeRia.EntityFramework;
 using WeldeRia.EntityFramework.Queries.Sale;
 using WeldeRia.WPF.Stores;
 using WeldeRia.WPF.ViewModels.Sale;

@@ -28,24 +28,24 @@ public class LicenseStore
     private string? _licenseToken;
 
     /// <summary>True while a licence is accepted or the trial still runs — i.e. no paywall.</summary>
-    public bool IsProVersion => State is LicenseState.Licensed or LicenseState.TrialActive;
+    public bool IsProVersion => State is LicenseState.Pro or LicenseState.Trial;
 
     public LicenseState State { get; private set; }
 
     public int TrialDaysRemaining { get; private set; }
 
-    public bool IsTrialActive => State == LicenseState.TrialActive;
+    public bool IsTrialActive => State == LicenseState.Trial;
 
     public bool IsTrialExpired => State == LicenseState.TrialExpired;
 
     /// <summary>True when the buy-Pro affordances should be offered (everything but Pro).</summary>
-    public bool CanBuyPro => State != LicenseState.Licensed;
+    public bool CanBuyPro => State != LicenseState.Pro;
 
     /// <summary>
     /// The licence id carried by the installed token, or <see langword="null" /> unless
     /// this installation is licensed.
     /// </summary>
-    public int? LicenseId => State == LicenseState.Licensed ? LicenseIdOf(_licenseToken) : null;
+    public int? LicenseId => State == LicenseState.Pro ? LicenseIdOf(_licenseToken) : null;
 
     /// <summary>True when this launch sealed a fresh trial anchor.</summary>
     public bool TrialJustStarted { get; private set; }
@@ -58,7 +58,8 @@ public class LicenseStore
         _anchors = anchors;
 
         var read = _anchors.Read();
-        _licenseToken = read.LicenseToken;
+        // A token left on disk counts only when it verifies; TrialPeriod is told of its presence alone.
+        _licenseToken = read.HasValidLicense ? read.LicenseToken : null;
 
         // The 90 in the log message is literal; the actual trial length is decided by TrialPeriod.
         if (!read.Anchor.HasValue) // First launch ever: seal a fresh anchor (this is the start of the trial)
@@ -126,7 +127,7 @@ public class LicenseStore
     /// </summary>
     public int? ConsumeDueReminder()
     {
-        if (State != LicenseState.TrialActive)
+        if (State != LicenseState.Trial)
         {
             return null;
         }

@@ -99,7 +99,7 @@ public class SaleCartStore
         {
             Discount = null;
         }
-        else if (Discount is { Kind: SaleDiscountKind.Percent } active && Subtotal != _subtotalWhenDiscounted)
+        else if (Discount is { Kind: SaleDiscountKind.Percentage } active && Subtotal != _subtotalWhenDiscounted)
         {
             // A percentage discount was worked out of the subtotal at the moment it was applied;
             // once the lines change under it, it is dropped off the cart.

@@ -152,7 +152,7 @@ public class SettingsStore
     {
         // A stored step that fails IsValidStep turns rounding off rather than throwing, so a
         // hand-edited file cannot break checkout.
-        get => CashRoundingEnabled && CashRoundingStep is { } step && CashRounding.IsValidStep(step)
+        get => CashRoundingEnabled && CashRoundingStep is { } step && Domain.Sales.CashRounding.IsValidStep(step)
             ? new CashRounding(step, CashRoundingDirection)
             : null;
     }
@@ -266,7 +266,7 @@ public class SettingsStore
         // than the one saved.
         LogoPath = ProductImageService.ReconcileBusinessLogoPath(settings.LogoPath);
         // The settings file on disk is user-editable: an out-of-range paper id would otherwise reach the receipt job.
-        Paper = Enum.IsDefined(settings.Paper) ? settings.Paper : TicketPaper.Mm80;
+        Paper = Enum.IsDefined(settings.Paper) ? settings.Paper : TicketPaper.Roll80;
         // The stored copy count goes through TicketPapers.Copies rather than being used as it is.
         PrintCopies = TicketPapers.Copies(settings.PrintCopies);
         ShowTicketCustomerBalance = settings.ShowTicketCustomerBalance;
@@ -285,12 +285,12 @@ public class SettingsStore
         // The settings file is user-editable, so an out-of-range id falls back to the default layout.
         SaleCatalogLayout = Enum.IsDefined(settings.SaleCatalogLayout)
             ? settings.SaleCatalogLayout
-            : SaleCatalogLayout.Regular;
+            : SaleCatalogLayout.Gallery;
         // An unknown theme id falls back to the light theme.
         Theme = Enum.IsDefined(settings.Theme) ? settings.Theme : AppTheme.Light;
         // The settings file is user-editable, so an out-of-range id falls back to the defaults.
-        DateStyle = Enum.IsDefined(settings.DateStyle) ? settings.DateStyle : DateStyle.Short;
-        TimeStyle = Enum.IsDefined(settings.TimeStyle) ? settings.TimeStyle : TimeStyle.HoursMinutes24;
+        DateStyle = Enum.IsDefined(settings.DateStyle) ? settings.DateStyle : DateStyle.DayMonthYear;
+        TimeStyle = Enum.IsDefined(settings.TimeStyle) ? settings.TimeStyle : TimeStyle.Hours24;
         WhatsNewSeen = settings.WhatsNewSeen;
         PromotionNoticeSeen = settings.PromotionNoticeSeen;
         TermsAcceptedVersion = settings.TermsAcceptedVersion;

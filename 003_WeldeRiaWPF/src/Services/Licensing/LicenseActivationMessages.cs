@@ -23,12 +23,12 @@ public static class LicenseActivationMessages
     /// <summary>The message for a licence verification outcome.</summary>
     public static string For(LicenseVerificationOutcome outcome) => outcome switch
     {
-        LicenseVerificationOutcome.Licensed => Activated,
-        LicenseVerificationOutcome.NoLicenseFound => InvalidKey,
-        LicenseVerificationOutcome.Malformed => InvalidKey,
+        LicenseVerificationOutcome.Valid => Activated,
+        LicenseVerificationOutcome.BadSignature => InvalidKey,
+        LicenseVerificationOutcome.BadFormat => InvalidKey,
         LicenseVerificationOutcome.WrongMachine => UsedOnAnotherMachine,
         LicenseVerificationOutcome.WrongProduct => "La clave de licencia ingresada no corresponde a WeldeRia.",
-        LicenseVerificationOutcome.NotATokenThisBuildUnderstands => "Esta versión de WeldeRia no reconoce la clave de licencia ingresada. Actualiza la aplicación e inténtalo nuevamente.",
+        LicenseVerificationOutcome.UnknownKeyId => "Esta versión de WeldeRia no reconoce la clave de licencia ingresada. Actualiza la aplicación e inténtalo nuevamente.",
         LicenseVerificationOutcome.Expired => "La clave de licencia ingresada está vencida. Contáctanos para revisarla.",
         _ => "No se pudo completar la activación. Contáctanos para solucionarlo.",
     };
@@ -42,14 +42,14 @@ public static class LicenseActivationMessages
     public static string For(ActivationOutcome outcome, string? detail = null) => outcome switch
     {
         ActivationOutcome.Activated => Activated,
-        ActivationOutcome.ConfigurationError => "No se pudo completar la activación por un problema en la aplicación. Contáctanos para solucionarlo.",
-        ActivationOutcome.KeyRejected => InvalidKey,
-        ActivationOutcome.KeyAnnulled => "La clave de licencia ingresada está anulada. Contáctanos para revisar tu compra.",
-        ActivationOutcome.UsedOnAnotherMachine => UsedOnAnotherMachine,
+        ActivationOutcome.InvalidRequest => "No se pudo completar la activación por un problema en la aplicación. Contáctanos para solucionarlo.",
+        ActivationOutcome.KeyNotFound => InvalidKey,
+        ActivationOutcome.KeyRevoked => "La clave de licencia ingresada está anulada. Contáctanos para revisar tu compra.",
+        ActivationOutcome.KeyAlreadyActive => UsedOnAnotherMachine,
         ActivationOutcome.RateLimited => "Demasiados intentos seguidos. Espera un minuto y vuelve a intentarlo.",
-        ActivationOutcome.ServerProblem => "No se pudo completar la activación por un problema temporal en nuestros servidores. Inténtalo nuevamente en unos minutos.",
-        ActivationOutcome.NetworkProblem => "No fue posible establecer la conexión. Verifica tu acceso a internet e inténtalo nuevamente.",
-        ActivationOutcome.PolicyRefused => "Esta versión de WeldeRia necesita actualizarse para completar la activación. Actualiza la aplicación e inténtalo nuevamente.",
+        ActivationOutcome.ServerError => "No se pudo completar la activación por un problema temporal en nuestros servidores. Inténtalo nuevamente en unos minutos.",
+        ActivationOutcome.NoConnection => "No fue posible establecer la conexión. Verifica tu acceso a internet e inténtalo nuevamente.",
+        ActivationOutcome.UnexpectedResponse => "Esta versión de WeldeRia necesita actualizarse para completar la activación. Actualiza la aplicación e inténtalo nuevamente.",
         _ => "No se pudo completar la activación. Contáctanos para solucionarlo.",
     };
 }

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Serilog;
+using WeldeRia.Domain;
 using WeldeRia.Domain.Licensing;
 
 namespace WeldeRia.WPF.Services.Licensing;
@@ -42,7 +43,7 @@ public class LicenseActivationService
             var client = _httpClientFactory.CreateClient(HttpClientName);
 
             using var response = await client.PostAsJsonAsync(
-                "https://licencias.example/v1/activate",
+                AppIdentity.ActivationApiUrl,
                 new { activationKey, machineFingerprint, appVersion },
                 timeout.Token).ConfigureAwait(false);
 
@@ -56,26 +57,26 @@ public class LicenseActivationService
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            return new ActivationResponse(ActivationOutcome.NetworkProblem);
+            return new ActivationResponse(ActivationOutcome.NoConnection);
         }
         catch (OperationCanceledException)
         {
             Log.Warning("Licence activation timed out after {Seconds}s", Timeout.TotalSeconds);
 
-            return new ActivationResponse(ActivationOutcome.NetworkProblem);
+            return new ActivationResponse(ActivationOutcome.NoConnection);
         }
         catch (HttpRequestException ex)
         {
             // Only the exception is logged. The key, fingerprint and body never reach the log.
             Log.Warning(ex, "Could not reach the activation service");
 
-            return new ActivationResponse(ActivationOutcome.NetworkProblem);
+            return new ActivationResponse(ActivationOutcome.NoConnection);
         }
         catch (JsonException ex)
         {
             Log.Warning(ex, "The activation service answered something unreadable");
 
-            return new ActivationResponse(ActivationOutcome.PolicyRefused);
+            return new ActivationResponse(ActivationOutcome.UnexpectedResponse);
         }
     }
 }

@@ -1,0 +1,17 @@
+using System.Globalization;
+using System.Windows.Data;
+
+namespace WeldeRia.WPF.Converters;
+
+/// <summary>Shows a <see cref="CultureText"/> written in the binding's culture.</summary>
+[ValueConversion(typeof(CultureText), typeof(string))]
+public sealed class CultureTextConverter : IValueConverter
+{
+    /// <summary>Writes the text; anything that is not a CultureText shows as empty.</summary>
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        value is CultureText text ? text.Write(culture) : string.Empty;
+
+    /// <summary>A written text cannot be turned back.</summary>
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        Binding.DoNothing;
+}
