@@ -1,20 +1,185 @@
 using System.Windows;
+using MaterialDesignThemes.Wpf;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Serilog;
+using Serilog.Events;
+using Velopack;
+using WeldeRia.Domain;
+using WeldeRia.EntityFramework;
+using WeldeRia.EntityFramework.Queries.CashRegister;
+using WeldeRia.EntityFramework.Queries.Categories;
+using WeldeRia.EntityFramework.Queries.CustomerKardex;
+using WeldeRia.EntityFramework.Queries.Customers;
+using WeldeRia.EntityFramework.Queries.Discounts;
+using WeldeRia.EntityFramework.Queries.ProductKardex;
+using WeldeRia.EntityFramework.Queries.Products;
+using WeldeRia.EntityFramework.Queries.Reports;
+using WeldeRia.EntityFramework.Queries.Returns;
+using WeldeRia.EntityFramework.Queries.Sale;
+using WeldeRia.EntityFramework.Queries.Users;
+using WeldeRia.WPF.Services;
+using WeldeRia.WPF.Services.Licensing;
+using WeldeRia.WPF.Services.Storage;
+using WeldeRia.WPF.Stores;
 
 namespace WeldeRia.WPF;
 
 /// <summary>The program's start: builds the host every screen takes its services from.</summary>
 public partial class App : Application
 {
+    /// <summary>Kept while this instance runs, so a second start finds it taken and ends.</summary>
+    private static Mutex? _singleInstance;
+
     /// <summary>The host whose container every store, service and view model comes from.</summary>
     public static IHost AppHost { get; private set; } = null!;
+
+    /// <summary>True once Windows has said the user is logging off or shutting down.</summary>
+    public static bool IsSessionEnding { get; private set; }
 
     /// <summary>The program's entry point.</summary>
     [STAThread]
     public static void Main()
     {
-        var app = new App();
-        app.InitializeComponent();
-        app.Run();
+        // Velopack's install, update and uninstall hooks run before anything else, and may end
+        // the process here.
+        VelopackApp.Build().Run();
+
+        ConfigureLog();
+        try
+        {
+            if (!TakeSingleInstanceLock())
+            {
+                Log.Information("WeldeRia is already running; this start ends");
+                MessageBox.Show("WeldeRia ya está abierto.", "WeldeRia",
+                    MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            var app = new App();
+            app.InitializeComponent();
+            app.Run();
+        }
+        finally
+        {
+            ReleaseSingleInstanceLock();
+            Log.CloseAndFlush();
+        }
     }
+
+    /// <summary>
+    /// Lets another instance start: called on exit, and before a restart or an update launches
+    /// the new process.
+    /// </summary>
+    public static void ReleaseSingleInstanceLock()
+    {
+        if (_singleInstance is null)
+            return;
+
+        _singleInstance.ReleaseMutex();
+        _singleInstance.Dispose();
+        _singleInstance = null;
+    }
+
+    /// <summary>Notes when Windows ends the session, and builds the host.</summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        SessionEnding += (_, _) => IsSessionEnding = true;
+        DispatcherUnhandledException += (_, args) =>
+            Log.Fatal(args.Exception, "Unhandled exception on the UI thread");
+
+        AppHost = BuildHost();
+        Shutdown();
+    }
+
+    /// <summary>Disposes the host; the log and the single-instance lock follow in <see cref="Main"/>.</summary>
+    protected override void OnExit(ExitEventArgs e)
+    {
+        AppHost?.Dispose();
+        base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Writes the log to daily files in the data folder's <c>Logs</c>, and keeps the library
+    /// chatter (EF's SQL, HTTP) to warnings.
+    /// </summary>
+    private static void ConfigureLog()
+    {
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Information()
+            .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
+            .MinimumLevel.Override("System", LogEventLevel.Warning)
+            .WriteTo.File(Path.Combine(DataLayout.Current.Root, "Logs", "WeldeRia-.log"),
+                rollingInterval: RollingInterval.Day, retainedFileCountLimit: 30)
+            .CreateLogger();
+
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+            Log.Fatal(args.ExceptionObject as Exception, "Unhandled exception");
+    }
+
+    /// <summary>Takes the machine-wide name of a running WeldeRia; false when another instance holds it.</summary>
+    private static bool TakeSingleInstanceLock()
+    {
+        var mutex = new Mutex(initiallyOwned: true, AppIdentity.SingleInstanceMutexName, out var createdNew);
+        if (!createdNew)
+        {
+            mutex.Dispose();
+            return false;
+        }
+
+        _singleInstance = mutex;
+        return true;
+    }
+
+    /// <summary>The container: stores and services live for the whole run; pages, rows and dialogs are made fresh.</summary>
+    private static IHost BuildHost() => new HostBuilder()
+        .ConfigureLogging(logging => logging.AddSerilog())
+        .ConfigureServices(services =>
+        {
+            // Data
+            services.AddSingleton(DataLayout.Current);
+            services.AddSingleton<DataChangeTracker>();
+            services.AddDbContextFactory<ZenravanDbContext>((provider, options) => options
+                .UseSqlite($"Data Source={DataLayout.Current.DatabasePath}",
+                    sqlite => sqlite.UseQuerySplittingBehavior(QuerySplittingBehavior.SplitQuery))
+                .AddInterceptors(new DataChangeInterceptor(provider.GetRequiredService<DataChangeTracker>())));
+
+            // Queries
+            services.AddSingleton<CrudService>();
+            services.AddSingleton<CartStockQuery>();
+            services.AddSingleton<CashSessionQuery>();
+            services.AddSingleton<CategoryListQuery>();
+            services.AddSingleton<CustomerDeletionQuery>();
+            services.AddSingleton<CustomerInsightsQuery>();
+            services.AddSingleton<CustomerKardexPaginationQuery>();
+            services.AddSingleton<CustomerLookupQuery>();
+            services.AddSingleton<CustomerNameQuery>();
+            services.AddSingleton<HeldSaleQuery>();
+            services.AddSingleton<ProductBarcodeQuery>();
+            services.AddSingleton<ProductEditQuery>();
+            services.AddSingleton<ProductImportQuery>();
+            services.AddSingleton<ProductInsightsQuery>();
+            services.AddSingleton<ProductKardexPaginationQuery>();
+            services.AddSingleton<ProductSelectionQuery>();
+            services.AddSingleton<SaleReturnQuery>();
+            services.AddSingleton<SalesReportQuery>();
+            services.AddSingleton<SavedDiscountQuery>();
+            services.AddSingleton<UserQuery>();
+
+            // Stores
+            services.AddSingleton<NavigationStore>();
+            services.AddSingleton<CashRegisterStore>();
+            services.AddSingleton<RescueRequestStore>();
+            services.AddSingleton<LicenseAnchorStore>();
+
+            // Services
+            services.AddSingleton(_ => new SnackbarMessageQueue());
+            services.AddSingleton<AlertNotifications>();
+            services.AddSingleton<ProductImageService>();
+            services.AddSingleton<BackupService>();
+
+        })
+        .Build();
 }

@@ -198,13 +198,14 @@ public class BackupService
         }
 
         var utcNow = DateTime.UtcNow;
+        // The names are those RestoreService and BackupArchive read back.
         var manifest = new
         {
-            BackupSchemaVersion = 1,
-            AppVersion = CurrentAppVersion.Version ?? "unknown",
-            AppliedMigration = lastMigration ?? "unknown",
-            CreatedAtUtc = utcNow.ToString("O", CultureInfo.InvariantCulture),
-            CreatedAtLocal = utcNow.ToLocalTime().ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)
+            backupFormatVersion = 1,
+            appVersion = CurrentAppVersion.Version ?? "unknown",
+            schemaVersion = lastMigration ?? "unknown",
+            createdAtUtc = utcNow.ToString("O", CultureInfo.InvariantCulture),
+            createdAtLocal = utcNow.ToLocalTime().ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)
         };
 
         var entry = archive.CreateEntry("manifest.json", CompressionLevel.Optimal);
