@@ -3,6 +3,7 @@ using MaterialDesignThemes.Wpf;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Serilog;
 using Serilog.Events;
 using Velopack;
@@ -22,7 +23,11 @@ using WeldeRia.EntityFramework.Queries.Users;
 using WeldeRia.WPF.Services;
 using WeldeRia.WPF.Services.Licensing;
 using WeldeRia.WPF.Services.Storage;
+using WeldeRia.WPF.Services.UpdateProtection;
 using WeldeRia.WPF.Stores;
+using WeldeRia.WPF.ViewModels.Update;
+using WeldeRia.WPF.Views;
+using WeldeRia.WPF.Views.Update;
 
 namespace WeldeRia.WPF;
 
@@ -82,16 +87,46 @@ public partial class App : Application
         _singleInstance = null;
     }
 
-    /// <summary>Notes when Windows ends the session, and builds the host.</summary>
-    protected override void OnStartup(StartupEventArgs e)
+    /// <summary>Prepares the data, the settings and the session, then opens the first window.</summary>
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         SessionEnding += (_, _) => IsSessionEnding = true;
         DispatcherUnhandledException += (_, args) =>
             Log.Fatal(args.Exception, "Unhandled exception on the UI thread");
 
+        var splash = new SplashScreenPOS();
+        splash.Show();
+
+        // Before the host: the restore swaps the database and the settings file, and the
+        // settings store reads that file when it is built.
+        ApplyPendingRestore();
+
         AppHost = BuildHost();
-        Shutdown();
+
+        var installedVersion = AppHost.Services.GetRequiredService<ZenravanUpdateManager>().CurrentVersion?.ToString();
+        CurrentAppVersion.Version = installedVersion;
+        Log.Information("Starting WeldeRia {Version}", installedVersion ?? "uninstalled");
+
+        var progress = new Progress<StartupStep>(step => splash.ShowStatus(Describe(step)));
+        var problem = await AppHost.Services.GetRequiredService<UpdateProtectionService>()
+            .PrepareDatabaseAsync(installedVersion, progress);
+        if (problem is not null)
+        {
+            Log.Warning("The data is not ready ({Context}, {Kind}); the recovery window opens", problem.Context, problem.Kind);
+            var recovery = AppHost.Services.GetRequiredService<UpdateRecoveryViewModel>();
+            recovery.Load(problem);
+            ShowFirstWindow(new UpdateRecoveryWindow(recovery), splash);
+            return;
+        }
+
+        var settings = AppHost.Services.GetRequiredService<SettingsStore>();
+        ThemeService.Apply(settings.Theme);
+        DateTimeDisplayService.Apply(settings.DateTimeDisplay);
+        MoneyDisplayService.Apply(settings.CurrencySymbol);
+        await AppHost.Services.GetRequiredService<UserSessionStore>().LoadAsync();
+
+        OpenMainWindow(splash);
     }
 
     /// <summary>Disposes the host; the log and the single-instance lock follow in <see cref="Main"/>.</summary>
@@ -99,6 +134,23 @@ public partial class App : Application
     {
         AppHost?.Dispose();
         base.OnExit(e);
+    }
+
+    /// <summary>Where the main window opens, once the data, the settings and the session are ready.</summary>
+    private void OpenMainWindow(Window splash)
+    {
+        // MainWindow is not in the build yet, so the start ends once everything it needs is ready.
+        splash.Close();
+        Shutdown();
+    }
+
+    /// <summary>Shows the window the run belongs to; closing it ends the program.</summary>
+    private void ShowFirstWindow(Window window, Window splash)
+    {
+        MainWindow = window;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        window.Show();
+        splash.Close();
     }
 
     /// <summary>
@@ -132,6 +184,36 @@ public partial class App : Application
         _singleInstance = mutex;
         return true;
     }
+
+    /// <summary>Puts a staged backup in place and tells the user how it went.</summary>
+    private static void ApplyPendingRestore()
+    {
+        try
+        {
+            var message = RestoreService.ApplyPendingRestore() switch
+            {
+                RestoreOutcome.Applied => "Se restauró la copia de seguridad.",
+                RestoreOutcome.AppliedWithoutSettings =>
+                    "Se restauró la copia de seguridad, pero no se pudo aplicar su configuración. " +
+                    "Se mantiene la configuración de este equipo.",
+                _ => null,
+            };
+
+            if (message is not null)
+                MessageBox.Show(message, "Restaurar copia de seguridad", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (InvalidOperationException ex)
+        {
+            MessageBox.Show(ex.Message, "Restaurar copia de seguridad", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
+    /// <summary>What the splash says while a step of the data's preparation runs.</summary>
+    private static string Describe(StartupStep step) => step switch
+    {
+        StartupStep.TakingInternalBackup => "Guardando una copia de tus datos antes de actualizar…",
+        _ => string.Empty,
+    };
 
     /// <summary>The container: stores and services live for the whole run; pages, rows and dialogs are made fresh.</summary>
     private static IHost BuildHost() => new HostBuilder()
@@ -169,17 +251,34 @@ public partial class App : Application
             services.AddSingleton<UserQuery>();
 
             // Stores
+            services.AddSingleton<SettingsStore>();
             services.AddSingleton<NavigationStore>();
+            services.AddSingleton<SaleScreenStore>();
             services.AddSingleton<CashRegisterStore>();
             services.AddSingleton<RescueRequestStore>();
             services.AddSingleton<LicenseAnchorStore>();
+            services.AddSingleton<LicenseStore>();
+            services.AddSingleton<UserSessionStore>();
 
             // Services
             services.AddSingleton(_ => new SnackbarMessageQueue());
             services.AddSingleton<AlertNotifications>();
             services.AddSingleton<ProductImageService>();
             services.AddSingleton<BackupService>();
+            services.AddSingleton<RestoreService>();
+            services.AddSingleton<AutoBackupService>();
+            services.AddSingleton<UpdateProtectionService>();
+            services.AddSingleton<UpdateCheckService>();
+            services.AddHttpClient(LicenseActivationService.HttpClientName);
+            services.AddSingleton<LicenseActivationService>();
 
+            // Updates: one manager, seen as itself, as Velopack's and as the way back.
+            services.AddSingleton(_ => new ZenravanUpdateManager(AppIdentity.UpdateFeedUrl));
+            services.AddSingleton<UpdateManager>(provider => provider.GetRequiredService<ZenravanUpdateManager>());
+            services.AddSingleton<IPreviousVersionInstaller>(provider => provider.GetRequiredService<ZenravanUpdateManager>());
+
+            // Windows
+            services.AddTransient<UpdateRecoveryViewModel>();
         })
         .Build();
 }
