@@ -252,7 +252,7 @@ public class SettingsStore
     /// Copies the file into the properties, replacing out-of-range or invalid values with defaults
     /// so the rest of the program only sees values it can use.
     /// </summary>
-    private void LoadSettings()
+    public void LoadSettings()
     {
         Settings settings = ReadSettingsOrDefault();
 

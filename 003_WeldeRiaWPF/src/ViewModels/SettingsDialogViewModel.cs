@@ -3,6 +3,7 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MaterialDesignThemes.Wpf;
+using WeldeRia.WPF.Services;
 using WeldeRia.WPF.Stores;
 using WeldeRia.WPF.ViewModels.Settings;
 using WeldeRia.WPF.ViewModels.Settings.Users;
@@ -112,6 +113,10 @@ public partial class SettingsDialogViewModel : ObservableObject, IDisposable
         try
         {
             _settingsStore.SaveSettings(settings);
+            // The store and the display services take the saved values at once, not at the next start.
+            _settingsStore.LoadSettings();
+            DateTimeDisplayService.Apply(_settingsStore.DateTimeDisplay);
+            MoneyDisplayService.Apply(_settingsStore.CurrencySymbol);
         }
         catch (Exception ex)
         {
