@@ -1,4 +1,3 @@
-using WeldeRia.WPF.ViewModels.Dialogs;
 using MaterialDesignThemes.Wpf;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using WeldeRia.WPF.ViewModels.Dialogs;
 using System.Windows.Controls;
 
 namespace WeldeRia.WPF.Views.Users;

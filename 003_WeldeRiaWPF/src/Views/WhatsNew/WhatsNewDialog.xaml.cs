@@ -1,4 +1,3 @@
-using WeldeRia.WPF.ViewModels.Dialogs;
 using MaterialDesignColors;
 using MaterialDesignThemes.Wpf;
 using System.Windows;
