@@ -19,13 +19,29 @@ using WeldeRia.EntityFramework.Queries.Products;
 using WeldeRia.EntityFramework.Queries.Reports;
 using WeldeRia.EntityFramework.Queries.Returns;
 using WeldeRia.EntityFramework.Queries.Sale;
+using WeldeRia.EntityFramework.Queries.SalesRecord;
 using WeldeRia.EntityFramework.Queries.Users;
 using WeldeRia.WPF.Services;
 using WeldeRia.WPF.Services.Licensing;
+using WeldeRia.WPF.Services.Printing;
 using WeldeRia.WPF.Services.Storage;
 using WeldeRia.WPF.Services.UpdateProtection;
 using WeldeRia.WPF.Stores;
+using WeldeRia.WPF.ViewModels;
+using WeldeRia.WPF.ViewModels.CashRegister;
+using WeldeRia.WPF.ViewModels.Categories;
+using WeldeRia.WPF.ViewModels.Customers;
+using WeldeRia.WPF.ViewModels.Legal;
+using WeldeRia.WPF.ViewModels.License;
+using WeldeRia.WPF.ViewModels.Products;
+using WeldeRia.WPF.ViewModels.Reports;
+using WeldeRia.WPF.ViewModels.Sale;
+using WeldeRia.WPF.ViewModels.SavedDiscounts;
+using WeldeRia.WPF.ViewModels.Settings;
+using WeldeRia.WPF.ViewModels.Settings.Users;
 using WeldeRia.WPF.ViewModels.Update;
+using WeldeRia.WPF.ViewModels.Users;
+using WeldeRia.WPF.ViewModels.WhatsNew;
 using WeldeRia.WPF.Views;
 using WeldeRia.WPF.Views.Update;
 
@@ -139,9 +155,7 @@ public partial class App : Application
     /// <summary>Where the main window opens, once the data, the settings and the session are ready.</summary>
     private void OpenMainWindow(Window splash)
     {
-        // MainWindow is not in the build yet, so the start ends once everything it needs is ready.
-        splash.Close();
-        Shutdown();
+        ShowFirstWindow(new MainWindow(AppHost.Services.GetRequiredService<MainViewModel>()), splash);
     }
 
     /// <summary>Shows the window the run belongs to; closing it ends the program.</summary>
@@ -276,6 +290,68 @@ public partial class App : Application
             services.AddSingleton(_ => new ZenravanUpdateManager(AppIdentity.UpdateFeedUrl));
             services.AddSingleton<UpdateManager>(provider => provider.GetRequiredService<ZenravanUpdateManager>());
             services.AddSingleton<IPreviousVersionInstaller>(provider => provider.GetRequiredService<ZenravanUpdateManager>());
+
+            services.AddSingleton<SalesRecordPaginationQuery>();
+            services.AddSingleton<SaleCartStore>();
+            services.AddSingleton<TicketAutosave>();
+            services.AddSingleton<AuthorizationService>();
+            services.AddSingleton<DialogService>();
+            services.AddSingleton<CashRegisterService>();
+            services.AddSingleton<ThermalPrinterService>();
+            services.AddSingleton<CashDrawerService>();
+            services.AddSingleton<PdfExportService>();
+            services.AddSingleton<ExcelExportService>();
+
+            // The main window's own parts: one of each for the window.
+            services.AddSingleton<MainViewModel>();
+            services.AddSingleton<SignInViewModel>();
+            services.AddSingleton<TermsAcceptanceViewModel>();
+            services.AddSingleton<AutoBackupViewModel>();
+
+            // Pages, rows and dialogs: a new one each time it is shown.
+            services.AddTransient<SaleViewModel>();
+            services.AddTransient<ConfirmCheckoutDialogViewModel>();
+            services.AddTransient<SalesRecordDialogViewModel>();
+            services.AddTransient<CashRegisterViewModel>();
+            services.AddTransient<OpenCashSessionDialogViewModel>();
+            services.AddTransient<CashMovementDialogViewModel>();
+            services.AddTransient<CloseCashSessionDialogViewModel>();
+            services.AddTransient<CashSessionHistoryDialogViewModel>();
+            services.AddTransient<CustomersViewModel>();
+            services.AddTransient<AddCustomerViewModel>();
+            services.AddTransient<CustomerItemViewModel>();
+            services.AddTransient<EditCustomerViewModel>();
+            services.AddTransient<DeleteCustomerViewModel>();
+            services.AddTransient<ApplyPaymentDialogViewModel>();
+            services.AddTransient<CustomerKardexDialogViewModel>();
+            services.AddTransient<ProductsViewModel>();
+            services.AddTransient<ProductItemViewModel>();
+            services.AddTransient<AddProductViewModel>();
+            services.AddTransient<EditProductViewModel>();
+            services.AddTransient<DeleteProductViewModel>();
+            services.AddTransient<AddProductStockDialogViewModel>();
+            services.AddTransient<RemoveProductStockDialogViewModel>();
+            services.AddTransient<ImportProductsDialogViewModel>();
+            services.AddTransient<ProductsKardexDialogViewModel>();
+            services.AddTransient<CategoriesDialogViewModel>();
+            services.AddTransient<SavedDiscountsDialogViewModel>();
+            services.AddTransient<SalesReportViewModel>();
+            services.AddTransient<SettingsDialogViewModel>();
+            services.AddTransient<GeneralSettingsViewModel>();
+            services.AddTransient<AppearanceSettingsViewModel>();
+            services.AddTransient<PrintingSettingsViewModel>();
+            services.AddTransient<CurrenciesSettingsViewModel>();
+            services.AddTransient<SalesSettingsViewModel>();
+            services.AddTransient<BackupSettingsViewModel>();
+            services.AddTransient<UsersSettingsViewModel>();
+            services.AddTransient<ExchangeRatePromptViewModel>();
+            services.AddTransient<InformationDialogViewModel>();
+            services.AddTransient<ActivateProDialogViewModel>();
+            services.AddTransient<FunctionProLockedDialogViewModel>();
+            services.AddTransient<TrialNoticeDialogViewModel>();
+            services.AddTransient<WhatsNewDialogViewModel>();
+            services.AddTransient<UpdateDialogViewModel>();
+            services.AddTransient<CheckInternetViewModel>();
 
             // Windows
             services.AddTransient<UpdateRecoveryViewModel>();
