@@ -23,6 +23,15 @@ public partial class ExchangeRatePromptViewModel : ObservableObject
     {
         _settingsStore = settingsStore;
         _session = session;
+
+        // One row for each currency the business uses, starting from its stored rate; editing a
+        // row re-checks whether Save can run.
+        foreach (var (currency, rate) in settingsStore.ForeignCurrencies)
+        {
+            var row = new ExchangeRateRowViewModel(currency, rate, settingsStore.CurrencySymbol);
+            row.Changed += SaveCommand.NotifyCanExecuteChanged;
+            Rows.Add(row);
+        }
     }
 
     public ObservableCollection<ExchangeRateRowViewModel> Rows { get; } = [];
