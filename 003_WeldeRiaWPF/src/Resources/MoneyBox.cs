@@ -24,6 +24,8 @@ public static class MoneyBox
 {
     /// <summary>
     /// A null Amount renders as zero, since the change handler formats the value or its default.
+    /// It starts on the lowest decimal so that the first bound value, zero and null included,
+    /// differs from the default and attaches the handlers.
     /// </summary>
     public static readonly DependencyProperty AmountProperty =
         DependencyProperty.RegisterAttached(
@@ -31,7 +33,7 @@ public static class MoneyBox
             typeof(decimal?),
             typeof(MoneyBox),
             new FrameworkPropertyMetadata(
-                default(decimal?),
+                new decimal(-1, -1, -1, true, 0),
                 FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                 OnAmountChanged));
 
