@@ -15,7 +15,7 @@ public static partial class ReleaseNotesAddress
     /// <summary>
     /// The page address; a plain release number is appended as the fragment "#v" plus the version.
     /// </summary>
-    private const string PageAddress = "https://releases.example/welderia/notas-de-version";
+    private const string PageAddress = AppIdentity.ReleaseNotesUrl;
 
     /// <returns>The release notes page, opened on this release's heading when the version is a plain release number.</returns>
     public static string For(string? version) =>

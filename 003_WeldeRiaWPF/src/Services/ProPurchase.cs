@@ -28,7 +28,7 @@ public static class ProPurchase
             Serilog.Log.Warning(ex, "Could not open the purchase link");
             System.Windows.MessageBox.Show(
                 $"No se pudo abrir el enlace automáticamente. Puedes escribirnos por " +
-                $"WhatsApp en:\n\nhttps://wa.me/+51900000000",
+                $"WhatsApp en:\n\n{BusinessContactLinks.WhatsApp}",
                 "Comprar WeldeRia Pro",
                 System.Windows.MessageBoxButton.OK,
                 System.Windows.MessageBoxImage.Information);

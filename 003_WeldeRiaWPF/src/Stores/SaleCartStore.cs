@@ -36,7 +36,7 @@ public class SaleCartStore
     public decimal Savings => Lines.Sum(line => line.LineDiscountAmount) + DiscountAmount;
 
     /// <summary>
-    /// A percentage discount that was dropped because the subtotal it was applied against changed.
+    /// A target-total discount that was dropped because the subtotal it was applied against changed.
     /// Raised after <see cref="Changed"/>.
     /// </summary>
     public event Action<SaleDiscount>? DiscountDropped;
@@ -94,15 +94,15 @@ public class SaleCartStore
         SaleDiscount? droppedDiscount = null;
 
         // An emptied cart drops any discount silently; DiscountDropped is raised only when a
-        // percentage is pulled from a cart that still has lines.
+        // target total is pulled from a cart that still has lines.
         if (Discount is not null && Lines.Count == 0)
         {
             Discount = null;
         }
-        else if (Discount is { Kind: SaleDiscountKind.Percentage } active && Subtotal != _subtotalWhenDiscounted)
+        else if (Discount is { Kind: SaleDiscountKind.TotalToCharge } active && Subtotal != _subtotalWhenDiscounted)
         {
-            // A percentage discount was worked out of the subtotal at the moment it was applied;
-            // once the lines change under it, it is dropped off the cart.
+            // A target total was worked out of the subtotal at the moment it was applied; once
+            // the lines change under it, it is dropped off the cart. A percentage follows them.
             Discount = null;
             droppedDiscount = active;
         }
@@ -134,7 +134,7 @@ public class SaleCartStore
 
     /// <summary>
     /// The subtotal <see cref="Discount"/> was applied against, for telling a change that leaves it
-    /// intact apart from one that should pull it. Only a percentage is subtotal-relative,
+    /// intact apart from one that should pull it. Only a target total is subtotal-relative,
     /// see <see cref="Recalculate"/>.
     /// </summary>
     private decimal _subtotalWhenDiscounted;
@@ -142,7 +142,7 @@ public class SaleCartStore
     public void SetDiscount(SaleDiscount discount)
     {
         Discount = discount;
-        // Read before Recalculate, so the percentage check compares against the subtotal at this
+        // Read before Recalculate, so the target-total check compares against the subtotal at this
         // moment and does not drop the discount it just set.
         _subtotalWhenDiscounted = Lines.Sum(line => line.LineTotal);
         Recalculate();

@@ -83,11 +83,12 @@ public partial class CustomerItemViewModel : ObservableObject
         ApplyPaymentDialog dialogView = new();
         ApplyPaymentDialogViewModel dialogViewModel = App.AppHost!.Services.GetRequiredService<ApplyPaymentDialogViewModel>();
 
-        dialogView.DataContext = dialogViewModel;
-
         dialogViewModel.Id = Id;
         dialogViewModel.CustomerName = CustomerName;
         dialogViewModel.CurrentBalance = Balance;
+
+        // Set after the values, since CustomerName raises no change.
+        dialogView.DataContext = dialogViewModel;
 
         var result = await DialogHost.Show(dialogView, "RootDialog");
 

@@ -49,7 +49,7 @@ public partial class ProductToSaleItem : ObservableObject
         && !HasLineNotice 
         && ProductName != "Producto varios";
 
-    // How much of the product is on this ticket. Empty when just added,
+    // How much of the product is on this ticket. Empty when cleared or held without one,
     // so "on hold" means the same as "no quantity".
     public decimal? Quantity
     {

@@ -32,6 +32,13 @@ public partial class SaleCatalogItem : ObservableObject
     public decimal UnitPrice => Product.UnitPrice;
     public string? ImagePath => Product.ImagePath;
 
+    /// <summary>The card's picture; null for a product with none or whose file is missing.</summary>
+    public System.Windows.Media.Imaging.BitmapSource? Picture =>
+        ProductImageService.GetAbsolutePath(ImagePath) is { } path ? Pictures.Get(path) : null;
+
+    // Shared by every card, so a refilter or a reload does not read each file again.
+    private static readonly ProductPictureCache Pictures = new(100, Products.EditProductViewModel.LoadPreviewImage);
+
     /// <summary>The owner let this product be sold without stock, so a product with nothing recorded may
     /// still be taken.</summary>
     public bool AllowsSellingWithoutStock { get; init; }

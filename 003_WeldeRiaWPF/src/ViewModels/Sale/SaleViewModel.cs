@@ -777,7 +777,9 @@ public partial class SaleViewModel : ObservableObject, IDisposable
             ProductName = item.ProductName,
             Stock = item.Stock,
             SoldBy = item.SoldBy,
-            TracksStock = item.Product.TracksStock
+            TracksStock = item.Product.TracksStock,
+            // The first tap makes a quantity of 1. Bulk lines and held tickets set their own after.
+            Quantity = 1m
         };
 
     [RelayCommand]

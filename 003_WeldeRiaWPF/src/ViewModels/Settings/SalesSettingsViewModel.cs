@@ -108,7 +108,8 @@ public partial class SalesSettingsViewModel : ObservableObject, ISettingsSection
             .Where(numbering => numbering.Document == DocumentNumbering.Sale)
             .Select(numbering => (int?)numbering.MinimumNext)
             .FirstOrDefaultAsync();
-        return new SaleNumberState(last, SaleNumbering.Next(last, minimum));
+        // Counted as checkout counts (SaleNumberQuery): without a numbering row, from a new database's first number.
+        return new SaleNumberState(last, SaleNumbering.Next(last, minimum ?? SaleNumbering.FirstNumberOfANewDatabase));
     }
 
     /// <summary>The typed number, or null when it is not a number.</summary>
