@@ -84,7 +84,12 @@ namespace WeldeRia.WPF.Services
 
                 // The previous content is kept so it can be put back when the approval is
                 // answered.
-                open.UpdateContent(new AuthorizationDialog { DataContext = swapped });
+                var view = new AuthorizationDialog { DataContext = swapped };
+
+                // Closing the dialog by any other means unloads the view and ends the wait.
+                view.Unloaded += (_, _) => done.TrySetResult();
+
+                open.UpdateContent(view);
 
                 // Awaited without closing the dialog, so the caller's dialog session stays alive
                 // throughout.
