@@ -393,14 +393,17 @@ public partial class PdfExportService
                                         text.Span("Diferencia").SemiBold();
                                     });
 
-                                    table.Cell().ColumnSpan((uint)chunk.Length).Padding(8).Text(text =>
+                                    foreach (var line in chunk)
                                     {
-                                        text.Span(Money(chunk.Sum(item => item.Expected / chunk.Length)));
-                                        text.Span(" | ");
-                                        text.Span(Money(chunk.Sum(item => item.Counted / chunk.Length)));
-                                        text.Span(" | ");
-                                        text.Span(Money(chunk.Sum(item => item.Difference / chunk.Length)));
-                                    });
+                                        table.Cell().Padding(8).Text(text =>
+                                        {
+                                            text.Span(ReportMoney(line.CurrencySymbol, line.Expected));
+                                            text.Span(" | ");
+                                            text.Span(ReportMoney(line.CurrencySymbol, line.Counted));
+                                            text.Span(" | ");
+                                            text.Span(ReportMoney(line.CurrencySymbol, line.Difference));
+                                        });
+                                    }
                                 });
                             }
                         }
