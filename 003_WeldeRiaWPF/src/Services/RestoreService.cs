@@ -55,8 +55,9 @@ public class RestoreService
     {
         _logger.LogInformation("Staging restore from {Source}", sourceZipPath);
 
-        // Any earlier staging is wiped first so files from a previous attempt can never mix with
-        // this archive's entries.
+        // Any earlier staging and its marker are wiped first so files from a previous attempt can
+        // never mix with this archive's entries.
+        if (File.Exists(MarkerPath(Layout))) File.Delete(MarkerPath(Layout));
         TryDeleteDirectory(StagingDir(Layout));
         Directory.CreateDirectory(StagingDir(Layout));
 
