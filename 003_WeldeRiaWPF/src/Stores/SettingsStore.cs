@@ -128,6 +128,7 @@ public class SettingsStore
             .ToList();
         // On first run this writes the default settings file as a side effect of reading it.
         LoadSettings();
+        settingsLoaded = true;
     }
 
     /// <summary>Whether the owner is asked for the current exchange rates once a day.</summary>
@@ -365,8 +366,8 @@ public class SettingsStore
     }
 
     /// <summary>
-    /// Reads the settings file. When it is missing or unreadable, defaults are used and written out;
-    /// a read failure is logged.
+    /// Reads the settings file. When it is missing, defaults are used and written out; when it is
+    /// unreadable, the failure is logged and the file is left as it is.
     /// </summary>
     private Settings ReadSettingsOrDefault()
     {
@@ -386,8 +387,10 @@ public class SettingsStore
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            // The unreadable file is overwritten with defaults below, so what it held is lost.
+            // The unreadable file is left untouched; a save rethrows rather than writing defaults over it.
             Serilog.Log.Warning(ex, "Could not read {File}; falling back to default settings", FileName);
+            if (settingsLoaded) throw;
+            return Settings.CreateDefault();
         }
 
         // Every path that reaches this point replaces the file on disk with defaults.
@@ -441,4 +444,7 @@ public class SettingsStore
     /// One file per user profile, stored under the application's data root.
     /// </summary>
     private string FileName = Path.Combine(AppIdentity.AppDataRoot, "usersettings.json");
+
+    /// <summary>Set once the constructor has loaded the settings.</summary>
+    private bool settingsLoaded;
 }
