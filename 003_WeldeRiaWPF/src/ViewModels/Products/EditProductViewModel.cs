@@ -343,6 +343,8 @@ public partial class EditProductViewModel : ObservableValidator
         }
 
         var imagePath = OriginalImagePath;
+        string? storedImagePath = null;
+        var replacesOriginal = false;
 
         if (!string.IsNullOrWhiteSpace(SelectedImagePath))
         {
@@ -361,38 +363,20 @@ public partial class EditProductViewModel : ObservableValidator
                 return;
             }
 
-            // The old picture is deleted only after the new one has been stored; if storing fails
-            // the method returns first and the product keeps its original image file.
+            storedImagePath = imagePath;
+
+            // The old picture is deleted only after the product has been saved with the new one;
+            // if anything fails first the product keeps its original image file.
             if (!string.IsNullOrWhiteSpace(OriginalImagePath))
             {
-                // If the old file cannot be deleted the save is abandoned, even though the new
-                // image was already stored, so the product row keeps pointing at the old path.
-                if (!TryDeleteExistingImage(OriginalImagePath, out var deleteError))
-                {
-                    System.Windows.MessageBox.Show(
-                        deleteError,
-                        "Error",
-                        System.Windows.MessageBoxButton.OK,
-                        System.Windows.MessageBoxImage.Error);
-
-                    return;
-                }
+                replacesOriginal = true;
             }
         }
         else if (RemoveImage)
         {
             if (!string.IsNullOrWhiteSpace(OriginalImagePath))
             {
-                if (!TryDeleteExistingImage(OriginalImagePath, out var deleteError))
-                {
-                    System.Windows.MessageBox.Show(
-                        deleteError,
-                        "Error",
-                        System.Windows.MessageBoxButton.OK,
-                        System.Windows.MessageBoxImage.Error);
-
-                    return;
-                }
+                replacesOriginal = true;
             }
 
             // The stored path is cleared even when there was no original image, so an empty or
@@ -413,6 +397,11 @@ public partial class EditProductViewModel : ObservableValidator
                 "Producto incompleto",
                 System.Windows.MessageBoxButton.OK,
                 System.Windows.MessageBoxImage.Warning);
+
+            if (storedImagePath is not null)
+            {
+                TryDeleteExistingImage(storedImagePath, out _);
+            }
 
             return;
         }
@@ -457,6 +446,12 @@ public partial class EditProductViewModel : ObservableValidator
         }
         catch (Exception exception)
         {
+            // A new image stored for this attempt is not referenced by the product row.
+            if (storedImagePath is not null)
+            {
+                TryDeleteExistingImage(storedImagePath, out _);
+            }
+
             // A barcode taken between the check above and the save.
             if (ProductBarcodeQuery.IsBarcodeConflict(exception))
             {
@@ -475,6 +470,15 @@ public partial class EditProductViewModel : ObservableValidator
                 System.Windows.MessageBoxImage.Error);
 
             return;
+        }
+
+        if (replacesOriginal && !TryDeleteExistingImage(OriginalImagePath, out var deleteError))
+        {
+            System.Windows.MessageBox.Show(
+                deleteError,
+                "Error",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Error);
         }
 
         // Set only after a successful save; every early return above leaves the command usable so
