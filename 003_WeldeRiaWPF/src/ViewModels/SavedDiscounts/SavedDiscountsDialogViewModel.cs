@@ -218,6 +218,8 @@ public partial class SavedDiscountsDialogViewModel : ObservableObject
         // Starting an edit drops any pending delete question, so the two are never shown together.
         PendingDelete = null;       // any pending delete question is dropped
         Editing = row;
+        TakenName = string.Empty;
+        SaveCommand.NotifyCanExecuteChanged();
         Name = row.Name;
         // IsAmount is set from IsPercentage so that exactly one kind is chosen. The unused field
         // is reset, to null or 0, so TypedValue reads only the figure of the chosen kind.
