@@ -121,6 +121,7 @@ public partial class CurrenciesSettingsViewModel : ObservableObject, ISettingsSe
         {
             AddRow(new ExchangeRateRowViewModel(currency, rate, settingsStore.CurrencySymbol));
         }
+        SetMainCurrency(selectedCurrency);
 
         cashRoundingEnabled = settingsStore.CashRoundingEnabled;
         // A saved step that is not among CashRounding.Steps leaves the combo empty, which shows
