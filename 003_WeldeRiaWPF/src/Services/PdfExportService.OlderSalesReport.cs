@@ -1,5 +1,5 @@
 // Left out of the build (see README): GenerateSalesReportPdfAsync has no caller and reads the
-// sales-record fields of an older generation; ExportSalesReportToPdf (PdfExportService.4.cs)
+// sales-record fields of an older generation; ExportSalesReportToPdf (PdfExportService.SalesReport.cs)
 // is the current sales report.
 using System.Collections.Generic;
 using System.Globalization;

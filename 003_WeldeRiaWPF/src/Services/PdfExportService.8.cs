@@ -1,5 +1,0 @@
-namespace WeldeRia.WPF.Services;
-
-public partial class PdfExportService
-{
-}
