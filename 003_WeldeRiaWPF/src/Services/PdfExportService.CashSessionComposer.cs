@@ -13,14 +13,14 @@ public partial class PdfExportService
     /// <summary>
     /// Composes the tables of the cash-session report from one report and its header colours.
     /// </summary>
-    private sealed partial class pp
+    private sealed partial class CashSessionReportComposer
     {
         private readonly CashSessionReportExportData report;
         private readonly string currencySymbol;
         private readonly string headerBackground;
         private readonly string headerForeground;
 
-        internal pp(CashSessionReportExportData report, string currencySymbol, string headerBackground, string headerForeground)
+        internal CashSessionReportComposer(CashSessionReportExportData report, string currencySymbol, string headerBackground, string headerForeground)
         {
             this.report = report;
             this.currencySymbol = currencySymbol;
@@ -305,13 +305,5 @@ public partial class PdfExportService
 
         internal IContainer OperationHeaderStyle(IContainer container) =>
             container.Border(1).BorderColor(Colors.Grey.Lighten1).Background(headerBackground).Padding(5);
-    }
-
-    private sealed partial class pq
-    {
-        public CashCurrencyReport[] chunk = null!;
-        public pp parent = null!;
-        public System.Action<TableColumnsDefinitionDescriptor> columnsAction = null!;
-        public System.Action<TableCellDescriptor> headerAction = null!;
     }
 }

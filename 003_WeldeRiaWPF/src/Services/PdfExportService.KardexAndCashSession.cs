@@ -277,7 +277,7 @@ public partial class PdfExportService
                 });
 
                 // The tables are drawn by the cash-report composer, in the spreadsheet's order.
-                var composer = new pp(report, currencySymbol, headerBackground, headerForeground);
+                var composer = new CashSessionReportComposer(report, currencySymbol, headerBackground, headerForeground);
                 page.Content()
                     .PaddingVertical(1, Unit.Centimetre)
                     .Column(column =>

@@ -1,7 +1,7 @@
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using Swp = WeldeRia.WPF.Services.Printing;
+using Printing = WeldeRia.WPF.Services.Printing;
 using Dom = WeldeRia.Domain;
 
 namespace WeldeRia.WPF.Services
@@ -35,16 +35,16 @@ namespace WeldeRia.WPF.Services
                             _ = col.Item().Text($"Venta #:   {ticket.SaleNumber}");
                             // Both timestamps are laid out with the profile's PdfCharsPerLine, so
                             // the label, date and time fit on one line of the thermal paper width.
-                            _ = col.Item().Text(Swp.TicketHeaderLine.Format("Vendida:", Dates.Date(ticket.SaleDateTime), Dates.Time(ticket.SaleDateTime), profile.PdfCharsPerLine));
-                            _ = col.Item().Text(Swp.TicketHeaderLine.Format("Devuelta:", Dates.Date(ticket.ReturnDateTime), Dates.Time(ticket.ReturnDateTime), profile.PdfCharsPerLine));
+                            _ = col.Item().Text(Printing.TicketHeaderLine.Format("Vendida:", Dates.Date(ticket.SaleDateTime), Dates.Time(ticket.SaleDateTime), profile.PdfCharsPerLine));
+                            _ = col.Item().Text(Printing.TicketHeaderLine.Format("Devuelta:", Dates.Date(ticket.ReturnDateTime), Dates.Time(ticket.ReturnDateTime), profile.PdfCharsPerLine));
                             // The cashier line is optional here. When CashierName is null the line
                             // is left out entirely rather than printed with an empty value.
                             if (ticket.CashierName is { } cajero)
                             {
-                                _ = col.Item().Text(Swp.TicketHeaderLine.Labeled("Cajero:", cajero, profile.PdfCharsPerLine));
+                                _ = col.Item().Text(Printing.TicketHeaderLine.Labeled("Cajero:", cajero, profile.PdfCharsPerLine));
                             }
 
-                            _ = col.Item().Text(Swp.TicketHeaderLine.Labeled("Cliente:", ticket.CustomerName, profile.PdfCharsPerLine));
+                            _ = col.Item().Text(Printing.TicketHeaderLine.Labeled("Cliente:", ticket.CustomerName, profile.PdfCharsPerLine));
                             AddTicketSeparator(col, 2);
 
                             // Each returned line takes two rows: the product name on its own row,
@@ -84,7 +84,7 @@ namespace WeldeRia.WPF.Services
                             });
                             // One row is added per refund line that TicketRefundLines yields for
                             // this ticket. An empty sequence adds nothing below the total.
-                            foreach (var payment in Swp.TicketRefundLines.For(ticket))
+                            foreach (var payment in Printing.TicketRefundLines.For(ticket))
                             {
                                 AmountLine(col, payment.Label, payment.Amount);
                             }
