@@ -10,7 +10,7 @@ namespace WeldeRia.Domain.Sales;
 public readonly record struct ProductSalesDay(int ProductId, DateTime DayUtc, long SaleCount);
 
 /// <summary>
-/// The product selection panel's order (issue #23): what sells now first,
+/// The product selection panel's order: what sells now first,
 /// what stopped selling recently next, idle merchandise at the end. Pure
 /// domain logic the UI only calls.
 /// </summary>

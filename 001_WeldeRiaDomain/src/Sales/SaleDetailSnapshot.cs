@@ -4,7 +4,7 @@ using WeldeRia.Domain.Pricing;
 namespace WeldeRia.Domain.Sales;
 
 /// <summary>
-/// The values a sale line must keep once it is written (issue #13). A product
+/// The values a sale line must keep once it is written. A product
 /// can change afterwards; the amounts on a registered sale cannot.
 /// </summary>
 public static class SaleDetailSnapshot
@@ -16,10 +16,10 @@ public static class SaleDetailSnapshot
     /// </summary>
     /// <param name="amountAsked">
     /// The line total as the cashier asked for it. It replaces price times
-    /// quantity and no line discount applies to it (issue #40).
+    /// quantity and no line discount applies to it.
     /// </param>
     /// <param name="changedUnitPrice">
-    /// The price the cashier overrode it with (issue #105). An asked amount
+    /// The price the cashier overrode it with. An asked amount
     /// drops it; otherwise it replaces the resolved price, and the product's
     /// own unit price is recorded beside it.
     /// </param>
@@ -77,7 +77,7 @@ public static class SaleDetailSnapshot
     }
 
     /// <summary>
-    /// Builds a miscellaneous line (issue #38): an off-catalogue piece keyed
+    /// Builds a miscellaneous line: an off-catalogue piece keyed
     /// by its name, sold once, with no product and no unit cost.
     /// </summary>
     public static SaleDetail CreateMiscellaneous(
@@ -96,7 +96,7 @@ public static class SaleDetailSnapshot
     }
 
     /// <summary>
-    /// The sale discount (issue #16): spreads the note's discount over the
+    /// The sale discount: spreads the note's discount over the
     /// lines and removes each line's share from its total. The share is
     /// recorded per line; the total removed is returned.
     /// </summary>
@@ -117,7 +117,7 @@ public static class SaleDetailSnapshot
     }
 
     /// <summary>
-    /// The cash rounding (issue #40): spreads the note's rounding over the
+    /// The cash rounding: spreads the note's rounding over the
     /// lines and adds each line's share to its total, so every product
     /// amount tallies with what stays on file.
     /// </summary>

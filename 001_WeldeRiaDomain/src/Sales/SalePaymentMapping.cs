@@ -2,7 +2,7 @@ using WeldeRia.Domain.Models;
 
 namespace WeldeRia.Domain.Sales;
 
-/// <summary>Bridges the entity rows to their value-level twins (issue #41).</summary>
+/// <summary>Bridges the entity rows to their value-level twins.</summary>
 public static class SalePaymentMapping
 {
     /// <summary>
@@ -16,7 +16,7 @@ public static class SalePaymentMapping
         payment.ChangeExchangeRate);
 
     /// <summary>
-    /// A customer balance movement as a payment part (issue #44), with no
+    /// A customer balance movement as a payment part, with no
     /// received amount and no reference. Its cash rounding counts toward the
     /// amount.
     /// </summary>
