@@ -56,7 +56,7 @@ public static class MiscellaneousLine
     /// </summary>
     public static bool CanAdd(decimal? quantity, decimal? price)
         => price is > 0m and var unitPrice
-           && quantity is > 0m and <= 99999m and var typed
+           && quantity is > 0m and <= CartQuantity.Maximum and var typed
            && QuantityInput.HasAllowedDecimals(typed, SoldBy.Bulk);
 
     /// <summary>
