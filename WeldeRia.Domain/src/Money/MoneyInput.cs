@@ -41,11 +41,11 @@ public static class MoneyInput
         }
 
         // With two places, 13.60 is 1360 units; typing 0 gives 13600, shown as 136.00.
-        var units = (ToUnits(amount, format) * 10) + (digit - '0');
+        var units = (ToUnits(amount, format) * 10m) + (digit - '0');
 
         // A digit that would take the amount past all nines is dropped rather than wrapping or
         // rounding.
-        return units > MaxUnits(format) ? amount : ToAmount(units, format);
+        return units > MaxUnits(format) ? amount : ToAmount((long)units, format);
     }
 
     /// <summary>Removes the last digit, so <c>136.00</c> becomes <c>13.60</c>.</summary>
@@ -154,10 +154,11 @@ public static class MoneyInput
         (decimal)units / Pow10(format.DecimalPlaces);
 
     /// <summary>
-    /// All nines in every one of the fifteen integer places and every decimal place.
+    /// All nines in every one of the fifteen integer places and every decimal place, within the
+    /// 18 digits a long holds: a rate with six places keeps twelve whole digits.
     /// </summary>
     private static long MaxUnits(MoneyFormat format) =>
-        (long)Pow10(MaxIntegerDigits + format.DecimalPlaces) - 1;
+        (long)Pow10(Math.Min(MaxIntegerDigits + format.DecimalPlaces, 18)) - 1;
 
     /// <summary>
     /// Exact, unlike <see cref="Math.Pow(double,double)"/>.

@@ -77,7 +77,11 @@ public readonly record struct CashRounding(decimal Step, CashRoundingDirection D
         decimal due = new CashRounding(step, direction).Due(subtotal);
         string format = step >= 1m ? "N0" : "N2";
         string Money(decimal value)
-            => string.IsNullOrEmpty(mainSymbol) ? value.ToString(format, provider) : $"{mainSymbol} {value.ToString(format, provider)}";
+        {
+            // A figure with cents shows them, whatever the step's format.
+            var amount = value.ToString(value % 1m == 0m ? format : "N2", provider);
+            return string.IsNullOrEmpty(mainSymbol) ? amount : $"{mainSymbol} {amount}";
+        }
         return $"Ejemplo: {Money(subtotal)} pasa a {Money(due)}.";
     }
 

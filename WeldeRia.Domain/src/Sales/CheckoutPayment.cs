@@ -385,21 +385,19 @@ public static class CheckoutPayment
                 outcome.Other, outcome.Main, currency.Code, currency.Rate)
             : new SalePaymentPart(method, amount, AmountReceived: received);
 
-    // Efectivo en otra moneda; la moneda del vuelto solo se anota si es la
-    // misma que la recibida.
+    // Efectivo en otra moneda; con vuelto en otra moneda anota la moneda
+    // del vuelto con su tasa, sea o no la recibida.
     private static SalePaymentPart ForeignCashPart(
         ForeignCurrency paid,
         decimal amount,
         decimal received,
         ChangeOutcome outcome)
     {
-        // The change currency is recorded on the line only when change goes back in the same
-        // currency that was received. Other codes are dropped from this line.
-        var track = outcome.Currency is { } c && c.Code == paid.Code;
-        var currency = track ? outcome.Currency : null;
+        // The change currency is always recorded, so its own drawer pays the change
+        // (ChangeFromAnotherDrawer), the received currency's included.
         return new SalePaymentPart("Efectivo", amount, null, null, paid.Code,
             paid.Rate, received, outcome.Other, outcome.Main,
-            currency?.Code, currency?.Rate);
+            outcome.Currency?.Code, outcome.Currency?.Rate);
     }
 
     // Cobranza sin problema con el vuelto ya repartido; mainHanded es el

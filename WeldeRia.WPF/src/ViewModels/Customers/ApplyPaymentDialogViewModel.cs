@@ -16,6 +16,8 @@ public partial class ApplyPaymentDialogViewModel : ObservableValidator
     private readonly IReadOnlyList<ForeignCurrency> _currencies;
     private readonly string _mainSymbol;
     private readonly CashRounding? _rounding;
+    /// <summary>Whether change in a currency is asked with its cents (Ajustes › Ventas).</summary>
+    private readonly Func<string, bool> _changeWithCents = _ => false;
 
     private bool _applyPressed;
     private bool _hasTyped;
@@ -71,6 +73,7 @@ public partial class ApplyPaymentDialogViewModel : ObservableValidator
             settings.ForeignCurrencies.Select(c => new ForeignCurrency(c.Currency.Code, c.Rate.Rate)).ToList(),
             settings.CashRounding)
     {
+        _changeWithCents = settings.ChangeWithCents;
     }
 
     public ApplyPaymentDialogViewModel()
@@ -290,7 +293,9 @@ public partial class ApplyPaymentDialogViewModel : ObservableValidator
 
         // Null asks for the suggested split. A value asks for exactly what the customer typed.
         decimal? exact = _changeOtherTyped ? ChangeOther : null;
-        return change.Request(exact);
+        return change.Request(exact) is { } request
+            ? request with { WithCents = _changeWithCents(request.Currency.Code) }
+            : null;
     }
 
     private DebtPaymentResult? ResolveForeign(decimal amount)

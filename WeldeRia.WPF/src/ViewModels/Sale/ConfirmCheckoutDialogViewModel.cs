@@ -28,7 +28,7 @@ public partial class ConfirmCheckoutDialogViewModel : ObservableValidator
 {
     public bool IsCreditRadioVisible => !_cart.IsGeneralCustomer;
 
-    public string SelectedCustomerName => _cart.SelectedCustomer?.CustomerName ?? string.Empty;
+    public string SelectedCustomerName => _cart.IsGeneralCustomer ? string.Empty : _cart.SelectedCustomer?.CustomerName ?? string.Empty;
 
     [ObservableProperty]
     private bool isInForm = true;
@@ -378,8 +378,9 @@ public partial class ConfirmCheckoutDialogViewModel : ObservableValidator
         _rounding = settingsStore.CashRounding;
         ChangeOptions = CheckoutCurrencies.ChangeOptions(_foreignCurrencies.ToList());
         // Setting this runs SuggestAgain, and so Recalculate, while the constructor is still
-        // running.
-        SelectedChangeCurrency = ChangeOptions[0];
+        // running. It opens on the whole change in the currency chosen in Ajustes, or the main one.
+        var changeCurrency = CheckoutCurrencies.DefaultChangeCurrency(settingsStore.ChangeCurrencyCode, _foreignCurrencies);
+        SelectedChangeCurrency = ChangeOptions.First(option => !option.Split && option.Currency == changeCurrency);
     }
 
     /// <summary>
@@ -566,7 +567,9 @@ ChangeOtherWorthText = IsChangeSplit && SelectedChangeCurrency.Currency is { } c
         var option = SelectedChangeCurrency;
         // The typed figure is passed only when the cashier typed it; null lets the payment work
         // out the split itself.
-        return option?.Request(_changeOtherTyped ? ChangeOther : null);
+        return option?.Request(_changeOtherTyped ? ChangeOther : null) is { } request
+            ? request with { WithCents = _settingsStore.ChangeWithCents(request.Currency.Code) }
+            : null;
     }
 
     private CheckoutPaymentResult ResolvePayment()

@@ -1,3 +1,4 @@
+using System.Globalization;
 using WeldeRia.Domain.Sales;
 
 namespace WeldeRia.Tests.Domain.Sales;
@@ -26,4 +27,9 @@ public class CashRoundingTests
     public void Cash_rounding_is_spread_over_the_lines(double rounding, double[] lines, double[] shares)
         => Assert.Equal(shares.Select(share => (decimal)share),
             CashRounding.Spread((decimal)rounding, lines.Select(line => (decimal)line).ToList()));
+
+    [Fact]
+    public void The_example_shows_the_subtotal_with_its_cents()
+        => Assert.Equal("Ejemplo: C$ 73.40 pasa a C$ 73.",
+            CashRounding.Example(1m, CashRoundingDirection.Nearest, "C$", CultureInfo.InvariantCulture));
 }

@@ -1,3 +1,4 @@
+using WeldeRia.Domain.Cash;
 using WeldeRia.Domain.Currencies;
 using WeldeRia.Domain.Sales;
 
@@ -92,6 +93,19 @@ public class CheckoutPaymentTests
         Assert.Equal((decimal)otherChange, result.ForeignChange);
         Assert.Equal((decimal)max, result.ChangeMax);
         Assert.Equal("USD", result.ChangeMaxCode);
+    }
+
+    // Change handed back from another foreign drawer leaves the received notes whole in theirs.
+    [Fact]
+    public void Change_in_another_foreign_currency_names_it_and_leaves_the_received_notes()
+    {
+        var change = new ChangeOption("EUR", Eur, false).Request(null);
+
+        var part = Assert.Single(CheckoutPayment.SingleForeign("Efectivo", 64.40m, Usd, 5m, change, null).Parts);
+
+        Assert.Equal(5m, CurrencyCash.DrawerAmount(part));
+        Assert.Equal("EUR", part.ChangeCurrencyCode);
+        Assert.Equal(2.95m, part.ChangeFromAnotherDrawer);
     }
 
     public static TheoryData<MixedPaymentInput, CheckoutPaymentProblem, decimal, decimal, string> MixedCases => new()
