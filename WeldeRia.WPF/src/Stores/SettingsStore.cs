@@ -214,16 +214,15 @@ public class SettingsStore
     /// </summary>
     public void SaveExchangeRates(IReadOnlyList<OtherCurrencyRate> rates)
     {
-        // The property is updated before the write, so a write that throws still leaves the new
-        // rates in memory.
-        OtherCurrencies = rates.ToList();
-
         // Re-reads the file so that only the currency list changes and other fields saved on disk
         // are kept.
         Settings settings = ReadSettingsOrDefault();
         // A second copy, so the stored list and the property do not share one list instance.
         settings.OtherCurrencies = rates.ToList();
         SaveSettings(settings);
+
+        // The rates change in memory only once the write has succeeded.
+        OtherCurrencies = rates.ToList();
     }
 
     /// <summary>Marks the owner as answered for this day, without touching the currencies or rates.</summary>

@@ -85,6 +85,16 @@ public class UserSessionStore
         var snapshot = await _users.GetAsync();
         _activeCashiers = snapshot.ActiveCashiers;
         HasOwner = snapshot.Owner != null;
+
+        // The signed-in user's name and permissions follow what was saved since the sign-in.
+        var signedIn = Current is null ? null
+            : snapshot.Owner?.Id == Current.Id ? snapshot.Owner
+            : snapshot.Cashiers.FirstOrDefault(user => user.Id == Current.Id);
+        if (signedIn is not null)
+        {
+            Current = Current! with { Name = signedIn.Name, Permissions = signedIn.Permissions };
+            Changed?.Invoke();
+        }
     }
 
     public bool Allows(UserPermissions needed) =>

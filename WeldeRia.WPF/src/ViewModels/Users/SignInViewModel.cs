@@ -95,12 +95,9 @@ public partial class SignInViewModel : ObservableObject
         Pin.Clear();
         Pin.Error = string.Empty;
 
-        // Only a wait still running is shown again; otherwise the keypad comes back on with no
-        // message.
-        if (_session.WaitLeft > TimeSpan.Zero)
-        {
-            Pin.ShowWait(() => _session.WaitLeft);
-        }
+        // A wait still running is shown again; one that is over brings the keypad back on with
+        // no message.
+        Pin.ShowWait(() => _session.WaitLeft);
     }
 
     /// <summary>
