@@ -47,7 +47,7 @@ public class SaleReturnTicketData
     /// <summary>Amount handed in the foreign currency (foreign units); null outside "Divisa" refunds.</summary>
     public decimal? RefundForeignAmount { get; set; }
 
-    /// <summary>Main-currency equivalent of the foreign refund; null outside "Divisa" refunds.</summary>
+    /// <summary>Main cash handed beside the foreign notes when a foreign refund is split; null otherwise.</summary>
     public decimal? RefundMainCashAmount { get; set; }
 
     /// <summary>Combined total of both parts.</summary>

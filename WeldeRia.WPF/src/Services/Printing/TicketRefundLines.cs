@@ -20,7 +20,8 @@ public static partial class TicketRefundLines
 
     /// <summary>
     /// The refund line — in foreign-currency form when the currency code, rate and foreign amount
-    /// are all present, else in the main currency, with "Efectivo" for a missing method — and,
+    /// are all present, else in the main currency, with "Efectivo" for a missing method; a split
+    /// refund's foreign line carries what the notes settled and a second line the main cash — and,
     /// when part of the return lowered the customer's debt, the <see cref="DebtLabel"/> line.
     /// </summary>
     /// <param name="paperSymbol">
@@ -38,8 +39,12 @@ public static partial class TicketRefundLines
                 && ticket.RefundForeignAmount is { } foreign)
             {
                 var (label, amount) = SaleReturns.ForeignTicketLine(
-                    method, ticket.RefundAmount, code, foreign, rate, paperSymbol, provider);
+                    method, ticket.RefundAmount - (ticket.RefundMainCashAmount ?? 0m), code, foreign, rate, paperSymbol, provider);
                 lines.Add(new TicketPaymentLine(label, amount));
+                if (ticket.RefundMainCashAmount is { } mainCash)
+                {
+                    lines.Add(new TicketPaymentLine(method + ":", ForeignMoney.MainText(paperSymbol, mainCash, provider)));
+                }
             }
             else
             {

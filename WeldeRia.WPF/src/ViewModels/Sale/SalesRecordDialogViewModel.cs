@@ -112,6 +112,10 @@ public partial class SalesRecordDialogViewModel : ObservableObject, IDisposable
 
     private bool _isSettingSearchTextInternally;
 
+    /// <summary>Set by the first load. An approval swaps the view out and back, and that second
+    /// Loaded must keep the page, the filter and the sale on screen.</summary>
+    private bool _loaded;
+
     public ObservableCollection<SalesRecordItem> SalesRecords { get; } = new();
 
     /// <summary>The selected sale's lines, in the order they were sold.</summary>
@@ -234,6 +238,8 @@ public partial class SalesRecordDialogViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task LoadAsync()
     {
+        if (_loaded) return;
+        _loaded = true;
         await LoadUsersAsync();
         await GoToPageAsync(1);
     }
