@@ -292,7 +292,7 @@ public partial class PdfExportService
                         SectionTitle("Ventas por método de pago");
                         column.Item().Table(composer.ComposePaymentMethodTable);
 
-                        if (report.ShowsUsers)
+                        if (report.SalesByUser.Count > 0)
                         {
                             SectionTitle("Ventas por usuario");
                             column.Item().Table(composer.ComposeUserTable);

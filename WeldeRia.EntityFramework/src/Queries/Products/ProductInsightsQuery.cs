@@ -33,17 +33,17 @@ public class ProductInsightsQuery
             using var context = _contextFactory.CreateDbContext();
 
             // Details without a product are dropped, as are all lines of any sale that has a
-            // completing return. Grouping by id and name means one product sold under two names
-            // yields two rows.
+            // completing return. Grouping by id alone keeps a renamed product in one row, shown
+            // under its current name.
             var results = context.SaleDetails
                 .AsNoTracking()
                 .Where(detail => detail.ProductId != null)
                 .Where(detail => !context.SaleReturns.Any(r => r.SaleId == detail.SaleId && r.CompletesSale))
-                .GroupBy(detail => new { detail.ProductId, detail.ProductName })
+                .GroupBy(detail => detail.ProductId)
                 .Select(group => new
                 {
-                    group.Key.ProductId,
-                    group.Key.ProductName,
+                    ProductId = group.Key,
+                    ProductName = context.Products.Where(p => p.Id == group.Key).Select(p => p.ProductName).First(),
                     SalesCount = group
                         .Select(detail => detail.SaleId)
                         .Distinct()

@@ -96,8 +96,8 @@ public partial class CashMovementDialogViewModel : ObservableValidator
             .. settingsStore.ForeignCurrencies.Select(c => new CurrencyAmountItem(c.Item1.Code, _mainSymbol, opening: false))
         ];
         // The first option has a null code, which stands for the main currency throughout this
-        // dialog.
-        SelectedCurrency = CurrencyOptions[0];
+        // dialog. Assigned to the backing field so the untouched amount 0 is not validated.
+        selectedCurrency = CurrencyOptions[0];
     }
 
     public static ValidationResult? ValidateAmount(decimal amount, ValidationContext context)

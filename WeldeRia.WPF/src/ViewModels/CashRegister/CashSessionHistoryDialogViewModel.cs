@@ -239,6 +239,9 @@ public partial class CashSessionHistoryDialogViewModel : ObservableObject, IDisp
     private decimal? selectedDifferenceAmount;
 
     [ObservableProperty]
+    private string? selectedOpeningNote;
+
+    [ObservableProperty]
     private string? selectedClosingNote;
 
     [ObservableProperty]
@@ -535,6 +538,7 @@ public partial class CashSessionHistoryDialogViewModel : ObservableObject, IDisp
             SelectedCashRounding = totals.CashRounding;
             SelectedCashRefunds = input.CashRefunds;
             SelectedIsOpen = session.IsOpen;
+            SelectedOpeningNote = session.OpeningNote;
             SelectedClosingNote = session.ClosingNote;
 
             // For an open shift, the expected amount is computed from the live input, and the
@@ -615,6 +619,7 @@ public partial class CashSessionHistoryDialogViewModel : ObservableObject, IDisp
         OnPropertyChanged(nameof(HasNoOperations));
         SelectedCountedAmount = null;
         SelectedDifferenceAmount = null;
+        SelectedOpeningNote = null;
         SelectedClosingNote = null;
         SelectedCashRefunds = 0;
         SelectedRefundsText = string.Empty;
@@ -739,6 +744,7 @@ public partial class CashSessionHistoryDialogViewModel : ObservableObject, IDisp
     {
         OpenedAtLocal = SelectedOpenedAtLocal,
         ClosedAtLocal = SelectedClosedAtLocal,
+        OpeningNote = SelectedOpeningNote,
         ClosingNote = SelectedClosingNote,
         OpeningAmount = SelectedOpeningAmount,
         CurrencyLines = HasSelectedForeignCash ? [.. SelectedCashCurrencies] : [],

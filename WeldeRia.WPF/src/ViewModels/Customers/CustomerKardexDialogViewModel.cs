@@ -367,9 +367,9 @@ public partial class CustomerKardexDialogViewModel : ObservableObject
         // The customer name comes from the search box, which holds the selected customer's name
         // after confirmation.
         var customer = _filter.CustomerId.HasValue && !string.IsNullOrWhiteSpace(SearchText) ? SearchText : "Todos";
-        var from = StartDate.HasValue ? DateTimeDisplayService.Current.Date(StartDate.Value) : "Inicio";
+        var from = _filter.StartDate.HasValue ? DateTimeDisplayService.Current.Date(_filter.StartDate.Value.ToLocalTime()) : "Inicio";
         // Open-ended ranges are labelled "Inicio" and "Hoy" rather than left blank.
-        var to = EndDate.HasValue ? DateTimeDisplayService.Current.Date(EndDate.Value) : "Hoy";
+        var to = _filter.EndDate.HasValue ? DateTimeDisplayService.Current.Date(_filter.EndDate.Value.ToLocalTime()) : "Hoy";
         return $"Cliente: {customer}  |  Desde: {from}  |  Hasta: {to}";
     }
 

@@ -341,12 +341,12 @@ public partial class ImportProductsDialogViewModel : ObservableObject
         }
 
         // This note only appears if at least one existing product keeps its current stock. For
-        // example, with 5 updates of which 2 start counting, 3 products are left as they are. If
-        // starts is greater than 0, the text says "los demás" to set those 3 apart from the ones
-        // that start.
-        if (plan.HasStockColumn && plan.Updates.Count > starts)
+        // example, with 5 updates of which 2 start or stop counting, 3 products are left as they are.
+        // If starts + stops is greater than 0, the text says "los demás" to set those 3 apart from
+        // the ones that start or stop.
+        if (plan.HasStockColumn && plan.Updates.Count > starts + stops)
         {
-            notes.Add(starts > 0
+            notes.Add(starts + stops > 0
                 ? "El stock de los demás productos que ya existen no cambia: para eso usa Agregar o Quitar stock."
                 : "El stock de los productos que ya existen no cambia: para eso usa Agregar o Quitar stock.");
         }

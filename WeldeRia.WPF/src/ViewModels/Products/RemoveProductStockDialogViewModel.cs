@@ -88,7 +88,7 @@ namespace WeldeRia.WPF.ViewModels.Products
 
             if (quantityToReduce <= 0)
             {
-                return new ValidationResult(vm.SoldBy == SoldBy.Unit
+                return new ValidationResult(vm.SoldBy == SoldBy.Bulk
                     ? "La cantidad a reducir debe ser mayor que 0"
                     : "La cantidad mínima a reducir es 1");
             }

@@ -727,8 +727,8 @@ public partial class SalesRecordDialogViewModel : ObservableObject, IDisposable
             ? SearchText
             : "Todos";
 
-        string start = StartDate.HasValue ? DateTimeDisplayService.Current.Date(StartDate.Value) : "Inicio";
-        string end = EndDate.HasValue ? DateTimeDisplayService.Current.Date(EndDate.Value) : "Hoy";
+        string start = _filter.StartDate.HasValue ? DateTimeDisplayService.Current.Date(_filter.StartDate.Value.ToLocalTime()) : "Inicio";
+        string end = _filter.EndDate.HasValue ? DateTimeDisplayService.Current.Date(_filter.EndDate.Value.ToLocalTime()) : "Hoy";
         string userFilter = ShowsUsers
             ? $"  |  Usuario: {_users.NameOf(_filter.OnlyUserId ?? _filter.UserId) ?? "Todos"}"
             : string.Empty;
