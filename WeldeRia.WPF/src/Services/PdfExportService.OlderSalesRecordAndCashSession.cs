@@ -342,7 +342,7 @@ public partial class PdfExportService
 
                                 foreach (var user in report.SalesByUser)
                                 {
-                                    table.Cell().Padding(8).Text(user.PaymentMethodName);
+                                    table.Cell().Padding(8).Text(user.UserName);
                                     table.Cell().Padding(8).Text(user.SalesCount.ToString());
                                     table.Cell().Padding(8).Text(Money(user.Amount));
                                 }
